@@ -1,0 +1,11 @@
+namespace MEDigest
+{
+    class Launcher
+    {
+        static void Main(string[] args)
+        {
+            // Constructing the plugin is the whole program run.
+            new DigestPlugin();
+        }
+    }
+}
