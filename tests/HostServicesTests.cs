@@ -1,0 +1,129 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Text;
+using MessageObject = MEC.NotificationServices.MessageObject;
+using MimeKit;
+using SelraNix.ML.MECS;
+using SelraNix.ML.NS;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+	[Collection( "Host" )]
+	public class HostServicesTests
+	{
+		private readonly HostFixture m_host;
+
+		public HostServicesTests( HostFixture host )
+		{
+			m_host = host;
+		}
+
+		/// <summary>
+		/// Points the pickup folder at a new empty folder and returns it.
+		/// </summary>
+		private string NewPickupFolder()
+		{
+			string folder = Path.Combine( m_host.ProductPath, "pickup-" + Guid.NewGuid().ToString( "N" ) );
+			Configuration.CreateInstance().SetSMTPPickupFolder( folder );
+			return folder;
+		}
+
+		private static string[] ReadEnvelope( string eml, string field )
+		{
+			return File.ReadAllLines( eml ).TakeWhile( l => l.StartsWith( "x-" ) ).Where( l => l.StartsWith( field + ": " ) ).Select( l => l.Substring( field.Length + 2 ) ).ToArray();
+		}
+
+		[Fact]
+		public void ASettingWrittenByOneClientIsReadBackByAnother()
+		{
+			IConfiguration writer = m_host.Get<IConfiguration>( "Configuration.rem" );
+			writer.SetLocalDomains( new ArrayList { "a.example", "b.example" } );
+			writer.SetActionFlag( "rule7", 0x41 );
+			writer.SetQuarURL( 1, "http://mx/SpamQuarantine/" );
+			writer.WriteRefresh();
+
+			IConfiguration reader = Configuration.CreateInstance();
+			Assert.Equal( new[] { "a.example", "b.example" }, reader.GetLocalDomains().Cast<string>() );
+			Assert.Equal( 0x41, reader.GetActionFlag( "rule7" ) );
+			Assert.Equal( 0, reader.GetActionFlag( "unset" ) );
+			Assert.Equal( "http://mx/SpamQuarantine/", reader.GetQuarantineURL() );
+			Assert.Contains( "a.example", File.ReadAllText( Path.Combine( m_host.ProductPath, "Data", "configuration.xml" ) ) );
+		}
+
+		[Fact]
+		public void ANotificationFromATemplateArrivesWithItsAttachmentAndEnvelope()
+		{
+			string pickup = NewPickupFolder();
+			using( NotificationObject ndr = new NotificationObject( "http://templates.landetro.com/selranix/ndr" ) )
+			{
+				using( AttachmentObject status = ndr.AddAttachment( "message/delivery-status", "ATT00001.dat" ) )
+				{
+					status.Write( Encoding.ASCII.GetBytes( "Reporting-MTA: dns; mx.example\r\n\r\nFinal-Recipient: RFC822; bob@x.example\r\nAction: failed\r\nStatus: 5.1.1\r\n" ) );
+					status.Flush();
+				}
+				ndr.AddProperty( "ALK", "k1" );
+				MessageEnvelope envelope = new MessageEnvelope { Sender = "postmaster@mx.example" };
+				envelope.AddRecipient( "alice@y.example" );
+				envelope.AddRecipient( "carol@y.example" );
+				ndr.ResolveTemplates( "<NDR><SUBJECT><![CDATA[Lunch]]></SUBJECT><DATE>today</DATE><RECIPIENT>bob@x.example</RECIPIENT><MIME_RECIPIENTS>bob@x.example</MIME_RECIPIENTS><MACHINE_NAME>mx</MACHINE_NAME></NDR>" );
+				ndr.Submit( envelope );
+			}
+
+			string eml = Directory.GetFiles( pickup, "*.eml" ).Single();
+			Assert.Equal( new[] { "postmaster@mx.example" }, ReadEnvelope( eml, "x-sender" ) );
+			Assert.Equal( new[] { "alice@y.example", "carol@y.example" }, ReadEnvelope( eml, "x-receiver" ) );
+			MimeMessage message = MimeMessage.Load( eml );
+			Assert.Equal( "Undeliverable: Lunch", message.Subject );
+			Assert.Contains( "bob@x.example: 5.1.1 user unknown", message.TextBody );
+			Assert.Equal( "k1", message.Headers[ "X-ALK" ] );
+			MimeEntity attachment = message.Attachments.Single();
+			Assert.Equal( "message/delivery-status", attachment.ContentType.MimeType );
+			Assert.Equal( "ATT00001.dat", attachment.ContentDisposition.FileName );
+			Assert.Equal( "multipart/report", message.Body.ContentType.MimeType );
+		}
+
+		[Fact]
+		public void ARawMessageWithAReplacedHeaderKeepsItsBody()
+		{
+			string pickup = NewPickupFolder();
+			string body = "Line one\r\nLine two with a long text that stays the same\r\n";
+			using( MessageObject raw = new MessageObject() )
+			{
+				raw.Write( Encoding.ASCII.GetBytes( "From: a@x.example\r\nTo: b@y.example\r\nSubject: Original\r\nMessage-ID: <1@x.example>\r\n\r\n" ) );
+				raw.Write( Encoding.ASCII.GetBytes( body ) );
+				raw.Flush();
+				raw[ "subject" ] = "Forwarded";
+				raw[ "Old-Message-ID" ] = "<1@x.example>";
+				raw[ "Message-ID" ] = "";
+				MEC.NotificationServices.MessageEnvelope envelope = new MEC.NotificationServices.MessageEnvelope { Sender = "a@x.example" };
+				envelope.AddRecipient( "fwd@z.example" );
+				raw.Submit( envelope );
+			}
+
+			string eml = Directory.GetFiles( pickup, "*.eml" ).Single();
+			MimeMessage message = MimeMessage.Load( eml );
+			Assert.Equal( "Forwarded", message.Subject );
+			Assert.Equal( "<1@x.example>", message.Headers[ "Old-Message-ID" ] );
+			Assert.Equal( "", message.Headers[ "Message-ID" ].Trim() );
+			Assert.EndsWith( "\r\n\r\n" + body, File.ReadAllText( eml ) );
+		}
+
+		[Fact]
+		public void SubmitToAnUnwritablePickupFolderThrows()
+		{
+			string blocker = Path.Combine( m_host.ProductPath, "not-a-folder" );
+			File.WriteAllText( blocker, "" );
+			Configuration.CreateInstance().SetSMTPPickupFolder( Path.Combine( blocker, "pickup" ) );
+			using( NotificationObject notice = new NotificationObject( "http://templates.landetro.com/selranix/lowdiskspace" ) )
+			{
+				notice.ResolveTemplates( "<diskspace></diskspace>" );
+				MessageEnvelope envelope = new MessageEnvelope { Sender = "quar@mx.example" };
+				envelope.AddRecipient( "admin@mx.example" );
+				Assert.ThrowsAny<Exception>( new Action( () => notice.Submit( envelope ) ) );
+			}
+		}
+	}
+}
