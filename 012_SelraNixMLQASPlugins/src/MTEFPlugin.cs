@@ -194,7 +194,7 @@ namespace SelraNix.ML.QAS.Plugins
 
 					try
 					{
-						m_config.GetMoveToExchangeUsernamePassword(ref sDomainUsername, ref sPassword64);
+						m_config.GetMoveToExchangeUsernamePassword(out sDomainUsername, out sPassword64);
 					}
 					catch(Exception eConfiguration)
 					{
