@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Xml;
+using System.Xml.Linq;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -19,46 +22,55 @@ namespace BackEnd.Tests
 	{
 		public readonly string ProductPath;
 		public readonly int Port;
-		private readonly AppDomain m_domain;
-		private readonly ML.Svc.Host m_host;
+		private readonly string m_hostDir;
+		private readonly string m_configFile;
+		private AppDomain m_domain;
+		private ML.Svc.Host m_host;
 
 		public HostFixture()
 		{
-			string hostDir = Path.GetDirectoryName( new Uri( typeof( ML.Svc.Host ).Assembly.CodeBase ).LocalPath );
+			m_hostDir = Path.GetDirectoryName( new Uri( typeof( ML.Svc.Host ).Assembly.CodeBase ).LocalPath );
 			ProductPath = Path.Combine( Path.GetTempPath(), "mlhost-" + Guid.NewGuid().ToString( "N" ) ) + Path.DirectorySeparatorChar;
-			CopyFolder( Path.Combine( hostDir, "Templates" ), Path.Combine( ProductPath, "Templates" ) );
+			Directory.CreateDirectory( Path.Combine( ProductPath, "Templates" ) );
+			foreach( string file in Directory.GetFiles( Path.Combine( m_hostDir, "Templates" ) ) )
+				File.Copy( file, Path.Combine( ProductPath, "Templates", Path.GetFileName( file ) ) );
 
 			TcpListener probe = new TcpListener( IPAddress.Loopback, 0 );
 			probe.Start();
 			Port = ( ( IPEndPoint ) probe.LocalEndpoint ).Port;
 			probe.Stop();
 
-			string configFile = Path.Combine( ProductPath, "MLHost.exe.config" );
-			File.WriteAllText( configFile, File.ReadAllText( Path.Combine( hostDir, "MLHost.exe.config" ) ).Replace( ":8085/", ":" + Port + "/" ).Replace( "\"8085\"", "\"" + Port + "\"" ) );
+			m_configFile = Path.Combine( ProductPath, "MLHost.exe.config" );
+			File.WriteAllText( m_configFile, File.ReadAllText( Path.Combine( m_hostDir, "MLHost.exe.config" ) ).Replace( ":8085/", ":" + Port + "/" ).Replace( "\"8085\"", "\"" + Port + "\"" ) );
 			XmlDocument config = new XmlDocument();
-			config.Load( configFile );
+			config.Load( m_configFile );
 			( ( XmlElement ) config.SelectSingleNode( "/configuration/appSettings/add[@key='ProductPath']" ) ).SetAttribute( "value", ProductPath );
-			config.Save( configFile );
+			config.Save( m_configFile );
 
 			ChannelServices.RegisterChannel( new TcpClientChannel(), false );
 			foreach( XmlElement client in config.SelectNodes( "//client/wellknown" ) )
 				RemotingConfiguration.RegisterWellKnownClientType( Type.GetType( client.GetAttribute( "type" ), true ), client.GetAttribute( "url" ) );
+			Start();
+		}
 
-			m_domain = AppDomain.CreateDomain( "MLHost", null, new AppDomainSetup { ApplicationBase = hostDir, ConfigurationFile = configFile } );
+		private void Start()
+		{
+			m_domain = AppDomain.CreateDomain( "MLHost", null, new AppDomainSetup { ApplicationBase = m_hostDir, ConfigurationFile = m_configFile } );
 			m_host = ( ML.Svc.Host ) m_domain.CreateInstanceAndUnwrap( "MLHost", "ML.Svc.Host" );
 			m_host.Start();
-		}
-
-		private static void CopyFolder( string from, string to )
-		{
-			Directory.CreateDirectory( to );
-			foreach( string file in Directory.GetFiles( from ) )
-				File.Copy( file, Path.Combine( to, Path.GetFileName( file ) ) );
-		}
-
-		public T Get<T>( string uri )
-		{
-			return ( T ) Activator.GetObject( typeof( T ), "tcp://127.0.0.1:" + Port + "/" + uri );
+			// The store opens its database on a thread of its own; it answers once that is done.
+			for( int wait = 0; ; wait++ )
+			{
+				try
+				{
+					Get<SelraNix.ML.Quar.IQuar>( "Quar.rem" ).GetClockTime();
+					return;
+				}
+				catch( Exception ) when( wait < 100 )
+				{
+					System.Threading.Thread.Sleep( 100 );
+				}
+			}
 		}
 
 		public void Dispose()
@@ -66,6 +78,69 @@ namespace BackEnd.Tests
 			m_host.Stop();
 			AppDomain.Unload( m_domain );
 			Directory.Delete( ProductPath, true );
+		}
+
+		/// <summary>
+		/// Stops the host and starts it again on the same product folder.
+		/// </summary>
+		public void Restart()
+		{
+			m_host.Stop();
+			AppDomain.Unload( m_domain );
+			Start();
+		}
+
+		public T Get<T>( string uri )
+		{
+			return ( T ) Activator.GetObject( typeof( T ), "tcp://127.0.0.1:" + Port + "/" + uri );
+		}
+
+		/// <summary>
+		/// Stores settings in the configuration file, as an administrator edits it: a value, or an
+		/// array for a list.
+		/// </summary>
+		public void Configure( params object[] namesAndValues )
+		{
+			string file = Path.Combine( ProductPath, "Data", "configuration.xml" );
+			Directory.CreateDirectory( Path.GetDirectoryName( file ) );
+			XDocument doc = File.Exists( file ) ? XDocument.Load( file ) : new XDocument( new XElement( "configuration" ) );
+			for( int i = 0; i < namesAndValues.Length; i += 2 )
+			{
+				doc.Root.Elements( "setting" ).Where( e => ( string ) e.Attribute( "name" ) == ( string ) namesAndValues[ i ] ).Remove();
+				object value = namesAndValues[ i + 1 ];
+				doc.Root.Add( new XElement( "setting", new XAttribute( "name", namesAndValues[ i ] ),
+					value is string[] ? ( ( string[] ) value ).Select( v => new XElement( "item", v ) ) : ( object ) value.ToString() ) );
+			}
+			doc.Save( file );
+			SelraNix.ML.MECS.Configuration.CreateInstance().WriteRefresh();
+		}
+
+		/// <summary>
+		/// Fires one of the quarantine store's timers in the host, the given number of times:
+		/// "clockTimer_Elapsed" makes an hour pass on the store's clock.
+		/// </summary>
+		public void FireQuarTimer( string handler, int times )
+		{
+			m_domain.SetData( "handler", handler );
+			m_domain.SetData( "times", times );
+			m_domain.DoCallBack( FireInHost );
+		}
+
+		private static void FireInHost()
+		{
+			MethodInfo handler = typeof( SelraNix.ML.Quar.Quar ).GetMethod( ( string ) AppDomain.CurrentDomain.GetData( "handler" ), BindingFlags.NonPublic | BindingFlags.Instance );
+			for( int i = ( int ) AppDomain.CurrentDomain.GetData( "times" ); i > 0; i-- )
+				handler.Invoke( SelraNix.ML.Quar.Quar.CreateInstance(), new object[] { null, null } );
+		}
+
+		/// <summary>
+		/// Points the pickup folder at a new empty folder and returns it.
+		/// </summary>
+		public string NewPickupFolder()
+		{
+			string folder = Path.Combine( ProductPath, "pickup-" + Guid.NewGuid().ToString( "N" ) );
+			SelraNix.ML.MECS.Configuration.CreateInstance().SetSMTPPickupFolder( folder );
+			return folder;
 		}
 	}
 

@@ -21,17 +21,7 @@ namespace BackEnd.Tests
 			m_host = host;
 		}
 
-		/// <summary>
-		/// Points the pickup folder at a new empty folder and returns it.
-		/// </summary>
-		private string NewPickupFolder()
-		{
-			string folder = Path.Combine( m_host.ProductPath, "pickup-" + Guid.NewGuid().ToString( "N" ) );
-			Configuration.CreateInstance().SetSMTPPickupFolder( folder );
-			return folder;
-		}
-
-		private static string[] ReadEnvelope( string eml, string field )
+		internal static string[] ReadEnvelope( string eml, string field )
 		{
 			return File.ReadAllLines( eml ).TakeWhile( l => l.StartsWith( "x-" ) ).Where( l => l.StartsWith( field + ": " ) ).Select( l => l.Substring( field.Length + 2 ) ).ToArray();
 		}
@@ -56,7 +46,7 @@ namespace BackEnd.Tests
 		[Fact]
 		public void ANotificationFromATemplateArrivesWithItsAttachmentAndEnvelope()
 		{
-			string pickup = NewPickupFolder();
+			string pickup = m_host.NewPickupFolder();
 			using( NotificationObject ndr = new NotificationObject( "http://templates.landetro.com/selranix/ndr" ) )
 			{
 				using( AttachmentObject status = ndr.AddAttachment( "message/delivery-status", "ATT00001.dat" ) )
@@ -88,7 +78,7 @@ namespace BackEnd.Tests
 		[Fact]
 		public void ARawMessageWithAReplacedHeaderKeepsItsBody()
 		{
-			string pickup = NewPickupFolder();
+			string pickup = m_host.NewPickupFolder();
 			string body = "Line one\r\nLine two with a long text that stays the same\r\n";
 			using( MessageObject raw = new MessageObject() )
 			{

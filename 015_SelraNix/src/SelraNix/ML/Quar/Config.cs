@@ -54,9 +54,8 @@ namespace SelraNix.ML.Quar
 		{
 		    string DBPath = GetDBPath();
             
-            // Takes the first three characters, so a path starting with a drive letter gives its
-            // root; the path must have at least three characters.
-            return DBPath.Substring(0, 3);
+            // The root of the path: a path starting with a drive letter gives that drive.
+            return Path.GetPathRoot(DBPath);
 		}
 
 		public static int GetRetentionDays()

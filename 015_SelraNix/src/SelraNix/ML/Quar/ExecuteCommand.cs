@@ -43,12 +43,10 @@ namespace SelraNix.ML.Quar
 			    if (ret != 0)
 			        throw new JetException("Failed to SeekEndString", ret );
 
-			    // Counts by moving to the first record of the range set by the two seeks, then
-			    // stepping forward until the move fails.
-			    ret = ESE_Engine.JetMove( qdal.sessid, qdal.qItemOwners.tb_ID, int.MinValue, 0 );
+			    // The seek leaves the cursor on the first record of the range set by the two seeks;
+			    // counting steps forward until the move leaves the range.
 				uint ncount = 0;
-				// The final step onto no record still adds one, so a user with three items counts
-				// four; the seek range must hold for the result to match.
+				// Each step counts the record it leaves, so a user with three items counts three.
 				while ( ret == 0 )
 				{
 					ret = ESE_Engine.JetMove( qdal.sessid, qdal.qItemOwners.tb_ID, 1, 0 );

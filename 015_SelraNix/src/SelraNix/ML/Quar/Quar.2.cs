@@ -817,6 +817,7 @@ namespace SelraNix.ML.Quar
             cleanupTimer.Stop();
             retentionTimer.Stop();
             defragTimer.Stop();
+            retentionSFTimer.Stop();
 
             // let all threads using the db quit
             System.Threading.Thread.Sleep(500);

@@ -1,5 +1,3 @@
-using SelraNix.CsLog;
-using SelraNix.ML.MLUtility;
 using SelraNix.ML.QSS;
 using SelraNix.ML.Quar.Base;
 

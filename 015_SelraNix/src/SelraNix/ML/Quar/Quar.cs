@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using ML.Common.Base;
-using selranix.cs.@base;
 using SelraNix.ML.Quar.Base;
 using MEC.Configuration;
-using MEC.RemotingActivator;
 
 namespace SelraNix.ML.Quar
 {

@@ -84,7 +84,7 @@ namespace SelraNix.ML.Quar
             }
 
             string databaseFile = Config.GetDBPath();
-		    string logFilesPath = Path.GetDirectoryName(databaseFile) + "\\Logs\\";
+		    string logFilesPath = Path.Combine(Path.GetDirectoryName(databaseFile), "Logs");
 
             //for now dont allow multiple process to init quar
             //not sure i would get apart well

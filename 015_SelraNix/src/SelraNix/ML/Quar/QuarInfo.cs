@@ -146,11 +146,10 @@ namespace SelraNix.ML.Quar
                 return DateTime.Now.AddMinutes(120);
             else
             {
-                // The result is the last run plus 120 minutes, since the elapsed time cancels out.
-                // Example: last run at 10:00 gives 12:00. A past time means the run is overdue.
-                TimeSpan tsPessimistic = DateTime.Now  - lastRetention;
+                // The result is the last run plus 120 minutes. Example: last run at 10:00 gives
+                // 12:00. A past time means the run is overdue.
                 // verify retention each 2 hours
-                return lastRetention.AddMinutes(120 - tsPessimistic.TotalMinutes);
+                return lastRetention.AddMinutes(120);
             }
         }
     }

@@ -11,55 +11,6 @@ using System.Diagnostics;
 
 namespace SelraNix.ML.Quar
 {
-  #region QuarItemsCondition
-
-  /// <summary>
-  /// Treats two entries as equal when their item ids match ignoring case and their received times
-  /// are identical; CheckUnique relies on this through Distinct.
-  /// </summary>
-  class QuarItemsConditionComparer : IEqualityComparer<KeyValuePair<string, DateTime>>
-  {
-    #region IEqualityComparer Members
-
-    bool IEqualityComparer<KeyValuePair<string, DateTime>>.Equals(KeyValuePair<string, DateTime> x, KeyValuePair<string, DateTime> y)
-    {
-      // A mismatched key returns false at once, so the dates are compared only for ids that
-      // already match.
-      int result = String.Compare(x.Key, y.Key, true);
-      if (result == 0)
-      {
-        result = DateTime.Compare(x.Value, y.Value);
-      }
-      else
-      {
-        return false;
-      }
-      if (result == 0)
-      {
-        return true;
-      }
-      return false;
-    }
-
-    /// <summary>
-    /// Builds one hash from the pair, key and date hashes joined as text; Distinct only calls
-    /// Equals for entries whose hashes collide.
-    /// </summary>
-    int IEqualityComparer<KeyValuePair<string, DateTime>>.GetHashCode(KeyValuePair<string, DateTime> obj)
-    {
-      int gen1 = obj.GetHashCode();
-      int gen2 = obj.Key.GetHashCode();
-      int gen3 = obj.Value.GetHashCode();
-      string str = string.Concat(Convert.ToString(gen1),
-        "_", Convert.ToString(gen2),
-        "_", Convert.ToString(gen3));
-      return str.GetHashCode();
-    }
-
-    #endregion
-  }
-
-  #endregion
   /// <summary>
   /// Holds an in-memory list of (item id, received time) pairs built by one of the Generate
   /// overloads, and serves it in pages of itemsPerPage entries.
@@ -999,8 +950,8 @@ namespace SelraNix.ML.Quar
     }
 
     /// <summary>
-    /// Reads the named column for every listed item and sorts those values in a local list;
-    /// itemList and its order are left unchanged.
+    /// Reads the named column for every listed item, sorts by those values and puts itemList in
+    /// that order; items no longer in the item table drop out.
     /// </summary>
     public void Sort(string columnName)
     {
@@ -1068,6 +1019,7 @@ namespace SelraNix.ML.Quar
         debug("Sorter Created");
 
         itemListSortType.Sort(sorter);
+        this.itemList = itemListSortType.Select(s => this.itemList.First(i => i.Key == s.ItemID)).ToList();
         debug("Sort Completed");
 
       }

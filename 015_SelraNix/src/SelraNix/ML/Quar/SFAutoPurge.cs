@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using SelraNix.ML.QSS;
-using SelraNix.ML.MLUtility;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using MEC;
