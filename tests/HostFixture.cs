@@ -81,10 +81,21 @@ namespace BackEnd.Tests
 		}
 
 		/// <summary>
-		/// Stops the host and starts it again on the same product folder.
+		/// Stops the host and starts it again on the same product folder, with the appSettings
+		/// given as names and values changed.
 		/// </summary>
-		public void Restart()
+		public void Restart( params string[] appSettings )
 		{
+			XmlDocument config = new XmlDocument();
+			config.Load( m_configFile );
+			for( int i = 0; i < appSettings.Length; i += 2 )
+			{
+				XmlElement add = config.CreateElement( "add" );
+				add.SetAttribute( "key", appSettings[ i ] );
+				add.SetAttribute( "value", appSettings[ i + 1 ] );
+				config.SelectSingleNode( "/configuration/appSettings" ).AppendChild( add );
+			}
+			config.Save( m_configFile );
 			m_host.Stop();
 			AppDomain.Unload( m_domain );
 			Start();

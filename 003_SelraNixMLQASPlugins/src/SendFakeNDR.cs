@@ -59,14 +59,14 @@ namespace SelraNix.ML.QAS.Plugins
 
 			// Get product path
 			m_sProductPath = ConfigurationManager.AppSettings["ProductPath"];
-			if (!m_sProductPath.EndsWith("\\"))
+			if (!m_sProductPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				m_sProductPath += "\\";
+				m_sProductPath += Path.DirectorySeparatorChar;
 			}
 			Trace.WriteLine("Product path = <"+m_sProductPath+">", CATEGORY);
 			
 			// Construct path for Middle Queue
-			m_sMiddleQueue = m_sProductPath + "MiddleQueue\\";
+			m_sMiddleQueue = m_sProductPath + "MiddleQueue" + Path.DirectorySeparatorChar;
 			Trace.WriteLine("MiddleQueue path = <"+m_sMiddleQueue+">", CATEGORY);
 
 			
@@ -197,8 +197,8 @@ namespace SelraNix.ML.QAS.Plugins
 					}
 				}
 				// One notice is sent per entry. The list holds only trimmed addresses that contain
-				// '@', joined with commas in the order they arrived.
-				ndr.Recipients = ndr.RecipientsList.Split(",".ToCharArray());
+				// '@', joined with commas in the order they arrived; with none, no notice is sent.
+				ndr.Recipients = ndr.RecipientsList.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
 				// Get local recipients
 				Trace.WriteLine("Getting the local recipients...", CATEGORY);

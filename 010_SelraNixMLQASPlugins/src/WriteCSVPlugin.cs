@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using SelraNix.ML.MECS;
 using MEC;
-using MailEssentials.Utilities;
 
 namespace SelraNix.ML.QAS.Plugins
 {
@@ -76,8 +75,8 @@ namespace SelraNix.ML.QAS.Plugins
             }
 
             //Normalize
-            if (!m_sProductPath.EndsWith(@"\"))
-                m_sProductPath = m_sProductPath + @"\";
+            if (!m_sProductPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                m_sProductPath = m_sProductPath + Path.DirectorySeparatorChar;
 
             if (!m_sMiddleQueue.EndsWith(@"\"))
                 m_sMiddleQueue = m_sMiddleQueue + @"\";
@@ -131,7 +130,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// 5. If you are delaying the sending of item until a later time and moving the item to different queues then make sure
         ///    Remove the item from the submission if required.
         /// </remarks>
-        public bool ProcessItem(MEC.Item item, Hashtable infringedRules, ref PluginFlags flags)
+        public bool ProcessItem(Item item, Hashtable infringedRules, ref PluginFlags flags)
         {
             // Every exception from processing is traced and turned into false. The host never sees
             // an exception from this method.
@@ -153,7 +152,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// row to its own file. Returns true if either side built its arguments, even when the
         /// write failed.
         /// </summary>
-        internal bool DoProcessItem(MEC.Item item, out PluginFlags flags)
+        internal bool DoProcessItem(Item item, out PluginFlags flags)
         {
             flags = PluginFlags.IPF_NONE;
             bool trace_divider = true;          //on by default
@@ -234,7 +233,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// Returns action's properties retrieved from the MES_ACTIONS_PROP_CURRENT_ACTION item property.
         /// </summary>
         /// <returns></returns>
-        private WriteCSVInfoClass GetCurrentActionProperties(MEC.Item item)
+        private WriteCSVInfoClass GetCurrentActionProperties(Item item)
         {
             // Returns null when the per-rule log file property is missing or blank, or when the
             // row can't be built. The caller then skips the write.
@@ -275,7 +274,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// Returns action's properties retrieved from the MES_ACTIONS_PROP_GLOBAL_ACTION item property.
         /// </summary>
         /// <returns></returns>
-        private WriteCSVInfoClass GetGlobalActionProperties(MEC.Item item)
+        private WriteCSVInfoClass GetGlobalActionProperties(Item item)
         {
             // Same as GetCurrentActionProperties, but reads the log file from the global action
             // property.
@@ -338,7 +337,7 @@ namespace SelraNix.ML.QAS.Plugins
                     if (sFullPath.IndexOf("\\") <= 0) //Windows style
                     {
                         //Prepend the product path & log folder
-                        sFullPath = m_sProductPath + @"Logs\" + sFullPath;
+                        sFullPath = Path.Combine(m_sProductPath + "Logs", sFullPath);
                         Trace.WriteLine("FullPath Updated: " + sFullPath, CATEGORY);
                     }
 
@@ -384,7 +383,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// function to build the arguments required by the configured action.
         /// </summary>
         /// <returns></returns>
-        private string BuildArguments(MEC.Item item)
+        private string BuildArguments(Item item)
         {
             try
             {
@@ -590,9 +589,8 @@ namespace SelraNix.ML.QAS.Plugins
                     if (isLogRotationOccurring)
                     {
                         DateTime lastModification = fi.LastWriteTime;
-                        // Replace removes every occurrence of the extension text from the full
-                        // path, not just the trailing one.
-                        string backupName = fi.FullName.Replace(fi.Extension, "");
+                        // Only the trailing extension is cut; a name without one is kept whole.
+                        string backupName = fi.FullName.Substring(0, fi.FullName.Length - fi.Extension.Length);
                         // The backup name is the base name plus the first-row time and the
                         // last-write time. Example: a.csv becomes
                         // a_yyyyMMdd-HHmm_yyyyMMdd-HHmm.csv. A second rotation within the same

@@ -58,7 +58,7 @@ namespace SelraNix.ML.QAS.Plugins
 			}
             //We need to make sure these paths end in \
 			if (!m_sProductPath.EndsWith("\\")) m_sProductPath+="\\";
-			if (!m_sMiddleQueue.EndsWith("\\")) m_sMiddleQueue+="\\";
+			if (!m_sMiddleQueue.EndsWith(Path.DirectorySeparatorChar.ToString())) m_sMiddleQueue+=Path.DirectorySeparatorChar;
 			Trace.WriteLine("Product path = <"+m_sProductPath+">", CATEGORY);
 			Trace.WriteLine("MiddleQueue path = <"+m_sMiddleQueue+">", CATEGORY);
 			return true;
@@ -81,7 +81,7 @@ namespace SelraNix.ML.QAS.Plugins
 		/// <param name="infringedRules">Infringed rules</param>
 		/// <param name="flags">In: Input flags. Out: Output flags</param>
 		/// <returns>Success/failure indication</returns>
-		public bool ProcessItem(MEC.Item item, Hashtable infringedRules, ref PluginFlags flags)
+		public bool ProcessItem(Item item, Hashtable infringedRules, ref PluginFlags flags)
 		{
 			try
 			{
@@ -161,7 +161,7 @@ namespace SelraNix.ML.QAS.Plugins
 		/// is missing or empty, and then the action is not executed. Subject, sender and recipients
 		/// are required even though the copy itself only uses the path fields.
 		/// </summary>
-		private SaveToDiskInfoClass GetCurrentActionProperties(MEC.Item item)
+		private SaveToDiskInfoClass GetCurrentActionProperties(Item item)
 		{
 			try
 			{
@@ -253,7 +253,7 @@ namespace SelraNix.ML.QAS.Plugins
 		/// This mirrors GetCurrentActionProperties. The only difference is the property that
 		/// supplies the destination path.
 		/// </summary>
-		private SaveToDiskInfoClass GetGlobalActionProperties(MEC.Item item)
+		private SaveToDiskInfoClass GetGlobalActionProperties(Item item)
 		{
 			try
 			{

@@ -3,11 +3,16 @@ using System.Runtime.Remoting;
 
 namespace MEC
 {
+	public interface IRemotingActivator
+	{
+		T GetObject<T>();
+	}
+
 	/// <summary>
 	/// Reaches a remote service by its interface: the URL comes from the well-known client types
 	/// registered by the program's remoting configuration.
 	/// </summary>
-	public class RemotingActivator
+	public class RemotingActivator : IRemotingActivator
 	{
 		public object GetObject( Type type )
 		{

@@ -48,9 +48,9 @@ namespace SelraNix.ML.QAS.Plugins
 
 
 			// Raw data paths are built by plain concatenation (m_sMiddleQueue + file name), so the
-			// trailing backslash is required.
+			// trailing separator is required.
 			if (!m_sProductPath.EndsWith("\\"))		m_sProductPath		+= "\\";	
-			if (!m_sMiddleQueue.EndsWith("\\"))		m_sMiddleQueue		+= "\\";	
+			if (!m_sMiddleQueue.EndsWith(Path.DirectorySeparatorChar.ToString()))		m_sMiddleQueue		+= Path.DirectorySeparatorChar;	
 
 			Trace.WriteLine("Product path = <" + m_sProductPath + ">", CATEGORY);
 			Trace.WriteLine("MiddleQueue path = <" + m_sMiddleQueue + ">", CATEGORY);

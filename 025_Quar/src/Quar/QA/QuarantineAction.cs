@@ -74,12 +74,12 @@ namespace Quar.QA
 
             sProductPath = ConfigurationManager.AppSettings["ProductPath"];
             // Raw data file names are appended directly to this path, so it must end with a
-            // backslash.
-            if (!sProductPath.EndsWith("\\"))
+            // separator.
+            if (!sProductPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                sProductPath += "\\";
+                sProductPath += Path.DirectorySeparatorChar;
             }
-            m_sMiddleQueue = sProductPath + "MiddleQueue\\";
+            m_sMiddleQueue = sProductPath + "MiddleQueue" + Path.DirectorySeparatorChar;
             #region QuarPre
             try
             {
@@ -316,7 +316,7 @@ namespace Quar.QA
 
                 string recps = sbRecips.ToString();
                 QuarItemProps itemProps = QuarItemProps.CreateQuarItemProps(
-                    messageId, recps, sender, subject, violations, pluginid, scanTime, processTime);
+                    messageId, recps, sender, subject, violations, pluginid, scanTime, processTime, Environment.MachineName);
                 itemProps.itemid = itemId;
                 #endregion
 

@@ -8,6 +8,7 @@ using System.Runtime.Remoting.Channels;
 using System.Threading;
 
 using ML.Remoting;
+using SelraNix.ML.QAS;
 using Mono.Unix;
 using Mono.Unix.Native;
 
@@ -16,15 +17,16 @@ namespace ML.Svc
 	/// <summary>
 	/// The service host: configures remoting from its .config, publishes the configuration, the
 	/// notification, the central-settings and the saved-search services, then creates, publishes
-	/// and starts the remoting components and service plug-ins its appSettings name, and stops
-	/// them all on exit.
+	/// and starts the remoting components and service plug-ins its appSettings name, runs the
+	/// action plug-ins on the items of the middle queue, and stops them all on exit.
 	/// </summary>
-	public class Host : MarshalByRefObject, IServiceHost
+	public class Host : MarshalByRefObject, IServiceHost, IHost
 	{
 		private const string CATEGORY = "MLHost";
 
 		private readonly List<IRemotingComponent> m_components = new List<IRemotingComponent>();
 		private readonly List<IServicePlugin> m_plugins = new List<IServicePlugin>();
+		private ActionPipeline m_pipeline;
 
 		public static void Main( string[] args )
 		{
@@ -106,10 +108,32 @@ namespace ML.Svc
 				else
 					Trace.WriteLine( "ERROR: " + plugin.GetPluginName() + " did not start", CATEGORY );
 			}
+
+			List<IPlugin> actions = new List<IPlugin>();
+			foreach( string[] entry in GetEntries( "ActionPlugins" ) )
+			{
+				IPlugin plugin = ( IPlugin ) Create( entry[ 0 ] );
+				bool ready;
+				try
+				{
+					ready = plugin.Init( this );
+				}
+				catch( Exception e )
+				{
+					Trace.WriteLine( "ERROR: " + e, CATEGORY );
+					ready = false;
+				}
+				if( ready )
+					actions.Add( plugin );
+				else
+					Trace.WriteLine( "ERROR: " + entry[ 0 ] + " did not initialise", CATEGORY );
+			}
+			m_pipeline = new ActionPipeline( Path.Combine( ProductPath, "MiddleQueue" ), actions );
 		}
 
 		public void Stop()
 		{
+			m_pipeline.Stop();
 			foreach( IServicePlugin plugin in m_plugins )
 				plugin.Stop();
 			foreach( IRemotingComponent component in m_components )
