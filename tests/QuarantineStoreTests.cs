@@ -108,6 +108,8 @@ namespace BackEnd.Tests
 			Assert.Equal( 1, page.Pages );
 			Assert.Equal( new[] { b, a }, page.GetPage( 1 ).Select( p => p.itemid ) );
 			Assert.Throws<ApplicationException>( () => page.GetPage( 2 ) );
+			page.Sort( "itemsubject" );
+			Assert.Equal( new[] { a, b }, page.GetPage( 1 ).Select( p => p.itemid ) );
 		}
 
 		[Fact]
