@@ -70,7 +70,7 @@ namespace ESE
 		private static int Place( Cursor c, int place )
 		{
 			List<Entry> entries = c.Index.Entries;
-			if( place >= entries.Count || ( c.Limit != null && c.Index.CompareKeys( entries[ place ].Key, c.Limit, false ) > 0 ) )
+			if( place >= entries.Count || ( c.Limit != null && c.Index.CompareKeys( entries[ place ].Key, c.Limit ) > 0 ) )
 			{
 				c.OnRecord = false;
 				return JET_errNoCurrentRecord;
@@ -167,9 +167,9 @@ namespace ESE
 					return PlaceOnTuple( c, 0 ) == JET_errSuccess ? JET_errSuccess : JET_errRecordNotFound;
 				}
 				object[] normalized = key.Select( Index.Normalize ).ToArray();
-				int place = c.Index.LowerBound( normalized, false, ( grbit & JET_bitSeekGT ) != 0 );
+				int place = c.Index.LowerBound( normalized, ( grbit & JET_bitSeekGT ) != 0 );
 				bool found = place < c.Index.Entries.Count
-					&& ( ( grbit & ( JET_bitSeekGT | JET_bitSeekGE ) ) != 0 || c.Index.CompareKeys( c.Index.Entries[ place ].Key, normalized, false ) == 0 );
+					&& ( ( grbit & ( JET_bitSeekGT | JET_bitSeekGE ) ) != 0 || c.Index.CompareKeys( c.Index.Entries[ place ].Key, normalized ) == 0 );
 				if( !found )
 				{
 					c.OnRecord = false;
@@ -197,7 +197,7 @@ namespace ESE
 					return PlaceOnTuple( c, place < 0 ? c.TupleRows.Count : place );
 				}
 				c.Limit = new[] { Index.Normalize( key ) };
-				if( c.Index.CompareKeys( c.Position.Key, c.Limit, false ) > 0 )
+				if( c.Index.CompareKeys( c.Position.Key, c.Limit ) > 0 )
 				{
 					c.OnRecord = false;
 					return JET_errNoCurrentRecord;

@@ -43,10 +43,9 @@ namespace ESE
 		public List<Entry> Entries = new List<Entry>();
 
 		/// <summary>
-		/// Orders keys segment by segment; text ignores case and nulls come first. With prefix set,
-		/// a text segment of a is compared only as far as b's length.
+		/// Orders keys segment by segment; text ignores case and nulls come first.
 		/// </summary>
-		public int CompareKeys( object[] a, object[] b, bool prefix )
+		public int CompareKeys( object[] a, object[] b )
 		{
 			for( int i = 0; i < Math.Min( a.Length, b.Length ); i++ )
 			{
@@ -55,12 +54,7 @@ namespace ESE
 				if( x == null || y == null )
 					c = ( x == null ? 0 : 1 ) - ( y == null ? 0 : 1 );
 				else if( x is string )
-				{
-					string s = ( string ) x, t = ( string ) y;
-					if( prefix && s.Length > t.Length )
-						s = s.Substring( 0, t.Length );
-					c = string.CompareOrdinal( s, t );
-				}
+					c = string.CompareOrdinal( ( string ) x, ( string ) y );
 				else
 					c = ( ( IComparable ) x ).CompareTo( y );
 				if( c != 0 )
@@ -71,20 +65,20 @@ namespace ESE
 
 		public int Compare( Entry a, Entry b )
 		{
-			int c = CompareKeys( a.Key, b.Key, false );
+			int c = CompareKeys( a.Key, b.Key );
 			return c != 0 ? c : a.RowId.CompareTo( b.RowId );
 		}
 
 		/// <summary>
 		/// The first entry at or after the key (after it, when strict), or Entries.Count.
 		/// </summary>
-		public int LowerBound( object[] key, bool prefix, bool strict )
+		public int LowerBound( object[] key, bool strict )
 		{
 			int lo = 0, hi = Entries.Count;
 			while( lo < hi )
 			{
 				int mid = ( lo + hi ) / 2;
-				int c = CompareKeys( Entries[ mid ].Key, key, prefix );
+				int c = CompareKeys( Entries[ mid ].Key, key );
 				if( c < 0 || ( strict && c == 0 ) )
 					lo = mid + 1;
 				else
