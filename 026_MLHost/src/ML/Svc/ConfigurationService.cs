@@ -39,10 +39,12 @@ namespace ML.Svc
 
 		private XElement Find( string name )
 		{
-			if( m_doc == null || ( File.Exists( m_file ) && File.GetLastWriteTimeUtc( m_file ) != m_loaded ) )
+			bool exists = File.Exists( m_file );
+			DateTime written = exists ? File.GetLastWriteTimeUtc( m_file ) : DateTime.MinValue;
+			if( m_doc == null || ( exists && written != m_loaded ) )
 			{
-				m_doc = File.Exists( m_file ) ? XDocument.Load( m_file ) : new XDocument( new XElement( "configuration" ) );
-				m_loaded = File.Exists( m_file ) ? File.GetLastWriteTimeUtc( m_file ) : DateTime.MinValue;
+				m_doc = exists ? XDocument.Load( m_file ) : new XDocument( new XElement( "configuration" ) );
+				m_loaded = written;
 			}
 			return m_doc.Root.Elements( "setting" ).FirstOrDefault( e => ( string ) e.Attribute( "name" ) == name );
 		}
