@@ -21,19 +21,28 @@ namespace BackEnd.Tests
 	public sealed class HostFixture : IDisposable
 	{
 		public readonly string ProductPath;
+		/// <summary>The stand-ins' state, seeded from stubs/data.</summary>
+		public readonly string StandInDir;
 		public readonly int Port;
-		private readonly string m_hostDir;
+		/// <summary>The folder MLHost.exe and the files it ships are in.</summary>
+		public readonly string HostDir;
 		private readonly string m_configFile;
 		private AppDomain m_domain;
 		private ML.Svc.Host m_host;
 
 		public HostFixture()
 		{
-			m_hostDir = Path.GetDirectoryName( new Uri( typeof( ML.Svc.Host ).Assembly.CodeBase ).LocalPath );
+			HostDir = Path.GetDirectoryName( new Uri( typeof( ML.Svc.Host ).Assembly.CodeBase ).LocalPath );
 			ProductPath = Path.Combine( Path.GetTempPath(), "mlhost-" + Guid.NewGuid().ToString( "N" ) ) + Path.DirectorySeparatorChar;
 			Directory.CreateDirectory( Path.Combine( ProductPath, "Templates" ) );
-			foreach( string file in Directory.GetFiles( Path.Combine( m_hostDir, "Templates" ) ) )
+			foreach( string file in Directory.GetFiles( Path.Combine( HostDir, "Templates" ) ) )
 				File.Copy( file, Path.Combine( ProductPath, "Templates", Path.GetFileName( file ) ) );
+
+			StandInDir = Path.Combine( ProductPath, "standin" );
+			Directory.CreateDirectory( StandInDir );
+			foreach( string file in Directory.GetFiles( Path.Combine( HostDir, "standin-seed" ) ) )
+				File.Copy( file, Path.Combine( StandInDir, Path.GetFileName( file ) ) );
+			Environment.SetEnvironmentVariable( "STANDIN_DIR", StandInDir );
 
 			TcpListener probe = new TcpListener( IPAddress.Loopback, 0 );
 			probe.Start();
@@ -41,10 +50,12 @@ namespace BackEnd.Tests
 			probe.Stop();
 
 			m_configFile = Path.Combine( ProductPath, "MLHost.exe.config" );
-			File.WriteAllText( m_configFile, File.ReadAllText( Path.Combine( m_hostDir, "MLHost.exe.config" ) ).Replace( ":8085/", ":" + Port + "/" ).Replace( "\"8085\"", "\"" + Port + "\"" ) );
+			File.WriteAllText( m_configFile, File.ReadAllText( Path.Combine( HostDir, "MLHost.exe.config" ) ).Replace( ":8085/", ":" + Port + "/" ).Replace( "\"8085\"", "\"" + Port + "\"" ) );
 			XmlDocument config = new XmlDocument();
 			config.Load( m_configFile );
 			( ( XmlElement ) config.SelectSingleNode( "/configuration/appSettings/add[@key='ProductPath']" ) ).SetAttribute( "value", ProductPath );
+			// The quarantine digest goes out on each tick, not at its scheduled hours.
+			( ( XmlElement ) config.SelectSingleNode( "/configuration/appSettings/add[@key='QuarDigestTesting']" ) ).SetAttribute( "value", "1" );
 			config.Save( m_configFile );
 
 			ChannelServices.RegisterChannel( new TcpClientChannel(), false );
@@ -55,7 +66,7 @@ namespace BackEnd.Tests
 
 		private void Start()
 		{
-			m_domain = AppDomain.CreateDomain( "MLHost", null, new AppDomainSetup { ApplicationBase = m_hostDir, ConfigurationFile = m_configFile } );
+			m_domain = AppDomain.CreateDomain( "MLHost", null, new AppDomainSetup { ApplicationBase = HostDir, ConfigurationFile = m_configFile } );
 			m_host = ( ML.Svc.Host ) m_domain.CreateInstanceAndUnwrap( "MLHost", "ML.Svc.Host" );
 			m_host.Start();
 			// The store opens its database on a thread of its own; it answers once that is done.
@@ -127,11 +138,14 @@ namespace BackEnd.Tests
 		}
 
 		/// <summary>
-		/// Fires one of the quarantine store's timers in the host, the given number of times:
-		/// "clockTimer_Elapsed" makes an hour pass on the store's clock.
+		/// Fires a timer handler of a remoting component or service plug-in of the host, given by
+		/// its type's full name, the given number of times: the quarantine store's
+		/// "clockTimer_Elapsed" makes an hour pass on its clock.
 		/// </summary>
-		public void FireQuarTimer( string handler, int times )
+		public void FireTimer( string typeName, string handler, int times = 1 )
 		{
+			m_domain.SetData( "host", m_host );
+			m_domain.SetData( "target", typeName );
 			m_domain.SetData( "handler", handler );
 			m_domain.SetData( "times", times );
 			m_domain.DoCallBack( FireInHost );
@@ -139,9 +153,18 @@ namespace BackEnd.Tests
 
 		private static void FireInHost()
 		{
-			MethodInfo handler = typeof( SelraNix.ML.Quar.Quar ).GetMethod( ( string ) AppDomain.CurrentDomain.GetData( "handler" ), BindingFlags.NonPublic | BindingFlags.Instance );
-			for( int i = ( int ) AppDomain.CurrentDomain.GetData( "times" ); i > 0; i-- )
-				handler.Invoke( SelraNix.ML.Quar.Quar.CreateInstance(), new object[] { null, null } );
+			AppDomain domain = AppDomain.CurrentDomain;
+			ML.Svc.Host host = ( ML.Svc.Host ) domain.GetData( "host" );
+			object target = new[] { "m_components", "m_plugins" }
+				.SelectMany( field => ( ( System.Collections.IEnumerable ) typeof( ML.Svc.Host ).GetField( field, BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( host ) ).Cast<object>() )
+				.Single( o => o.GetType().FullName == ( string ) domain.GetData( "target" ) );
+			MethodInfo handler = target.GetType().GetMethod( ( string ) domain.GetData( "handler" ), BindingFlags.NonPublic | BindingFlags.Instance );
+			// A digest plug-in drops a tick that comes while its own first tick after a start runs.
+			FieldInfo inProgress = target.GetType().GetField( "m_bInProgress", BindingFlags.NonPublic | BindingFlags.Instance );
+			for( int wait = 0; inProgress != null && ( bool ) inProgress.GetValue( target ) && wait < 100; wait++ )
+				System.Threading.Thread.Sleep( 100 );
+			for( int i = ( int ) domain.GetData( "times" ); i > 0; i-- )
+				handler.Invoke( target, new object[ handler.GetParameters().Length ] );
 		}
 
 		/// <summary>

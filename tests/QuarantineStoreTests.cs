@@ -155,7 +155,7 @@ namespace BackEnd.Tests
 		{
 			m_host.Configure( "QuarantineRetentionDays", 2 );
 			string old = Add( "Old", "s@x.example", 3, DateTime.Now, "r@y.example" );
-			m_host.FireQuarTimer( "clockTimer_Elapsed", 49 );
+			m_host.FireTimer( "SelraNix.ML.Quar.Quar", "clockTimer_Elapsed", 49 );
 			string recent = Add( "Recent", "s@x.example", 3, DateTime.Now, "r@y.example" );
 
 			object output;
@@ -170,14 +170,14 @@ namespace BackEnd.Tests
 			string word = Unique( "jackpot" );
 			string oldMatch = Add( "Free " + word, "s@x.example", 3, DateTime.Now, "r@y.example" );
 			string oldOther = Add( "Meeting notes", "s@x.example", 3, DateTime.Now, "r@y.example" );
-			m_host.FireQuarTimer( "clockTimer_Elapsed", 25 );
+			m_host.FireTimer( "SelraNix.ML.Quar.Quar", "clockTimer_Elapsed", 25 );
 			string newMatch = Add( "More " + word, "s@x.example", 3, DateTime.Now, "r@y.example" );
 			m_host.Configure( "SpamSearchFolders", new[] { "folder1", "today" },
 				"SpamSearchFolder.folder1.Definition", FilterDefinitionXML.Serialize( new FilterDefinitionXML { Subject = word } ),
 				"SpamSearchFolder.folder1.AutoPurgeEnabled", true, "SpamSearchFolder.folder1.AutoPurgeInterval", 1,
 				"SpamSearchFolder.today.AutoPurgeEnabled", true );
 
-			m_host.FireQuarTimer( "retentionSFTimer_Elapsed", 1 );
+			m_host.FireTimer( "SelraNix.ML.Quar.Quar", "retentionSFTimer_Elapsed", 1 );
 			Assert.Null( m_quar.GetQuarItemProps( oldMatch ).itemid );
 			Assert.Equal( oldOther, m_quar.GetQuarItemProps( oldOther ).itemid );
 			Assert.Equal( newMatch, m_quar.GetQuarItemProps( newMatch ).itemid );
@@ -187,7 +187,7 @@ namespace BackEnd.Tests
 		public void TheClockTicksHourlyAndQuarinfoReportsTheStore()
 		{
 			int clock = m_quar.GetClockTime();
-			m_host.FireQuarTimer( "clockTimer_Elapsed", 1 );
+			m_host.FireTimer( "SelraNix.ML.Quar.Quar", "clockTimer_Elapsed", 1 );
 			Assert.Equal( clock + 1, m_quar.GetClockTime() );
 			Assert.Throws<ApplicationException>( () => m_quar.IncClockTime() );
 

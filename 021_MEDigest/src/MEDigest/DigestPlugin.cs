@@ -152,7 +152,7 @@ namespace MEDigest
                 // is activated.
                 LifetimeServices.LeaseTime      = new TimeSpan(0, 15, 0);
 
-                m_config		= Configuration.CreateInstance();
+                m_config		= SelraNix.ML.MECS.Configuration.CreateInstance();
                 m_autoEvent		= new AutoResetEvent(false);       
                 
                 // Create an inferred delegate that invokes methods for the timer.

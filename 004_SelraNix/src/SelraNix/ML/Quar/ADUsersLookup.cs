@@ -29,7 +29,7 @@ namespace SelraNix.ML.Quar
         /// {0} and {1} must already be escaped. The address matches either the primary mail or an
         /// smtp proxy address.
         /// </summary>
-        private const string LDAP_FILTER_EMAIL = "(&(objectClass=person)(!userAccountControl:1.2.840.113556.1.4.803:=2)(|(mail={0})(proxyaddresses=smtp:{1})))";
+        private const string LDAP_FILTER_EMAIL = "(&(objectClass=person)(!(userAccountControl:1.2.840.113556.1.4.803:=2))(|(mail={0})(proxyaddresses=smtp:{1})))";
 
         internal ADUsersLookup(char cDigestUserLookup)
         {

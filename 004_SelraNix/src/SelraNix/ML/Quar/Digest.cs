@@ -534,11 +534,9 @@ namespace SelraNix.ML.Quar
 
 							if (!String.IsNullOrEmpty(sUserId))
 							{
-								// Keys are quarantine user IDs. Add throws on a repeated ID, for
-								// example when two list entries or an alias resolve to the same
-								// user. The catch below then returns null, and no digest goes out
-								// on that run.
-								allUsers.Add(sUserId, sUserToAdd);
+								// Keys are quarantine user IDs. Two list entries or an alias may
+								// resolve to the same user: that user is kept once.
+								allUsers[sUserId] = sUserToAdd;
 							}
 							else
 							{
@@ -566,7 +564,7 @@ namespace SelraNix.ML.Quar
 
 								if (!String.IsNullOrEmpty(userId))
 								{
-									allUsers.Add(userId, tempAlias);
+									allUsers[userId] = tempAlias;
 								}
 								else
 								{
