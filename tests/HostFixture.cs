@@ -38,11 +38,16 @@ namespace BackEnd.Tests
 			foreach( string file in Directory.GetFiles( Path.Combine( HostDir, "Templates" ) ) )
 				File.Copy( file, Path.Combine( ProductPath, "Templates", Path.GetFileName( file ) ) );
 
+			// The stand-ins' state and the registry, as the start commands seed them; the programs
+			// started here find Exchange's tools and MEProc.exe on the PATH.
+			System.Diagnostics.Process.Start( "sh", "\"" + Path.Combine( HostDir, "stubs", "seed.sh" ) + "\" \"" + ProductPath + "\"" ).WaitForExit();
 			StandInDir = Path.Combine( ProductPath, "standin" );
-			Directory.CreateDirectory( StandInDir );
-			foreach( string file in Directory.GetFiles( Path.Combine( HostDir, "standin-seed" ) ) )
-				File.Copy( file, Path.Combine( StandInDir, Path.GetFileName( file ) ) );
 			Environment.SetEnvironmentVariable( "STANDIN_DIR", StandInDir );
+			Environment.SetEnvironmentVariable( "MONO_REGISTRY_PATH", Path.Combine( ProductPath, "registry" ) );
+			Environment.SetEnvironmentVariable( "PATH", Path.Combine( HostDir, "stubs", "Exchange", "bin" ) + Path.PathSeparator + Environment.GetEnvironmentVariable( "PATH" ) );
+			Directory.CreateDirectory( Path.Combine( ProductPath, "Data" ) );
+			File.Copy( Path.Combine( HostDir, "Data", "product.config" ), Path.Combine( ProductPath, "Data", "product.config" ) );
+			File.Copy( Path.Combine( HostDir, "MEProc.exe" ), Path.Combine( ProductPath, "MEProc.exe" ) );
 
 			TcpListener probe = new TcpListener( IPAddress.Loopback, 0 );
 			probe.Start();
@@ -159,10 +164,18 @@ namespace BackEnd.Tests
 				.SelectMany( field => ( ( System.Collections.IEnumerable ) typeof( ML.Svc.Host ).GetField( field, BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( host ) ).Cast<object>() )
 				.Single( o => o.GetType().FullName == ( string ) domain.GetData( "target" ) );
 			MethodInfo handler = target.GetType().GetMethod( ( string ) domain.GetData( "handler" ), BindingFlags.NonPublic | BindingFlags.Instance );
-			// A digest plug-in drops a tick that comes while its own first tick after a start runs.
+			// A digest plug-in ticks once as it starts, and drops a tick that comes while one runs:
+			// this one waits until the plug-in has started and its own tick is over.
+			FieldInfo started = target.GetType().GetField( "m_autoEvent", BindingFlags.NonPublic | BindingFlags.Instance );
 			FieldInfo inProgress = target.GetType().GetField( "m_bInProgress", BindingFlags.NonPublic | BindingFlags.Instance );
-			for( int wait = 0; inProgress != null && ( bool ) inProgress.GetValue( target ) && wait < 100; wait++ )
-				System.Threading.Thread.Sleep( 100 );
+			if( inProgress != null )
+			{
+				for( int wait = 0; started.GetValue( target ) == null && wait < 100; wait++ )
+					System.Threading.Thread.Sleep( 100 );
+				System.Threading.Thread.Sleep( 200 );
+				for( int wait = 0; ( bool ) inProgress.GetValue( target ) && wait < 100; wait++ )
+					System.Threading.Thread.Sleep( 100 );
+			}
 			for( int i = ( int ) domain.GetData( "times" ); i > 0; i-- )
 				handler.Invoke( target, new object[ handler.GetParameters().Length ] );
 		}

@@ -55,6 +55,7 @@ namespace BackEnd.Tests
 		/// <summary>Runs a quarantine digest with the settings given and returns the pickup folder.</summary>
 		private string QuarantineDigest( params object[] settings )
 		{
+			m_host.FireTimer( QUAR_DIGEST, "CheckDigestSchedule" );
 			m_host.Configure( new object[] { "IsUserQuarEnabled", "true", "QuarURL.1", "http://quar.example/SpamQuarantine/" }.Concat( settings ).ToArray() );
 			string pickup = m_host.NewPickupFolder();
 			try
@@ -122,6 +123,8 @@ namespace BackEnd.Tests
 
 		private Dictionary<string, string> SpamDigests( params object[] settings )
 		{
+			// Lets the plug-in's own first tick pass before it is configured.
+			m_host.FireTimer( SPAM_DIGEST, "CheckDigestSchedule" );
 			m_host.Configure( new object[] { "LocalDomains", new[] { "corp.example" }, "Administrator", "admin@corp.example",
 				"AdminDigest.ADMIN_BUMPER", "10", "UserDigest.USER_BUMPER", "10", "UserDigest.INCLUDE_SPAMLIST", "1",
 				"AdminDigest.INCLUDE_TOTALS", "1", "AdminDigest.INCLUDE_SPAMDIST", "1" }.Concat( settings ).ToArray() );

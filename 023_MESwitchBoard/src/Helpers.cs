@@ -265,7 +265,7 @@ namespace MESwitchBoard
 
         internal bool WriteToProductConfigFile(string sKey, string sNewValue)
         {
-            string sConfigFile = Path.Combine(m_sProductFolder, "Data\\product.config");
+            string sConfigFile = Path.Combine(m_sProductFolder, "Data", "product.config");
             try
             {
                 System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();

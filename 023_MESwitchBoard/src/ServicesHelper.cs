@@ -17,6 +17,16 @@ namespace MESwitchBoard
         /// </summary>
         private const byte TotalMEServices = 5;
 
+        /// <summary>
+        /// Indexes of ExchServices: IISAdmin runs the SMTP sinks of the servers before Exchange
+        /// 2007, MSExchangeTransport the transport agents of the later ones.
+        /// </summary>
+        public enum ExchServiceEntries
+        {
+            E2K3 = 0,
+            E55 = 1
+        }
+
         #region Properties
         private string[] m_saMEServices = new string[] { "LANDETRO MailEssentials Legacy Attendant Service",
                                                          "Gfiasmlhost",
@@ -132,6 +142,7 @@ namespace MESwitchBoard
                     if (mode.Equals("disabled", StringComparison.CurrentCultureIgnoreCase))
                     {
                         Trace.WriteLine("Service is disabled: cannot be stopped!", CATEGORY);
+                        m_saCurrentDependentServices = null;
                         return true;
                     }
                     Trace.WriteLine("Stopping service: " + sServiceName, CATEGORY);
@@ -205,6 +216,7 @@ namespace MESwitchBoard
                     if (mode.Equals("disabled", StringComparison.CurrentCultureIgnoreCase))
                     {
                         Trace.WriteLine("Service is disabled: cannot be started!", CATEGORY);
+                        m_saCurrentDependentServices = null;
                         return true;
                     }
                     Trace.WriteLine("Starting service: " + sServiceName, CATEGORY);

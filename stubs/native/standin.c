@@ -3,7 +3,12 @@
  * assembly's .config maps those DLLs to this library with a Mono dllmap. Strings arrive in
  * UTF-8, as Mono marshals CharSet.Auto here.
  */
+#include <stdint.h>
+#include <string.h>
 #include <sys/statvfs.h>
+#include <sys/utsname.h>
+#include <stddef.h>
+#include <unistd.h>
 
 /* kernel32: the free and total bytes of the file system that holds the path. */
 int GetDiskFreeSpaceEx(const char *directory, unsigned long long *freeBytesAvailable,
@@ -17,4 +22,68 @@ int GetDiskFreeSpaceEx(const char *directory, unsigned long long *freeBytesAvail
 	*totalNumberOfBytes = (unsigned long long)fs.f_blocks * fs.f_frsize;
 	*totalNumberOfFreeBytes = (unsigned long long)fs.f_bfree * fs.f_frsize;
 	return 1;
+}
+
+typedef struct {
+	uint16_t wProcessorArchitecture;
+	uint16_t wReserved;
+	uint32_t dwPageSize;
+	void *lpMinimumApplicationAddress;
+	void *lpMaximumApplicationAddress;
+	uintptr_t dwActiveProcessorMask;
+	uint32_t dwNumberOfProcessors;
+	uint32_t dwProcessorType;
+	uint32_t dwAllocationGranularity;
+	uint16_t wProcessorLevel;
+	uint16_t wProcessorRevision;
+} SYSTEM_INFO;
+
+/* kernel32: the machine's processor architecture (0 x86, 9 x64, 0xFFFF other) and sizes. */
+void GetNativeSystemInfo(SYSTEM_INFO *info)
+{
+	struct utsname name;
+	long processors = sysconf(_SC_NPROCESSORS_ONLN);
+
+	memset(info, 0, sizeof *info);
+	uname(&name);
+	if (strcmp(name.machine, "x86_64") == 0)
+		info->wProcessorArchitecture = 9;
+	else if (name.machine[0] == 'i' && strcmp(name.machine + 2, "86") == 0)
+		info->wProcessorArchitecture = 0;
+	else
+		info->wProcessorArchitecture = 0xFFFF;
+	info->dwPageSize = (uint32_t)sysconf(_SC_PAGESIZE);
+	info->dwAllocationGranularity = 65536;
+	info->dwNumberOfProcessors = (uint32_t)processors;
+	info->dwActiveProcessorMask = processors >= 64 ? ~(uintptr_t)0 : ((uintptr_t)1 << processors) - 1;
+}
+
+void GetSystemInfo(SYSTEM_INFO *info)
+{
+	GetNativeSystemInfo(info);
+}
+
+/*
+ * user32, for a second instance that looks for the first one's window. The X display keeps no
+ * Win32 window list to search, so no window is ever found: the caller reports that the running
+ * instance is in another session.
+ */
+void *FindWindow(const char *className, const char *windowName)
+{
+	return NULL;
+}
+
+int IsIconic(void *window)
+{
+	return 0;
+}
+
+int OpenIcon(void *window)
+{
+	return 0;
+}
+
+int SetForegroundWindow(void *window)
+{
+	return 0;
 }

@@ -1,0 +1,4 @@
+// Program.cs and Operations.cs import this namespace; none of its types are used there.
+namespace SelraNix.Exchange
+{
+}
