@@ -44,7 +44,7 @@ namespace BackEnd.Tests
 			StandInDir = Path.Combine( ProductPath, "standin" );
 			Environment.SetEnvironmentVariable( "STANDIN_DIR", StandInDir );
 			Environment.SetEnvironmentVariable( "MONO_REGISTRY_PATH", Path.Combine( ProductPath, "registry" ) );
-			Environment.SetEnvironmentVariable( "PATH", Path.Combine( HostDir, "stubs", "Exchange", "bin" ) + Path.PathSeparator + Environment.GetEnvironmentVariable( "PATH" ) );
+			Environment.SetEnvironmentVariable( "PATH", Path.Combine( HostDir, "stubs", "Exchange", "tools" ) + Path.PathSeparator + Environment.GetEnvironmentVariable( "PATH" ) );
 			Directory.CreateDirectory( Path.Combine( ProductPath, "Data" ) );
 			File.Copy( Path.Combine( HostDir, "Data", "product.config" ), Path.Combine( ProductPath, "Data", "product.config" ) );
 			File.Copy( Path.Combine( HostDir, "MEProc.exe" ), Path.Combine( ProductPath, "MEProc.exe" ) );
