@@ -16,7 +16,7 @@ namespace ML.Svc
 {
 	/// <summary>
 	/// The service host: configures remoting from its .config, publishes the configuration, the
-	/// notification, the central-settings and the saved-search services, then creates, publishes
+	/// notification, the central-settings, the Dashboard's and the saved-search services, then creates, publishes
 	/// and starts the remoting components and service plug-ins its appSettings name, runs the
 	/// action plug-ins on the items of the middle queue, and stops them all on exit.
 	/// </summary>
@@ -84,7 +84,9 @@ namespace ML.Svc
 			ConfigurationService config = new ConfigurationService( Path.Combine( ProductPath, "Data", "configuration.xml" ), ProductPath );
 			RemotingServices.Marshal( config, "Configuration.rem" );
 			RemotingServices.Marshal( new NotificationService( config, ProductPath ), "NotificationServices.rem" );
-			RemotingServices.Marshal( new RemotingHelper( config ), "RemotingHelper.rem" );
+			RemotingHelper central = new RemotingHelper( config );
+			RemotingServices.Marshal( central, "RemotingHelper.rem" );
+			RemotingServices.Marshal( new DashboardService( config, central, ProductPath ), "MEDashBoardPlugin.rem" );
 			RemotingServices.Marshal( new QuarantineStore( config ), "QuarantineStore.rem" );
 
 			foreach( string[] entry in GetEntries( "RemotingComponents" ) )
