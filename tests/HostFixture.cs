@@ -69,7 +69,8 @@ namespace BackEnd.Tests
 			Start();
 		}
 
-		private void Start()
+		/// <summary>Starts the host, as MLHost.exe's Main does, and waits until it answers.</summary>
+		public void Start()
 		{
 			m_domain = AppDomain.CreateDomain( "MLHost", null, new AppDomainSetup { ApplicationBase = HostDir, ConfigurationFile = m_configFile } );
 			m_host = ( ML.Svc.Host ) m_domain.CreateInstanceAndUnwrap( "MLHost", "ML.Svc.Host" );
@@ -89,10 +90,16 @@ namespace BackEnd.Tests
 			}
 		}
 
-		public void Dispose()
+		/// <summary>Stops the host, as SIGTERM does, and unloads it.</summary>
+		public void Stop()
 		{
 			m_host.Stop();
 			AppDomain.Unload( m_domain );
+		}
+
+		public void Dispose()
+		{
+			Stop();
 			Directory.Delete( ProductPath, true );
 		}
 
@@ -112,8 +119,7 @@ namespace BackEnd.Tests
 				config.SelectSingleNode( "/configuration/appSettings" ).AppendChild( add );
 			}
 			config.Save( m_configFile );
-			m_host.Stop();
-			AppDomain.Unload( m_domain );
+			Stop();
 			Start();
 		}
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using FirebirdSql.Data.FirebirdClient;
 using SelraNix.ML.MECS;
 using SelraNix.ML.Quar;
 using Xunit;
@@ -192,67 +191,23 @@ namespace BackEnd.Tests
 			Assert.DoesNotContain( "Pills", mails[ "bob@corp.example" ] );
 		}
 
-		private static void Execute( FbConnection db, string sql, params object[] values )
-		{
-			using( FbCommand command = new FbCommand( sql, db ) )
-			{
-				for( int i = 0; i < values.Length; i++ )
-					command.Parameters.AddWithValue( "@p" + i, values[ i ] );
-				command.ExecuteNonQuery();
-			}
-		}
-
 		private static readonly string[] TABLES = { "meces_processed", "meces_spam", "meces_malware", "meces_emailusers" };
-
-		private static string[] Rows( FbConnection db )
-		{
-			return TABLES.Select( table =>
-			{
-				using( FbCommand command = new FbCommand( "SELECT COUNT(*) FROM \"" + table + "\"", db ) )
-					return table + "=" + command.ExecuteScalar();
-			} ).ToArray();
-		}
-
-		/// <summary>One processed mail with its spam, malware and recipient rows.</summary>
-		private static void Processed( FbConnection db, DateTime when )
-		{
-			string guid = Guid.NewGuid().ToString( "B" );
-			Execute( db, "INSERT INTO \"meces_processed\" (\"uniqueguid\", \"datetime\") VALUES (@p0, @p1)", guid, when );
-			foreach( string table in new[] { "meces_spam", "meces_malware" } )
-				Execute( db, "INSERT INTO \"" + table + "\" (\"uniqueguid\") VALUES (@p0)", guid );
-			Execute( db, "INSERT INTO \"meces_emailusers\" (\"emailid\") VALUES (@p0)", guid );
-		}
 
 		[Fact]
 		public void ThePurgeDeletesOnlyRowsOlderThanTheRetentionAndOnlyWhenDeploying()
 		{
-			string file = Path.Combine( m_host.ProductPath, "Data", "reports.fdb" );
-			string connection = "User=SYSDBA;Password=masterkey;Database=" + file + ";ServerType=1;Pooling=false";
-			FbConnection.CreateDatabase( connection, 4096, true, true );
-			using( FbConnection db = new FbConnection( connection ) )
+			using( ReportingDatabase db = new ReportingDatabase( m_host, "purge.fdb" ) )
 			{
-				db.Open();
-				string schema = File.ReadAllText( Path.Combine( m_host.HostDir, "Data", "reporting.sql" ) );
-				foreach( string statement in Regex.Replace( schema, @"/\*.*?\*/", "", RegexOptions.Singleline ).Split( ';' ).Select( s => s.Trim() ).Where( s => s.Length > 0 && s != "COMMIT" ) )
-					Execute( db, statement );
-				Processed( db, DateTime.Now.AddMonths( -3 ) );
-				Processed( db, DateTime.Now.AddDays( -1 ) );
-			}
-			m_host.Configure( "Centralization.Reporting", "None", "Reporting.RetentionPeriod", "2", "Reporting.DatabaseType", "Firebird", "Reporting.FirebirdPath", file );
+				db.Processed( DateTime.Now.AddMonths( -3 ) );
+				db.Processed( DateTime.Now.AddDays( -1 ) );
+				m_host.Configure( "Centralization.Reporting", "None", "Reporting.RetentionPeriod", "2", "Reporting.DatabaseType", "Firebird", "Reporting.FirebirdPath", db.File );
 
-			m_host.FireTimer( "SelraNix.ML.DB.Maint.DBMaintClass", "CheckDBMaintenance" );
-			using( FbConnection db = new FbConnection( connection ) )
-			{
-				db.Open();
-				Assert.All( Rows( db ), r => Assert.EndsWith( "=2", r ) );
-			}
+				m_host.FireTimer( "SelraNix.ML.DB.Maint.DBMaintClass", "CheckDBMaintenance" );
+				Assert.All( TABLES, t => Assert.Equal( 2, Convert.ToInt32( db.Scalar( "SELECT COUNT(*) FROM \"" + t + "\"" ) ) ) );
 
-			m_host.Configure( "Centralization.Reporting", "DeployTo" );
-			m_host.FireTimer( "SelraNix.ML.DB.Maint.DBMaintClass", "CheckDBMaintenance" );
-			using( FbConnection db = new FbConnection( connection ) )
-			{
-				db.Open();
-				Assert.All( Rows( db ), r => Assert.EndsWith( "=1", r ) );
+				m_host.Configure( "Centralization.Reporting", "DeployTo" );
+				m_host.FireTimer( "SelraNix.ML.DB.Maint.DBMaintClass", "CheckDBMaintenance" );
+				Assert.All( TABLES, t => Assert.Equal( 1, Convert.ToInt32( db.Scalar( "SELECT COUNT(*) FROM \"" + t + "\"" ) ) ) );
 			}
 		}
 	}

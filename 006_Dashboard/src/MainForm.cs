@@ -342,7 +342,7 @@ namespace Dashboard
 					{
 						if(_syshklm == null)
 						{ 
-							Trace.WriteLine(CATEGORY, "failed to read language setting" );
+							Trace.WriteLine("failed to read language setting", CATEGORY );
 						}
 						else
 						{
@@ -1078,7 +1078,7 @@ namespace Dashboard
 			start_p2e = false;
 
 			string logentry = "";
-			bool changed = true;
+			bool changed = false;
 
 			// The text is split on CRLF, and empty lines are dropped. For example, "a\r\n\r\nb"
 			// adds "a" and then "b", because the text after the last CRLF is added as a final
@@ -1963,12 +1963,9 @@ namespace Dashboard
 		{
 			try
 			{
-				// ProductPath comes from the app config. If it is missing, EndsWith throws, and
+				// ProductPath comes from the app config. If it is missing, Combine throws, and
 				// the error is traced below.
-				string _strProductPath = m_ProductPath;
-				if (!_strProductPath.EndsWith(@"\"))
-					_strProductPath += @"\";
-				_strProductPath += strProgram;
+				string _strProductPath = Path.Combine(m_ProductPath, strProgram);
 			
 				ProcessStartInfo _processInfo = new ProcessStartInfo();
 				_processInfo.Verb = "open";
@@ -2217,6 +2214,7 @@ namespace Dashboard
 						InvokeForUI(barChartDelegate, new object[] { _datapoint, _datapointcolor });
 						_barcount++;
 					}
+				}
 
 					//Add Series using a delgate to find the label caption
 					GenericUIDelegate uiDelegateSeries = new GenericUIDelegate(GenerateBarGraphSeries);
@@ -2228,7 +2226,6 @@ namespace Dashboard
 
 					GenericUIDelegate uiDelegateRefresh = new GenericUIDelegate(RefreshBarChart);
 					InvokeForUI(uiDelegateRefresh); 
-				}
 			}
 			catch (System.Net.Sockets.SocketException se)
 			{
