@@ -217,7 +217,7 @@ namespace BackEnd.Tests
 				Assert.Equal( expected[ range ], Until( counts, c => c == expected[ range ] ) );
 			}
 			// One bar for each of the 11 modules.
-			Assert.Equal( 11, m_dashboard.Bars() );
+			Assert.Equal( 11, Until( m_dashboard.Bars, b => b == 11 ) );
 		}
 
 		[Fact]
