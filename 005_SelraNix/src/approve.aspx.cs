@@ -63,7 +63,7 @@ public partial class approve : Page
 
 	private void FileLog(string sMessage)
 	{
-		Trace.WriteLine(sMessage, CATEGORY);
+		System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
 	}
 
 
@@ -118,7 +118,7 @@ public partial class approve : Page
 				IQuar remObject = ((IQuar)Activator.GetObject(typeof(SelraNix.ML.Quar.IQuar), ConfigurationManager.AppSettings["QuarUrl"]));
 
 				QuarItemProps qiProps = remObject.GetQuarItemProps(sItemID);
-				lblApprove.Text = String.Format(StringsProvider1.GetString(this, sShow), HttpUtility.HtmlEncode(sItemID), qiProps.Sender);
+				lblApprove.Text = String.Format(StringsProvider1.GetString(this, sShow), HttpUtility.HtmlEncode(sItemID), HttpUtility.HtmlEncode(Request.QueryString["sender"]));
 			}
 			else
 			{

@@ -561,7 +561,7 @@ public partial class _default : System.Web.UI.Page
 
     private void FileLog(string sMessage)
     {
-        Trace.WriteLine(sMessage, CATEGORY);
+        System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
     }
 
     /// <summary>

@@ -29,7 +29,10 @@ public partial class download : Page
 		if ( Session["DOWNLOAD_STREAM"] != null )
 			m_strmItem = (Stream)Session["DOWNLOAD_STREAM"];
 		else
+		{
 			ErrorLog("DL1", "Download stream not found");
+			return;
+		}
 
 		if ( Session["DOWNLOAD_FILENAME"] != null )
 		{
@@ -103,7 +106,7 @@ public partial class download : Page
 
 	private void FileLog(string sMessage)
 	{
-		Trace.WriteLine(sMessage, CATEGORY);
+		System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
 	}
 
 

@@ -38,7 +38,7 @@ public partial class error : System.Web.UI.Page
 
 	private void FileLog(string sMessage)
 	{
-		Trace.WriteLine(sMessage, CATEGORY);
+		System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
 	}
 
 

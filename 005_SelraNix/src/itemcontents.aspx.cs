@@ -42,7 +42,7 @@ public class itemcontents : System.Web.UI.Page
 
     private void FileLog(string sMessage)
     {
-        Trace.WriteLine(sMessage, CATEGORY);
+        System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
     }
 
     private void ErrorLog(string sErrorCode, string sMessage)
@@ -242,7 +242,7 @@ public class itemcontents : System.Web.UI.Page
             }
             else
             {
-                mode = bRemoveImages ? ScrubberMode.RemoveImages : ScrubberMode.Normal;
+                mode = bRemoveImages ? ScrubberMode.NoImages : ScrubberMode.Normal;
             }
 
             //Use the ScrubHelper to scrub the body content

@@ -82,7 +82,7 @@ public partial class preview : System.Web.UI.Page
 
 
             string sItemFromSession = Convert.ToString(Session["ITEM_DETAILS"]);
-            if (!string.IsNullOrEmpty(sItemFromSession))
+            if (!string.IsNullOrEmpty(sItemFromSession) && string.IsNullOrEmpty(Request.QueryString["id"]))
             {
                 PreviewEmailFromWebsite(sItemFromSession);
                 m_bAccessingWebsite = true;
@@ -144,7 +144,7 @@ public partial class preview : System.Web.UI.Page
     //-------------------------------------------------------------------
     private void FileLog(string sMessage)
     {
-        Trace.WriteLine(sMessage, CATEGORY);
+        System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
     }
 
     private void ErrorLog(string sErrorCode, Exception ex)
@@ -361,7 +361,7 @@ public partial class preview : System.Web.UI.Page
         }
         else
         {
-            Response.Redirect("approve.aspx?show=WLApproveFormat&id=" + m_sItemID, true);
+            Response.Redirect("approve.aspx?show=WLApproveFormat&id=" + m_sItemID + "&sender=" + HttpUtility.UrlEncode(m_itemProps.Sender), true);
         }
     }
 

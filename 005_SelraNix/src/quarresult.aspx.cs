@@ -113,7 +113,7 @@ public partial class QuarResult : System.Web.UI.Page
 
     private void FileLog(string sMessage)
     {
-        Trace.WriteLine(sMessage, CATEGORY);
+        System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
     }
 
     private void ErrorLog(string sErrorCode, Exception ex)
@@ -628,10 +628,7 @@ public partial class QuarResult : System.Web.UI.Page
 
                     if (!String.IsNullOrEmpty(form) && form.Equals("on"))
                     {
-                        // Row checkboxes are named "chkBox" plus DataItemIndex in RowDataBound but
-                        // read back here by RowIndex. The two agree only on the first grid page,
-                        // since DataItemIndex keeps counting across pages while RowIndex restarts
-                        // at 0.
+                        // Row checkboxes are named "chkBox" plus RowIndex in RowDataBound.
                         sItems += Convert.ToString(GridView1.DataKeys[row.RowIndex].Values["ID"]) + ";";
                     }
                 }
@@ -741,7 +738,7 @@ public partial class QuarResult : System.Web.UI.Page
                     // The tag is emitted unclosed and unchecked, so the browser posts "on" only
                     // for ticked boxes. Rows whose item has no ID get no checkbox and can never be
                     // selected.
-                    string checkBoxCode = "<input type='checkbox' name='chkBox" + e.Row.DataItemIndex + "'";
+                    string checkBoxCode = "<input type='checkbox' name='chkBox" + e.Row.RowIndex + "'";
                     check.Text = checkBoxCode;
                 }
             }
@@ -786,6 +783,8 @@ public partial class QuarResult : System.Web.UI.Page
         // Page_Init on later requests.
         m_snapshot.ItemsPerPage = Convert.ToInt32(ddlNumDisplay.SelectedValue);
         GridView1.PageSize = m_snapshot.ItemsPerPage;
+        GridView1.PageIndex = 0;
+        m_iSnapshotPage = 1;
 
         UpdateDataSourceAndBind();
     }

@@ -8,6 +8,8 @@
 #include <sys/statvfs.h>
 #include <sys/utsname.h>
 #include <stddef.h>
+#include <stdio.h>
+#include <strings.h>
 #include <unistd.h>
 
 /* kernel32: the free and total bytes of the file system that holds the path. */
@@ -86,4 +88,47 @@ int OpenIcon(void *window)
 int SetForegroundWindow(void *window)
 {
 	return 0;
+}
+
+/*
+ * kernel32: a key of an INI file section, or the default, into the buffer (UTF-8 here), at most
+ * size - 1 bytes of it; the length written.
+ */
+unsigned int GetPrivateProfileString(const char *section, const char *key, const char *defaultValue,
+		char *buffer, unsigned int size, const char *fileName)
+{
+	char line[4096], current[256] = "";
+	const char *value = defaultValue ? defaultValue : "";
+	char found[4096];
+	FILE *f = fopen(fileName, "r");
+
+	while (f && fgets(line, sizeof line, f)) {
+		char *start = line, *end;
+		line[strcspn(line, "\r\n")] = 0;
+		while (*start == ' ' || *start == '\t')
+			start++;
+		if (*start == '[' && (end = strchr(start, ']'))) {
+			*end = 0;
+			snprintf(current, sizeof current, "%s", start + 1);
+		} else if ((end = strchr(start, '=')) && strcasecmp(current, section) == 0) {
+			char *name_end = end;
+			while (name_end > start && (name_end[-1] == ' ' || name_end[-1] == '\t'))
+				name_end--;
+			*name_end = 0;
+			if (strcasecmp(start, key) == 0) {
+				char *v = end + 1;
+				while (*v == ' ' || *v == '\t')
+					v++;
+				snprintf(found, sizeof found, "%s", v);
+				value = found;
+				break;
+			}
+		}
+	}
+	if (f)
+		fclose(f);
+	if (size == 0)
+		return 0;
+	snprintf(buffer, size, "%s", value);
+	return (unsigned int)strlen(buffer);
 }

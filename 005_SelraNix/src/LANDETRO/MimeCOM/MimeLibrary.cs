@@ -67,28 +67,19 @@ namespace LANDETRO.MimeCOM
 
 		public static IMimeMessage CreateMimeMessage(nint context)
 		{
-			if ( IntPtr.Size == 4 )  // using 32-bit assembly
-				return CreateMimeMessage32(context);
-			else
-				return CreateMimeMessage64(context);
+			return new MimeMessageClass();
 		}
 
 
 		public static void InitW(string TempPath, out nint context)
 		{
-			if ( IntPtr.Size == 4 ) // using 32-bit assembly
-				InitW32(TempPath, out context);
-			else
-				InitW64(TempPath, out context);
+			context = IntPtr.Zero;
 		}
 
 
 		public static void Uninit(nint context)
 		{
-			if ( IntPtr.Size == 4 )  // using 32-bit assembly
-				Uninit32(context);
-			else
-				Uninit64(context);
+
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace SelraNix.Web.Quarantine.Helpers
 
 		private const string LDAP_FILTER_LOGON = "(&(objectClass=person)(!(userAccountControl:1.2.840.113556.1.4.803:=2))" +
 				"(mail=*)(samAccountName={0}))";
-		private const string LDAP_FILTER_EMAIL = "(&(objectClass=person)(!userAccountControl:1.2.840.113556.1.4.803:=2)" +
+		private const string LDAP_FILTER_EMAIL = "(&(objectClass=person)(!(userAccountControl:1.2.840.113556.1.4.803:=2))" +
 				"(|(mail={0})(proxyaddresses=smtp:{1})))";
 
 		#endregion
@@ -326,7 +326,7 @@ namespace SelraNix.Web.Quarantine.Helpers
 			bool bRet;
 			try
 			{
-				foreach (IdentityReference ir in HttpContext.Current.Request.LogonUserIdentity.Groups)
+				foreach (IdentityReference ir in System.Linq.Enumerable.Select(((System.Security.Claims.ClaimsIdentity)HttpContext.Current.User.Identity).FindAll(System.Security.Claims.ClaimTypes.Role), c => new NTAccount(c.Value)))
 				{
 					IdentityReference ntAcct = ir.Translate(typeof(NTAccount));
 					m_lstUserGroups.Add(ntAcct.Value);

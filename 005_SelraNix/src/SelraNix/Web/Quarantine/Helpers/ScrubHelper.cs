@@ -115,7 +115,7 @@ namespace SelraNix.Web.Quarantine.Helpers
             if (scrubber != null)
             {
                 // Strip any extra references to the COM object to ensure GC will clean it up
-                while (Marshal.ReleaseComObject(scrubber) > 0) ;
+                while (Marshal.IsComObject(scrubber) && Marshal.ReleaseComObject(scrubber) > 0) ;
                 // Clearing the field makes repeated Dispose calls harmless and makes ScrubStream
                 // refuse to scrub.
                 scrubber = null;

@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="SelraNix.Web.Quarantine.Global" %>
