@@ -97,8 +97,18 @@ namespace BackEnd.Tests
 			AppDomain.Unload( m_domain );
 		}
 
+		private readonly System.Collections.Generic.List<IDisposable> m_owned = new System.Collections.Generic.List<IDisposable>();
+
+		/// <summary>Disposes of the given object with the host.</summary>
+		public T Own<T>( T disposable ) where T : IDisposable
+		{
+			m_owned.Add( disposable );
+			return disposable;
+		}
+
 		public void Dispose()
 		{
+			m_owned.ForEach( d => d.Dispose() );
 			Stop();
 			Directory.Delete( ProductPath, true );
 		}
