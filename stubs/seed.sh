@@ -8,7 +8,7 @@ product=$(cd "${1:-$(dirname "$0")/../out}" && pwd)/
 # The installer also leaves the debug log folder the registry names, and MiddleLayer, which holds
 # the scanning engine's .config files that the SwitchBoard edits too.
 mkdir -p "$product/standin" "$product/registry" "$product/MiddleLayer" "$product/DebugLogs"
-for f in "$data"/*.txt "$data"/*.ldif; do cp -n "$f" "$product/standin/"; done
+for f in "$data"/*.txt "$data"/*.ldif "$data"/*.xml; do cp -n "$f" "$product/standin/"; done
 cp -n "$data/registrykey.ini" "$product"
 cd "$data/registry"
 find . -type f | while read -r f; do

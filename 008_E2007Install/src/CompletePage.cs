@@ -296,7 +296,7 @@ namespace E2007Install
 					string pCmdStr = LocalWizardGlobalData.ProductPath;
 					// ProductPath is expected without a trailing backslash, since one is added
 					// here.
-					pCmdStr += "\\Help\\meqsg.html";
+					pCmdStr = System.IO.Path.Combine(pCmdStr, "Help", "meqsg.html");
 
 					ProcessStartInfo startInfo = new ProcessStartInfo();
 					startInfo.Verb = "open";
@@ -310,7 +310,7 @@ namespace E2007Install
 				if (CheckState.Checked == this.checkBoxLaunchDashboard.CheckState)
 				{
 					string pCmdStr = LocalWizardGlobalData.ProductPath;
-					pCmdStr += "\\Dashboard.exe";
+					pCmdStr = System.IO.Path.Combine(pCmdStr, "Dashboard.exe");
 
 					ProcessStartInfo startInfo = new ProcessStartInfo();
 					startInfo.Verb = "open";

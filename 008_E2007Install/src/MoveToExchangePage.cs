@@ -195,7 +195,7 @@ namespace E2007Install
             Trace.WriteLine("MoveToExchangePage::validate_user_format()",CATEGORY);
 
             System.Text.RegularExpressions.Regex rx =
-                new System.Text.RegularExpressions.Regex(@"^([^\\ 	])+\\([^\\ 	]+)$",
+                new System.Text.RegularExpressions.Regex(@"^([^\\ 	]+)\\([^\\ 	]+)$",
                 System.Text.RegularExpressions.RegexOptions.None);
             System.Text.RegularExpressions.Match     m = rx.Match(user_domain);
             if (m.Success)
@@ -496,13 +496,13 @@ namespace E2007Install
                 return;
             }
 
-            if (set_access_right(user, textBoxPassword.Text) == true)
+            if (set_access_right(user, textBoxPassword.Text, domain) == true)
             {
                 MessageBox.Show(E2007Install.resources.M2EPERMISSIONSUCCESS, E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.None);
             }
         }
 
-        private bool set_access_right(string user, string pw)
+        private bool set_access_right(string user, string pw, string domain = null)
 		{
 			Trace.WriteLine("set_access_right(" + user + ",********)",CATEGORY);
 
@@ -529,7 +529,7 @@ namespace E2007Install
                             MessageBox.Show(String.Format(E2007Install.resources.M2EMAFAILEDDELETE, "LANDETRO_MA_UMP"), E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             return(false);
                         }
-                        if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(Environment.UserDomainName, user) == false)
+                        if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(domain ?? Environment.UserDomainName, user) == false)
                         {
                             MessageBox.Show(E2007Install.resources.M2EFAILEDSETTINGACCESS, E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             return(false);
@@ -552,7 +552,7 @@ namespace E2007Install
                                 MessageBox.Show(String.Format(E2007Install.resources.M2EMAFAILEDDELETE, "LANDETRO_MA_UMP"), E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return(false);
                             }
-                            if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(Environment.UserDomainName, user) == false)
+                            if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(domain ?? Environment.UserDomainName, user) == false)
                             {
                                 MessageBox.Show(E2007Install.resources.M2EFAILEDSETTINGACCESS, E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return(false);
@@ -582,7 +582,7 @@ namespace E2007Install
                         MessageBox.Show(String.Format(E2007Install.resources.M2EMAFAILEDDELETE, "LANDETRO_MA_UMP"), E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return(false);
                     }
-                    if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(Environment.UserDomainName, user) == false)
+                    if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(domain ?? Environment.UserDomainName, user) == false)
                     {
                         MessageBox.Show(E2007Install.resources.M2EFAILEDSETTINGACCESS, E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return(false);
@@ -597,7 +597,7 @@ namespace E2007Install
             else
             {
                 // No pre-existing MA or MRA. Normal route.
-                if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(Environment.UserDomainName, user) == false)
+                if (LocalWizardGlobalData.pIE2kxBase.SetMailboxUserAccessRight(domain ?? Environment.UserDomainName, user) == false)
                 {
                     MessageBox.Show(E2007Install.resources.M2EFAILEDSETTINGACCESS, E2007Install.resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return(false);

@@ -253,14 +253,14 @@ namespace E2007Install
         {
             string strRegClientPath = Assembly.GetCallingAssembly().GetModule("e2k7wiz.exe").FullyQualifiedName;
 
-            char[] seps = { '\\' };
+            char[] seps = { '\\', Path.DirectorySeparatorChar };
             int intSep = strRegClientPath.LastIndexOfAny(seps);
             if(intSep != -1) {
                 strRegClientPath = strRegClientPath.Substring(0, intSep);
                 System.Text.StringBuilder lpReturnedString =  new System.Text.StringBuilder(500);
                 // The buffer and nSize are both 500 characters. A longer key name comes back
                 // truncated.
-                uint lpRetVal =  GetPrivateProfileString("registrykey", "usekey", "", lpReturnedString, 500, strRegClientPath + @"\registrykey.ini");
+                uint lpRetVal =  GetPrivateProfileString("registrykey", "usekey", "", lpReturnedString, 500, Path.Combine(strRegClientPath, "registrykey.ini"));
                 if(lpRetVal > 0) {
                     strRegClientPath = lpReturnedString.ToString();
                     strRegClientPath = @"HKEY_LOCAL_MACHINE\"+strRegClientPath;

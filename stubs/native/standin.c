@@ -9,6 +9,7 @@
 #include <sys/utsname.h>
 #include <stddef.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <strings.h>
 #include <unistd.h>
 
@@ -131,4 +132,98 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
 		return 0;
 	snprintf(buffer, size, "%s", value);
 	return (unsigned int)strlen(buffer);
+}
+
+static void utf16_to_utf8(const uint16_t *in, char *out, size_t size)
+{
+	size_t n = 0;
+	for (; in && *in && n + 4 < size; in++) {
+		uint32_t c = *in;
+		if (c < 0x80)
+			out[n++] = c;
+		else if (c < 0x800) {
+			out[n++] = 0xc0 | c >> 6;
+			out[n++] = 0x80 | (c & 0x3f);
+		} else {
+			out[n++] = 0xe0 | c >> 12;
+			out[n++] = 0x80 | (c >> 6 & 0x3f);
+			out[n++] = 0x80 | (c & 0x3f);
+		}
+	}
+	out[n] = 0;
+}
+
+/* kernel32, wide: as GetPrivateProfileString, with UTF-16 strings (values of ASCII text). */
+unsigned int GetPrivateProfileStringW(const uint16_t *section, const uint16_t *key, const uint16_t *defaultValue,
+		uint16_t *buffer, unsigned int size, const uint16_t *fileName)
+{
+	char s[256], k[256], d[1024], f[4096], value[4096];
+	unsigned int length, i;
+
+	utf16_to_utf8(section, s, sizeof s);
+	utf16_to_utf8(key, k, sizeof k);
+	utf16_to_utf8(defaultValue, d, sizeof d);
+	utf16_to_utf8(fileName, f, sizeof f);
+	length = GetPrivateProfileString(s, k, d, value, sizeof value, f);
+	if (size == 0)
+		return 0;
+	if (length > size - 1)
+		length = size - 1;
+	for (i = 0; i < length; i++)
+		buffer[i] = (unsigned char)value[i];
+	buffer[length] = 0;
+	return length;
+}
+
+/*
+ * The Exchange server detector (xs2knfo): the roles of this server, as the Exchange stand-in's
+ * $STANDIN_DIR/exchange.txt gives them ("IsMailboxServer=True" and so on).
+ */
+static int exchange_setting(const char *name)
+{
+	char path[4096], line[1024];
+	const char *dir = getenv("STANDIN_DIR");
+	size_t n = strlen(name);
+	int result = 0;
+	FILE *f;
+
+	snprintf(path, sizeof path, "%s/exchange.txt", dir ? dir : ".");
+	if (!(f = fopen(path, "r")))
+		return 0;
+	while (fgets(line, sizeof line, f))
+		if (strncasecmp(line, name, n) == 0 && line[n] == '=')
+			result = strncasecmp(line + n + 1, "true", 4) == 0;
+	fclose(f);
+	return result;
+}
+
+int xs2knfo_setuphlp_ise2k7orlater(void)
+{
+	return exchange_setting("IsMailboxServer") || exchange_setting("IsHubTransportServer") || exchange_setting("IsEdgeServer")
+		|| exchange_setting("IsUnifiedMessagingServer") || exchange_setting("IsClientAccessServer");
+}
+
+int xs2knfo_setuphlp_ise2k7_mailboxserver(void)
+{
+	return exchange_setting("IsMailboxServer");
+}
+
+int xs2knfo_setuphlp_ise2k7_hubtransportserver(void)
+{
+	return exchange_setting("IsHubTransportServer");
+}
+
+int xs2knfo_setuphlp_ise2k7_edgeserver(void)
+{
+	return exchange_setting("IsEdgeServer");
+}
+
+int xs2knfo_setuphlp_unifiedmessagingserver(void)
+{
+	return exchange_setting("IsUnifiedMessagingServer");
+}
+
+int xs2knfo_setuphlp_clientaccessserver(void)
+{
+	return exchange_setting("IsClientAccessServer");
 }
