@@ -17,6 +17,12 @@ namespace e2k7
         const string CATEGORY = "e2k7wizard";
         const string shellUri = "http://schemas.microsoft.com/powershell/Microsoft.Exchange";
 
+        /// <summary>The runspace the Exchange cmdlets run in: remote PowerShell for Exchange 2010.</summary>
+        protected virtual Runspace CreateExchangeRunspace(RunspaceConnectionInfo connectionInfo)
+        {
+            return RunspaceFactory.CreateRunspace(connectionInfo);
+        }
+
      
 
         /// <summary>
@@ -46,7 +52,7 @@ namespace e2k7
 
            
 
-            Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
+            Runspace runspace = CreateExchangeRunspace(connectionInfo);
             Pipeline pipeLine = null;
             try
             {
@@ -96,7 +102,7 @@ namespace e2k7
 
             Trace.WriteLine("Creating runspace...", CATEGORY);
 
-            Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
+            Runspace runspace = CreateExchangeRunspace(connectionInfo);
             Pipeline pipeLine = null;
             try
             {
@@ -1030,7 +1036,7 @@ namespace e2k7
             
             connectionInfo.AuthenticationMechanism = AuthenticationMechanism.Kerberos;
 
-            Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
+            Runspace runspace = CreateExchangeRunspace(connectionInfo);
 
             return runspace;
         }

@@ -21,12 +21,12 @@ namespace SelraNix.ML.QAS.Plugins
 		//
 		// Hash passphrase
 		//
-		private const string PASSPHRASE = "<PASSPHRASE>";
+		private const string PASSPHRASE = "<PASS_PHRASE>";
 
 		//
 		// Initilization vector (VI) with length of 16 characters
 		//
-		private string sInitVector = "<INIT_VECTOR_16>";
+		private string sInitVector = "@1B2c3D4e5F6g7H8";
 
 		//
 		// Hash salt value

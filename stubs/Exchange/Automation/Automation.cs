@@ -49,6 +49,15 @@ namespace System.Management.Automation
 	{
 	}
 
+	public class PSSnapInException : Exception
+	{
+	}
+
+	public class PSSnapInInfo
+	{
+		public string Name { get; internal set; }
+	}
+
 	public class CmdletInvocationException : Exception
 	{
 		public CmdletInvocationException( string message )
@@ -87,6 +96,21 @@ namespace System.Management.Automation.Runspaces
 	{
 	}
 
+	/// <summary>A local runspace's snap-ins: the Exchange cmdlets are always at hand here.</summary>
+	public class RunspaceConfiguration
+	{
+		public static RunspaceConfiguration Create()
+		{
+			return new RunspaceConfiguration();
+		}
+
+		public PSSnapInInfo AddPSSnapIn( string name, out PSSnapInException warning )
+		{
+			warning = null;
+			return new PSSnapInInfo { Name = name };
+		}
+	}
+
 	public class WSManConnectionInfo : RunspaceConnectionInfo
 	{
 		public WSManConnectionInfo( Uri uri, string shellUri, PSCredential credential )
@@ -104,6 +128,11 @@ namespace System.Management.Automation.Runspaces
 		}
 
 		public static Runspace CreateRunspace( RunspaceConnectionInfo connectionInfo )
+		{
+			return new Runspace();
+		}
+
+		public static Runspace CreateRunspace( RunspaceConfiguration configuration )
 		{
 			return new Runspace();
 		}
