@@ -213,8 +213,10 @@ namespace Wizard.UI
 				Pages[ m_current ].Visible = false;
 			m_current = index;
 			SetButtons( ( index > 0 ? WizardButtons.Back : WizardButtons.None ) | ( index < Pages.Count - 1 ? WizardButtons.Next : WizardButtons.Finish ) );
-			Pages[ index ].Visible = true;
+			// The page is set up before it is shown: showing it runs the message loop, and so what
+			// other threads have invoked, until the window is mapped.
 			Pages[ index ].RaiseSetActive( new CancelEventArgs() );
+			Pages[ index ].Visible = true;
 		}
 
 		private void Move( bool forward )
