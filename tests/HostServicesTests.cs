@@ -115,5 +115,42 @@ namespace BackEnd.Tests
 				Assert.ThrowsAny<Exception>( new Action( () => notice.Submit( envelope ) ) );
 			}
 		}
+
+		private Hashtable Tokens( string file )
+		{
+			Hashtable tokens = new Hashtable();
+			foreach( string line in File.ReadAllLines( Path.Combine( m_host.ProductPath, "Data", file ) ) )
+				tokens[ line.Split( ' ' )[ 0 ] ] = int.Parse( line.Split( ' ' )[ 1 ] );
+			return tokens;
+		}
+
+		[Fact]
+		public void PublicFolderTrainingLearnsEachNewMessageOfBothFoldersOnceAndTestChecksTheFolders()
+		{
+			string folders = Path.Combine( m_host.StandInDir, "mailboxes", "bob@corp.example", "Public Folders" );
+			Directory.CreateDirectory( Path.Combine( folders, "Spam" ) );
+			Directory.CreateDirectory( Path.Combine( folders, "Ham" ) );
+			File.WriteAllText( Path.Combine( folders, "Spam", "1.eml" ), "Subject: Cheap pills\r\n\r\nBuy cheap pills now\r\n" );
+			File.WriteAllText( Path.Combine( folders, "Ham", "1.eml" ), "Subject: Minutes\r\n\r\nThe minutes of the meeting\r\n" );
+			m_host.Restart( "PFTrainingUser", "CORP\\bob", "PFTrainingPassword", "bob-secret" );
+
+			// As the caller of the COM-visible proxy does.
+			PFTrainingProxy.PFTrainingHelper helper = new PFTrainingProxy.PFTrainingHelper();
+			Assert.Equal( 0u, helper.init( "tcp://127.0.0.1:" + m_host.Port + "/PublicFolderTraining.rem" ) );
+			Assert.Equal( 0u, helper.test() );
+			Assert.Equal( 0u, helper.scannow() );
+			Assert.Equal( 2, Tokens( "spam.tok" )[ "pills" ] );
+			Assert.Null( Tokens( "spam.tok" )[ "minutes" ] );
+			Assert.Equal( 2, Tokens( "ham.tok" )[ "minutes" ] );
+
+			File.WriteAllText( Path.Combine( folders, "Spam", "2.eml" ), "Subject: Pills\r\n\r\nmore pills\r\n" );
+			Assert.Equal( 0u, helper.scannow() );
+			Assert.Equal( 4, Tokens( "spam.tok" )[ "pills" ] );
+			Assert.Equal( 2, Tokens( "ham.tok" )[ "minutes" ] );
+
+			m_host.Restart( "PFTrainingHamFolder", "/Public Folders/Nowhere" );
+			Assert.Equal( 0x80004005u, helper.test() );
+			Assert.Equal( 0x80004005u, helper.scannow() );
+		}
 	}
 }

@@ -189,6 +189,29 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void MoveToExchangeFolderSavesTheMailInEachMailboxAndLeavesTheOthersToTheGlobalAction()
+		{
+			// The account as the wizard stores it, its password encrypted with the wizard's EncDec.
+			string password = ( string ) typeof( E2007Install.program ).Assembly.GetType( "E2007Install.EncDec" ).GetMethod( "Encrypt" )
+				.Invoke( null, new object[] { "bob-secret", "<PASS_PHRASE>", "<SALT_VALUE>", "SHA1", 2, "@1B2c3D4e5F6g7H8", 256 } );
+			SelraNix.ML.MECS.IConfiguration configuration = SelraNix.ML.MECS.Configuration.CreateInstance();
+			configuration.SetMoveToExchangeUsernamePassword( "CORP\\bob", password );
+			configuration.WriteRefresh();
+			string junk = Path.Combine( m_host.StandInDir, "mailboxes", "alice@corp.example", "Junk E-mail" );
+			Directory.CreateDirectory( junk );
+			string folder = Path.Combine( m_host.ProductPath, "saved-" + Guid.NewGuid().ToString( "N" ) );
+
+			// alice by one of her other addresses, and a recipient without a mailbox.
+			Hashtable done = Run( ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION, 0x4, ItemSchema.MES_ACTIONS_MVEXCH_PROP_FOLDER, "Junk E-mail",
+				ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST, new[] { "a.smith@corp.example", "nobody@corp.example" },
+				ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION, 0x2, ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER, Path.Combine( folder, "all.eml" ) );
+			Assert.Equal( RAW, File.ReadAllText( Directory.GetFiles( junk, "*.eml" ).Single() ) );
+			Assert.Equal( 0, Current( done ) );
+			Assert.Equal( new[] { "nobody@corp.example" }, ( string[] ) done[ ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST ] );
+			Assert.Equal( RAW, File.ReadAllText( Path.Combine( folder, "all.eml" ) ) );
+		}
+
+		[Fact]
 		public void APluginActsOnlyOnItsBitLeavesItSetWhenAPropertyIsMissingAndRunsGlobalActionsOnlyWhenTriggered()
 		{
 			string pickup = m_host.NewPickupFolder();

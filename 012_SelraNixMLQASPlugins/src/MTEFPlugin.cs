@@ -3,6 +3,7 @@ using System.IO;
 using System.Configuration;
 using SelraNix.ML.QAS.Plugins.webref;
 using MEC;
+using E2007Install;
 
 namespace SelraNix.ML.QAS.Plugins
 {
@@ -84,10 +85,10 @@ namespace SelraNix.ML.QAS.Plugins
 				m_sMiddleQueue = Path.Combine(m_sProductPath, "MiddleQueue");
 			}
 
-			if (!m_sProductPath.EndsWith("\\"))
-				m_sProductPath += "\\";
-			if (!m_sMiddleQueue.EndsWith("\\"))
-				m_sMiddleQueue += "\\";
+			if (!m_sProductPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				m_sProductPath += Path.DirectorySeparatorChar;
+			if (!m_sMiddleQueue.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				m_sMiddleQueue += Path.DirectorySeparatorChar;
 
 			System.Diagnostics.Trace.WriteLine("Product path = <" + m_sProductPath +">", CATEGORY);
 			System.Diagnostics.Trace.WriteLine("MiddleQueue path = <" + m_sMiddleQueue + ">", CATEGORY);
