@@ -220,6 +220,10 @@ namespace BackEnd.Tests
 			m_wizard.WaitFor( "AcceptedDomainPage" );
 			m_wizard.Click( "Next" );
 			m_wizard.WaitFor( "SMTPServerPage" );
+			m_wizard.Set( "radioButtonNotPerimeterServer", true );
+			m_wizard.Click( "Next" );
+			Assert.Equal( "Add the addresses of the perimeter SMTP servers.", m_wizard.Message() );
+			m_wizard.Set( "radioButtonPerimeterServer", true );
 			m_wizard.Click( "Next" );
 			m_wizard.WaitFor( "DefaultASActionPage" );
 			m_wizard.Set( "comboBoxDefaultAction", 1 );
@@ -243,6 +247,7 @@ namespace BackEnd.Tests
 			Func<string, string> setting = name => ( string ) stored.Root.Elements( "setting" ).Single( e => ( string ) e.Attribute( "name" ) == name );
 			Assert.Equal( "127.0.0.1", setting( "DNSServer.Name" ) );
 			Assert.Equal( "False", setting( "ProxySettings.Enabled" ) );
+			Assert.Equal( "0", setting( "EDTNotperimetersmtp" ) );
 			Assert.Equal( 2048, configuration.GetActionFlag( "spamscore" ) );
 			Assert.Contains( "/SpamQuarantine", configuration.GetQuarantineURL() );
 			Assert.Contains( "SpamQuarantine", File.ReadAllText( Path.Combine( m_host.StandInDir, "iis.xml" ) ) );

@@ -227,3 +227,113 @@ int xs2knfo_setuphlp_clientaccessserver(void)
 {
 	return exchange_setting("IsClientAccessServer");
 }
+
+/*
+ * The perimeter resolver (PerimRes_x64): the MX hosts of each domain of a comma-separated list,
+ * and their IPv4 addresses, asked of the DNS server of /etc/resolv.conf (or of the one named by
+ * the environment variable STANDIN_DNS_SERVER). The addresses come back as one comma-separated
+ * BSTR, laid out as Mono reads and frees it (a 4-byte byte length before UTF-16 text).
+ */
+#include <arpa/inet.h>
+#include <arpa/nameser.h>
+#include <netdb.h>
+#include <resolv.h>
+
+static int perim_query(res_state rs, const char *name, int type, ns_msg *msg, unsigned char *answer, int size)
+{
+	int n = res_nquery(rs, name, ns_c_in, type, answer, size);
+	return n > 0 && ns_initparse(answer, n, msg) == 0 ? ns_msg_count(*msg, ns_s_an) : 0;
+}
+
+static void perim_add(char *list, size_t size, int *count, const unsigned char *rdata)
+{
+	char ip[INET_ADDRSTRLEN], *p;
+	size_t n;
+
+	inet_ntop(AF_INET, rdata, ip, sizeof ip);
+	n = strlen(ip);
+	for (p = list; (p = strstr(p, ip)); p += n)
+		if ((p == list || p[-1] == ',') && (p[n] == ',' || p[n] == 0))
+			return;
+	if (strlen(list) + n + 2 > size)
+		return;
+	if (*list)
+		strcat(list, ",");
+	strcat(list, ip);
+	(*count)++;
+}
+
+static int perim_is_local(const char *ip)
+{
+	char host[256];
+	struct addrinfo hints = { 0 }, *ai, *a;
+	int local = strncmp(ip, "127.", 4) == 0;
+
+	hints.ai_family = AF_INET;
+	if (!local && gethostname(host, sizeof host) == 0 && getaddrinfo(host, NULL, &hints, &ai) == 0) {
+		for (a = ai; a; a = a->ai_next) {
+			char text[INET_ADDRSTRLEN];
+			inet_ntop(AF_INET, &((struct sockaddr_in *)a->ai_addr)->sin_addr, text, sizeof text);
+			local |= strcmp(text, ip) == 0;
+		}
+		freeaddrinfo(ai);
+	}
+	return local;
+}
+
+int GetMXRecordsList(const char *domains, int *count, void **bstr, int *local_is_perimeter, int *multiple_perimeters)
+{
+	struct __res_state rs;
+	unsigned char answer[4096], answer2[4096];
+	char list[4096] = "", mx[NS_MAXDNAME], *copy, *domain, *save, *ip;
+	const char *server = getenv("STANDIN_DNS_SERVER");
+	ns_msg msg, msg2;
+	ns_rr rr, rr2;
+	int i, j, n, m, local = 0;
+	size_t len;
+	unsigned int *out;
+
+	*count = 0;
+	*local_is_perimeter = 0;
+	*multiple_perimeters = 0;
+	memset(&rs, 0, sizeof rs);
+	if (res_ninit(&rs) != 0)
+		return -1;
+	if (server) {
+		rs.nscount = 1;
+		rs.nsaddr_list[0].sin_family = AF_INET;
+		rs.nsaddr_list[0].sin_port = htons(53);
+		inet_pton(AF_INET, server, &rs.nsaddr_list[0].sin_addr);
+	}
+	copy = strdup(domains);
+	for (domain = strtok_r(copy, ",", &save); domain; domain = strtok_r(NULL, ",", &save)) {
+		n = perim_query(&rs, domain, ns_t_mx, &msg, answer, sizeof answer);
+		for (i = 0; i < n; i++) {
+			if (ns_parserr(&msg, ns_s_an, i, &rr) != 0 || ns_rr_type(rr) != ns_t_mx
+				|| ns_name_uncompress(ns_msg_base(msg), ns_msg_end(msg), ns_rr_rdata(rr) + 2, mx, sizeof mx) < 0)
+				continue;
+			m = perim_query(&rs, mx, ns_t_a, &msg2, answer2, sizeof answer2);
+			for (j = 0; j < m; j++)
+				if (ns_parserr(&msg2, ns_s_an, j, &rr2) == 0 && ns_rr_type(rr2) == ns_t_a && ns_rr_rdlen(rr2) == 4)
+					perim_add(list, sizeof list, count, ns_rr_rdata(rr2));
+		}
+	}
+	free(copy);
+	res_nclose(&rs);
+
+	copy = strdup(list);
+	for (ip = strtok_r(copy, ",", &save); ip; ip = strtok_r(NULL, ",", &save))
+		local |= perim_is_local(ip);
+	free(copy);
+	*local_is_perimeter = *count == 0 || local;
+	*multiple_perimeters = *count > 1;
+
+	len = strlen(list);
+	if (!(out = malloc(sizeof(unsigned int) + (len + 1) * 2)))
+		return -1;
+	out[0] = (unsigned int)(len * 2);
+	for (i = 0; i <= (int)len; i++)
+		((unsigned short *)(out + 1))[i] = (unsigned char)list[i];
+	*bstr = out + 1;
+	return 0;
+}
