@@ -148,7 +148,9 @@ namespace BackEnd.Tests
 			Assert.Equal( 4, Tokens( "spam.tok" )[ "pills" ] );
 			Assert.Equal( 2, Tokens( "ham.tok" )[ "minutes" ] );
 
-			m_host.Restart( "PFTrainingHamFolder", "/Public Folders/Nowhere" );
+			m_host.Restart( "PFTrainingPassword", "wrong" );
+			Assert.Equal( 0x80004005u, helper.test() );
+			m_host.Restart( "PFTrainingPassword", "bob-secret", "PFTrainingHamFolder", "/Public Folders/Nowhere" );
 			Assert.Equal( 0x80004005u, helper.test() );
 			Assert.Equal( 0x80004005u, helper.scannow() );
 		}

@@ -3,10 +3,12 @@
 // STANDIN_DIR. A mailbox is the folder mailboxes/<primary address>/ (the folder the stand-in's
 // New-Mailbox makes), its folders are subfolders named by their display names, and its items are
 // .eml files, with the extended properties set on them in <item>.props. Folder and item ids are
-// their paths below STANDIN_DIR. The mailbox is the impersonated one, else that of the user of the
-// credentials. The URL's server is not called: the state is this machine's.
+// their paths below STANDIN_DIR. The credentials are checked against the directory stand-in's
+// users (sAMAccountName, userPassword). The mailbox is the impersonated one, else that of the user
+// of the credentials. The URL's server is not called: the state is this machine's.
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -38,9 +40,29 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 			return path.Substring( State.TrimEnd( Path.DirectorySeparatorChar ).Length + 1 ).Replace( Path.DirectorySeparatorChar, '/' );
 		}
 
+		/// <summary>Refuses the call, as the server's HTTP 401 does, unless the credentials are a directory user's.</summary>
+		private void Authenticate()
+		{
+			NetworkCredential user = Credentials as NetworkCredential;
+			if( user != null && !string.IsNullOrEmpty( user.UserName ) )
+			{
+				string login = user.UserName.Replace( "\\", "\\5c" ).Replace( "*", "\\2a" ).Replace( "(", "\\28" ).Replace( ")", "\\29" );
+				using( DirectorySearcher searcher = new DirectorySearcher( new DirectoryEntry( "" ), "(&(objectClass=user)(sAMAccountName=" + login + "))", new[] { "userPassword" } ) )
+				{
+					foreach( SearchResult result in searcher.FindAll() )
+					{
+						if( result.Properties[ "userPassword" ].Cast<object>().Any( p => Convert.ToString( p ) == user.Password ) )
+							return;
+					}
+				}
+			}
+			throw new WebException( "The request failed with HTTP status 401: Unauthorized.", WebExceptionStatus.ProtocolError );
+		}
+
 		/// <summary>The mailbox's folder, or null when the user has none.</summary>
 		private string MailboxRoot()
 		{
+			Authenticate();
 			string mailboxes = Path.Combine( State, "mailboxes" );
 			if( !Directory.Exists( mailboxes ) )
 				return null;
