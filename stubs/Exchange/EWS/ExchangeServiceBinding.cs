@@ -86,10 +86,12 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 			return new ArrayOfResponseMessagesType { Items = messages.ToArray() };
 		}
 
-		/// <summary>The folder of an id, or null when there is no such folder in this mailbox.</summary>
-		private string Folder( BaseFolderIdType id )
+		/// <summary>
+		/// The folder of an id, or null when there is no such folder in the mailbox of the given
+		/// folder (null: no mailbox).
+		/// </summary>
+		private static string Folder( string root, BaseFolderIdType id )
 		{
-			string root = MailboxRoot();
 			if( root == null )
 				return null;
 			if( id is DistinguishedFolderIdType )
@@ -123,19 +125,21 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 
 		public GetFolderResponseType GetFolder( GetFolderType request )
 		{
+			string root = MailboxRoot();
 			return new GetFolderResponseType { ResponseMessages = Messages( request.FolderIds.Select( id =>
 			{
-				string folder = Folder( id );
-				return folder == null ? Error<FolderInfoResponseMessageType>( MailboxRoot() == null ? ResponseCodeType.ErrorNonExistentMailbox : ResponseCodeType.ErrorFolderNotFound )
+				string folder = Folder( root, id );
+				return folder == null ? Error<FolderInfoResponseMessageType>( root == null ? ResponseCodeType.ErrorNonExistentMailbox : ResponseCodeType.ErrorFolderNotFound )
 					: new FolderInfoResponseMessageType { Folders = new[] { FolderOf( folder ) } };
 			} ) ) };
 		}
 
 		public FindFolderResponseType FindFolder( FindFolderType request )
 		{
+			string root = MailboxRoot();
 			return new FindFolderResponseType { ResponseMessages = Messages( request.ParentFolderIds.Select( id =>
 			{
-				string parent = Folder( id );
+				string parent = Folder( root, id );
 				if( parent == null )
 					return Error<FindFolderResponseMessageType>( ResponseCodeType.ErrorFolderNotFound );
 				SearchOption depth = request.Traversal == FolderQueryTraversalType.Deep ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
@@ -151,7 +155,7 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 		/// </summary>
 		public SyncFolderItemsResponseType SyncFolderItems( SyncFolderItemsType request )
 		{
-			string folder = Folder( request.SyncFolderId.Item );
+			string folder = Folder( MailboxRoot(), request.SyncFolderId.Item );
 			if( folder == null )
 				return new SyncFolderItemsResponseType { ResponseMessages = Messages( new[] { Error<SyncFolderItemsResponseMessageType>( ResponseCodeType.ErrorFolderNotFound ) } ) };
 			HashSet<string> known = new HashSet<string>( ( request.SyncState ?? "" ).Split( new[] { '|' }, StringSplitOptions.RemoveEmptyEntries ) );
@@ -182,9 +186,8 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 				Changes = new SyncFolderItemsChangesType { Items = count == 0 ? null : items.Take( count ).ToArray(), ItemsElementName = kinds.Take( count ).ToArray() } } } ) };
 		}
 
-		private string ItemFile( BaseItemIdType id )
+		private static string ItemFile( string root, BaseItemIdType id )
 		{
-			string root = MailboxRoot();
 			string path = Full( ( ( ItemIdType ) id ).Id );
 			return root != null && File.Exists( path ) && Path.GetFullPath( path ).StartsWith( Path.GetFullPath( root ) ) ? path : null;
 		}
@@ -197,10 +200,11 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 
 		public GetItemResponseType GetItem( GetItemType request )
 		{
+			string root = MailboxRoot();
 			BasePathToElementType[] wanted = request.ItemShape?.AdditionalProperties ?? new BasePathToElementType[ 0 ];
 			return new GetItemResponseType { ResponseMessages = Messages( request.ItemIds.Select( id =>
 			{
-				string file = ItemFile( id );
+				string file = ItemFile( root, id );
 				if( file == null )
 					return Error<ItemInfoResponseMessageType>( ResponseCodeType.ErrorItemNotFound );
 				Dictionary<string, string> properties = Properties( file );
@@ -216,9 +220,10 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 
 		public DeleteItemResponseType DeleteItem( DeleteItemType request )
 		{
+			string root = MailboxRoot();
 			return new DeleteItemResponseType { ResponseMessages = Messages( request.ItemIds.Select( id =>
 			{
-				string file = ItemFile( id );
+				string file = ItemFile( root, id );
 				if( file == null )
 					return Error<ResponseMessageType>( ResponseCodeType.ErrorItemNotFound );
 				File.Delete( file );
@@ -230,9 +235,10 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 		/// <summary>Sets the extended properties that the changes carry.</summary>
 		public UpdateItemResponseType UpdateItem( UpdateItemType request )
 		{
+			string root = MailboxRoot();
 			return new UpdateItemResponseType { ResponseMessages = Messages( request.ItemChanges.Select( change =>
 			{
-				string file = ItemFile( ( BaseItemIdType ) change.Item );
+				string file = ItemFile( root, ( BaseItemIdType ) change.Item );
 				if( file == null )
 					return Error<ItemInfoResponseMessageType>( ResponseCodeType.ErrorItemNotFound );
 				Dictionary<string, string> properties = Properties( file );
@@ -247,11 +253,12 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
 		/// <summary>Saves the items, from their MIME content, in the target folder.</summary>
 		public CreateItemResponseType CreateItem( CreateItemType request )
 		{
-			string folder = Folder( request.SavedItemFolderId.Item );
+			string root = MailboxRoot();
+			string folder = Folder( root, request.SavedItemFolderId.Item );
 			return new CreateItemResponseType { ResponseMessages = Messages( request.Items.Items.Select( item =>
 			{
 				if( folder == null )
-					return Error<ItemInfoResponseMessageType>( MailboxRoot() == null ? ResponseCodeType.ErrorNonExistentMailbox : ResponseCodeType.ErrorFolderNotFound );
+					return Error<ItemInfoResponseMessageType>( root == null ? ResponseCodeType.ErrorNonExistentMailbox : ResponseCodeType.ErrorFolderNotFound );
 				string file = Path.Combine( folder, DateTime.UtcNow.Ticks.ToString( "D20" ) + "-" + Guid.NewGuid().ToString( "N" ) + ".eml" );
 				File.WriteAllBytes( file, Convert.FromBase64String( item.MimeContent.Value ) );
 				return ( ResponseMessageType ) new ItemInfoResponseMessageType { Items = new ArrayOfRealItemsType { Items = new ItemType[] { new MessageType { ItemId = new ItemIdType { Id = Id( file ) } } } } };
