@@ -104,12 +104,15 @@ namespace BackEnd.Tests
 			} ) );
 		}
 
-		/// <summary>Waits for a message box, answers it and returns its text.</summary>
+		/// <summary>Waits for a message box, answers it, waits until it has closed and returns its text.</summary>
 		public string Message( DialogResult answer = DialogResult.OK )
 		{
 			Form box = Find( f => f.GetType().Name == "MessageBoxForm" );
 			string text = ( string ) box.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( box );
 			box.BeginInvoke( new MethodInvoker( () => box.DialogResult = answer ) );
+			// Gone before the next box is looked for, which would otherwise find this one again.
+			for( int wait = 0; Application.OpenForms.Cast<Form>().Contains( box ) && wait < 300; wait++ )
+				Thread.Sleep( 100 );
 			return text;
 		}
 	}
