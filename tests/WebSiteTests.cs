@@ -211,7 +211,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void AnAdministratorSearchesBySenderAndDateAndSeesTheStatistics()
+		public void AnAdministratorSearchesBySenderSubjectAndDateAndSeesTheStatistics()
 		{
 			Quarantine( "bob@corp.example", "dated@x.example", "Dated old", new DateTime( 2026, 3, 1, 10, 0, 0 ) );
 			Quarantine( "alice@corp.example", "dated@x.example", "Dated new", new DateTime( 2026, 3, 5, 10, 0, 0 ) );
@@ -228,6 +228,11 @@ namespace BackEnd.Tests
 
 			Assert.Equal( "quarresult.aspx", admin.Url );
 			Assert.Equal( new[] { "Dated new" }, Subjects( admin, "Dated" ) );
+
+			admin.Get( "default.aspx" );
+			admin.Post( "", "btnSearch", "Search", "txtTextSubject", "ated o" );
+			Assert.Equal( new[] { "Dated old", "Dated other" }, Subjects( admin, "Dated" ) );
+			Assert.Equal( new[] { "Dated old" }, Subjects( SearchBySender( "dated@x.example", "txtTextSubject", "ated o" ), "Dated" ) );
 		}
 
 		[Fact]
@@ -344,7 +349,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void AWrongPasswordIsRefusedAndAnUnknownItemGivesTheErrorPage()
+		public void AWrongPasswordIsRefusedAnUnknownItemGivesTheErrorPageAndBinIsNotServed()
 		{
 			Browser stranger = new Browser( s_site.Port, "CORP\\bob", "guess" );
 			stranger.Get( "default.aspx" );
@@ -354,6 +359,9 @@ namespace BackEnd.Tests
 			admin.Get( "preview.aspx?id=no-such-item&uid=1" );
 			Assert.Equal( "approve.aspx", admin.Url );
 			Assert.Equal( "E-mail no-such-item cannot be shown.", admin.Label( "lblApprove" ) );
+
+			admin.Get( "bin/SelraNix.Web.Quarantine.dll" );
+			Assert.Equal( 404, admin.Status );
 		}
 	}
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Windows ESE database engine (esent.dll): moving a cursor, seeking, index
 // ranges, updates and reading the current record. A text key matches regardless of case; on a
-// tuple index an equal seek finds the rows whose text contains the key.
+// tuple index an equal seek finds the rows whose text contains the key, and a trailing '*' of a
+// key is a wildcard.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,13 +26,13 @@ namespace ESE
 
 		/// <summary>
 		/// The rows of a tuple index, once each, whose text has a part from min up to max (a part
-		/// that starts with max still counts).
+		/// that starts with max still counts). A trailing '*' of min or max stands for any text.
 		/// </summary>
 		private static List<long> TupleRows( Cursor c, string min, string max )
 		{
 			int column = c.Index.Columns[ 0 ];
-			min = min == null ? null : min.ToLowerInvariant();
-			max = max == null ? null : max.ToLowerInvariant();
+			min = min == null ? null : min.ToLowerInvariant().TrimEnd( '*' );
+			max = max == null ? null : max.ToLowerInvariant().TrimEnd( '*' );
 			List<long> rows = new List<long>();
 			foreach( KeyValuePair<long, Dictionary<int, object>> row in c.Table.Rows.OrderBy( r => r.Key ) )
 			{
