@@ -125,6 +125,8 @@ namespace BackEnd.Tests
 			Directory.CreateDirectory( logs );
 			File.WriteAllLines( Path.Combine( logs, "mta.log" ), new[] {
 				"2026-12-14 09:00:00\t2026-12-14 09:00:01\tSmtpData\t<a1@x>\tspam@x.example\tbob@corp.example\tCheap watches\tKeyword checking\tBlocked\tInbound",
+				"2026-12-14 09:02:00\t2026-12-14 09:02:01\tSmtpData\t<b1@x>\tspam@x.example\tbob@corp.example\tHeld\tKeyword checking\tQuarantined\tInbound",
+				"14.12.2026 09:03\t2026-12-14 09:03:01\tSmtpData\t<b2@x>\tspam@x.example\tbob@corp.example\tDated\tKeyword checking\tBlocked\tInbound",
 				"2026-12-14 09:05:00\t2026-12-14 09:05:02\tFullEmail\t<a2@x>\talice@corp.example\tpartner@y.example\tMinutes\tDelivered\tDelivered\tOutbound",
 				"2026-12-14 09:07:00\t2026-12-14 09:07:03\tFullEmail\t<a3@x>\tnews@z.example\talice@corp.example\tAgenda\tDelivered\tDelivered\tInbound" } );
 			File.WriteAllText( Path.Combine( logs, "pop2exchange.log" ), "09:00 Downloaded 2 messages\r\n09:01 Delivered to bob@corp.example\r\n" );

@@ -55,7 +55,7 @@ namespace BackEnd.Tests
 					status.Flush();
 				}
 				ndr.AddProperty( "ALK", "k1" );
-				MessageEnvelope envelope = new MessageEnvelope { Sender = "postmaster@mx.example" };
+				MessageEnvelope envelope = new MessageEnvelope { Sender = "Mail Server <postmaster@mx.example>" };
 				envelope.AddRecipient( "alice@y.example" );
 				envelope.AddRecipient( "carol@y.example" );
 				ndr.ResolveTemplates( "<NDR><SUBJECT><![CDATA[Lunch]]></SUBJECT><DATE>today</DATE><RECIPIENT>bob@x.example</RECIPIENT><MIME_RECIPIENTS>bob@x.example</MIME_RECIPIENTS><MACHINE_NAME>mx</MACHINE_NAME></NDR>" );
@@ -125,7 +125,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void PublicFolderTrainingLearnsEachNewMessageOfBothFoldersOnceAndTestChecksTheFolders()
+		public void PublicFolderTrainingLearnsEachNewMessageOfBothFoldersOnceEvenAfterAFailedScanAndTestChecksTheFolders()
 		{
 			string folders = Path.Combine( m_host.StandInDir, "mailboxes", "bob@corp.example", "Public Folders" );
 			Directory.CreateDirectory( Path.Combine( folders, "Spam" ) );
@@ -152,7 +152,14 @@ namespace BackEnd.Tests
 			Assert.Equal( 0x80004005u, helper.test() );
 			m_host.Restart( "PFTrainingPassword", "bob-secret", "PFTrainingHamFolder", "/Public Folders/Nowhere" );
 			Assert.Equal( 0x80004005u, helper.test() );
+			File.WriteAllText( Path.Combine( folders, "Spam", "3.eml" ), "Subject: Pills\r\n\r\neven more pills\r\n" );
 			Assert.Equal( 0x80004005u, helper.scannow() );
+			Assert.Equal( 4, Tokens( "spam.tok" )[ "pills" ] );
+
+			// The message that came during the failed scan is trained once the folder is fixed.
+			m_host.Restart( "PFTrainingHamFolder", "/Public Folders/Ham" );
+			Assert.Equal( 0u, helper.scannow() );
+			Assert.Equal( 6, Tokens( "spam.tok" )[ "pills" ] );
 		}
 	}
 }

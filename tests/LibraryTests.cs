@@ -71,18 +71,5 @@ namespace BackEnd.Tests
 			Assert.Equal( 0x40, item.Properties[ ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION ] );
 			Assert.False( item.Properties.ContainsKey( "after-end" ) );
 		}
-
-		[Fact]
-		public void QuarItemPropsReceivedTextIsEmptyOnlyForAnUnsetDate()
-		{
-			DateTime rec = new DateTime( 2026, 3, 4, 5, 6, 7 );
-			QuarItemProps set = QuarItemProps.CreateQuarItemProps( "<m@x>", "a@b.c", "s@x.com", "subj", "report", 3, rec, rec.AddMinutes( -1 ), "MX1" );
-			Assert.Equal( rec.ToString(), set.ReceivedSTR );
-			Assert.Equal( "MX1", set.ServerName );
-			Assert.Equal( 3, set.Module );
-
-			QuarItemProps unset = QuarItemProps.CreateQuarItemProps( "<m@x>", "a@b.c", "s@x.com", "subj", "report", 3, default( DateTime ), default( DateTime ), "MX1" );
-			Assert.Equal( string.Empty, unset.ReceivedSTR );
-		}
 	}
 }

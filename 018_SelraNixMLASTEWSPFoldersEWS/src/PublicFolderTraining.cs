@@ -71,21 +71,29 @@ namespace SelraNix.ML.AST.EWSPFolders
 				ExchangeServiceBinding binding = Bind();
 				using (LibSpamHelper lib = new LibSpamHelper(Path.Combine(m_data, "ham.tok"), Path.Combine(m_data, "spam.tok")))
 				{
-					Train(binding, Folder(binding, "PFTrainingSpamFolder"), "spam", lib.extractSPAMTokens);
-					Train(binding, Folder(binding, "PFTrainingHamFolder"), "ham", lib.extractHAMTokens);
+					string spamState = Train(binding, Folder(binding, "PFTrainingSpamFolder"), "spam", lib.extractSPAMTokens);
+					string hamState = Train(binding, Folder(binding, "PFTrainingHamFolder"), "ham", lib.extractHAMTokens);
 					if (!lib.flush())
 						throw new IOException("The token files could not be written");
+					File.WriteAllText(StateFile("spam"), spamState);
+					File.WriteAllText(StateFile("ham"), hamState);
 				}
 			}
 		}
 
+		private string StateFile(string kind)
+		{
+			return Path.Combine(m_data, "pftraining-" + kind + ".state");
+		}
+
 		/// <summary>
 		/// Feeds the folder's messages that came since the last scan, as its sync state in the
-		/// Data folder records it, to the token database.
+		/// Data folder records it, to the token database, and returns the new sync state, which
+		/// the caller saves once the tokens are flushed.
 		/// </summary>
-		private void Train(ExchangeServiceBinding binding, BaseFolderType folder, string kind, Action<Stream> extract)
+		private string Train(ExchangeServiceBinding binding, BaseFolderType folder, string kind, Action<Stream> extract)
 		{
-			string stateFile = Path.Combine(m_data, "pftraining-" + kind + ".state");
+			string stateFile = StateFile(kind);
 			string syncState = File.Exists(stateFile) ? File.ReadAllText(stateFile) : null;
 			ItemResponseShapeType shape = new ItemResponseShapeType();
 			shape.BaseShape = DefaultShapeNamesType.IdOnly;
@@ -105,8 +113,8 @@ namespace SelraNix.ML.AST.EWSPFolders
 					count++;
 				}
 			}
-			File.WriteAllText(stateFile, syncState ?? "");
 			Trace.WriteLine("Trained on " + count + " " + kind + " messages", CATEGORY);
+			return syncState ?? "";
 		}
 
 		public bool TestConfig()

@@ -65,7 +65,9 @@ namespace ML.Svc
 			using( FileStream file = new FileStream( Path.Combine( folder, Guid.NewGuid().ToString( "N" ) + ".eml" ), FileMode.CreateNew ) )
 			{
 				StringBuilder head = new StringBuilder();
-				head.Append( "x-sender: " ).Append( envelope.Sender ).Append( "\r\n" );
+				// The envelope holds the bare address of a sender written as "Name <address>".
+				MailboxAddress sender;
+				head.Append( "x-sender: " ).Append( MailboxAddress.TryParse( envelope.Sender, out sender ) ? sender.Address : envelope.Sender ).Append( "\r\n" );
 				foreach( string recipient in envelope.Recipients )
 					head.Append( "x-receiver: " ).Append( recipient ).Append( "\r\n" );
 				byte[] bytes = Encoding.ASCII.GetBytes( head.ToString() );
