@@ -201,6 +201,8 @@ namespace BackEnd.Tests
 		public void ACleanInstallStoresTheConfigurationAndInstallsTheAgents()
 		{
 			File.WriteAllText( Path.Combine( m_host.StandInDir, "transportagents.txt" ), "" );
+			// The site's folder, as the installer leaves it.
+			Directory.CreateDirectory( Path.Combine( m_host.ProductPath, "Quarantine", "wwwroot" ) );
 			Run( "clean" );
 			m_wizard.WaitFor( "WelcomePage" );
 			m_wizard.Click( "Next" );
@@ -253,7 +255,8 @@ namespace BackEnd.Tests
 			Assert.Equal( "0", setting( "EDTNotperimetersmtp" ) );
 			Assert.Equal( 2048, configuration.GetActionFlag( "spamscore" ) );
 			Assert.Contains( "/SpamQuarantine", configuration.GetQuarantineURL() );
-			Assert.Contains( "SpamQuarantine", File.ReadAllText( Path.Combine( m_host.StandInDir, "iis.xml" ) ) );
+			XElement folder = XDocument.Load( Path.Combine( m_host.StandInDir, "iis.xml" ) ).Descendants( "virtualDirectory" ).Single( v => ( string ) v.Attribute( "path" ) == "/SpamQuarantine" );
+			Assert.True( Directory.Exists( ( string ) folder.Attribute( "physicalPath" ) ) );
 		}
 
 		[Fact]
@@ -289,7 +292,13 @@ namespace BackEnd.Tests
 			m_wizard.Set( "radioButtonCreateUser", true );
 			m_wizard.Click( "Finish" );
 			// The impersonation right moves from bob to the new user once it is confirmed.
-			Assert.Equal( "The role assignment CORP\\bob exists. Delete it?", m_wizard.Message( DialogResult.Yes ) );
+			Assert.Equal( "The role assignment Bob Jones exists. Delete it?", m_wizard.Message( DialogResult.Yes ) );
+			Assert.True( m_wizard.Ended( 30 ) );
+			// Made again, the user keeps the wizard's own assignment without a question.
+			Run( "movetoexch" );
+			m_wizard.WaitFor( "MoveToExchangePage" );
+			m_wizard.Set( "radioButtonCreateUser", true );
+			m_wizard.Click( "Finish" );
 			Assert.True( m_wizard.Ended( 30 ) );
 			configuration.WriteRefresh();
 			configuration.GetMoveToExchangeUsernamePassword( out user, out password );

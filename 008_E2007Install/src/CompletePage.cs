@@ -294,8 +294,6 @@ namespace E2007Install
 				if (CheckState.Checked == this.checkBoxLaunchQuickStartGuide.CheckState)
 				{
 					string pCmdStr = LocalWizardGlobalData.ProductPath;
-					// ProductPath is expected without a trailing backslash, since one is added
-					// here.
 					pCmdStr = System.IO.Path.Combine(pCmdStr, "Help", "meqsg.html");
 
 					ProcessStartInfo startInfo = new ProcessStartInfo();

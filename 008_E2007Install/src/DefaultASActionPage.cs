@@ -367,10 +367,7 @@ namespace E2007Install
                 string iiswww_url;
                 if (!iis.VirtualDirExists(1, "SpamQuarantine"))
                 {
-                    // The physical path is built by plain concatenation, so ProductPath must end
-                    // with a path separator. For example, "C:\App\" gives
-                    // "C:\App\Quarantine\wwwroot".
-                    if (iis.CreateVirtualDirectory(1, "SpamQuarantine", LocalWizardGlobalData.ProductPath + "Quarantine\\wwwroot", out err_output))
+                    if (iis.CreateVirtualDirectory(1, "SpamQuarantine", System.IO.Path.Combine(LocalWizardGlobalData.ProductPath, "Quarantine", "wwwroot"), out err_output))
                     {
                         Trace.WriteLine("Microsoft IIS WWW virtual directory created", CATEGORY);
                         e2k7.hlp.SetQuarSiteId(1);

@@ -7,7 +7,7 @@
 //   PickUpDirectoryPath and ReplayDirectoryPath;
 // - accepteddomains.txt: one accepted domain a line;
 // - managementscopes.txt and roleassignments.txt: name, then the scope's filter or the
-//   assignment's role, user and scope (tab-separated);
+//   assignment's role, assignee's name (the directory user's cn) and scope (tab-separated);
 // - directory.ldif, the directory stand-in's: New-Mailbox adds the user there, with a mailbox
 //   folder mailboxes/<address>/.
 // Services are the service control manager stand-in's (System.ServiceProcess).
@@ -145,8 +145,7 @@ namespace System.Management.Automation
 			{
 				case "get-user":
 					string login = identity.Substring( identity.IndexOf( '\\' ) + 1 );
-					if( !Ldif().Any( e => e.Contains( "\nsAMAccountName: " + login + "\n" ) || e.Contains( "\nsAMAccountName: " + login + "\r\n" ) ) )
-						throw new ArgumentException( "The operation couldn't be performed because object '" + identity + "' couldn't be found." );
+					User( identity );
 					output.Add( new PSObject( "Name", login, "SamAccountName", login ) );
 					return;
 				case "new-mailbox":
@@ -170,7 +169,9 @@ namespace System.Management.Automation
 				case "new-managementroleassignment":
 					if( entry != null )
 						throw new ArgumentException( "The management role assignment \"" + identity + "\" already exists." );
-					entries.Add( new[] { identity, Parameter( command, "Role" ), Parameter( command, "User" ), Parameter( command, "CustomRecipientWriteScope" ) ?? "" } );
+					// The assignee is kept by its name, as RoleAssigneeName gives it.
+					string assignee = User( Parameter( command, "User" ) ).Split( '\n' ).First( l => l.StartsWith( "cn: " ) ).Substring( 4 );
+					entries.Add( new[] { identity, Parameter( command, "Role" ), assignee, Parameter( command, "CustomRecipientWriteScope" ) ?? "" } );
 					break;
 				case "get-managementscope":
 				case "get-managementroleassignment":
@@ -188,6 +189,16 @@ namespace System.Management.Automation
 					throw new ArgumentException( "The term '" + command.CommandText + "' is not recognized as the name of a cmdlet." );
 			}
 			Write( kind, entries );
+		}
+
+		/// <summary>The directory entry of a user given as DOMAIN\user or user; throws when there is none.</summary>
+		private static string User( string identity )
+		{
+			string login = identity.Substring( identity.IndexOf( '\\' ) + 1 );
+			string entry = Ldif().FirstOrDefault( e => e.Contains( "\nsAMAccountName: " + login + "\n" ) );
+			if( entry == null )
+				throw new ArgumentException( "The operation couldn't be performed because object '" + identity + "' couldn't be found." );
+			return entry;
 		}
 
 		private static string[] Ldif()
