@@ -182,7 +182,7 @@ namespace BackEnd.Tests
 			MethodInfo handler = target.GetType().GetMethod( ( string ) domain.GetData( "handler" ), BindingFlags.NonPublic | BindingFlags.Instance );
 			// A digest plug-in ticks once as it starts, and drops a tick that comes while one runs:
 			// this one waits until the plug-in has started and its own tick is over.
-			FieldInfo started = target.GetType().GetField( "m_autoEvent", BindingFlags.NonPublic | BindingFlags.Instance );
+			FieldInfo started = target.GetType().GetField( "m_config", BindingFlags.NonPublic | BindingFlags.Instance );
 			FieldInfo inProgress = target.GetType().GetField( "m_bInProgress", BindingFlags.NonPublic | BindingFlags.Instance );
 			if( inProgress != null )
 			{

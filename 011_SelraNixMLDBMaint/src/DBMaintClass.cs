@@ -65,6 +65,8 @@ namespace SelraNix.ML.DB.Maint
                 // A foreground thread keeps the process alive until Stop releases the wait in
                 // PluginThread.
                 thrdDisp.IsBackground = false;
+                // Created before the thread runs, so that a Stop that comes at once still finds it.
+                m_autoEvent = new AutoResetEvent(false);
                 thrdDisp.Start();
 
                 return (true);
@@ -78,7 +80,6 @@ namespace SelraNix.ML.DB.Maint
 
         private void PluginThread()
         {
-            m_autoEvent = new AutoResetEvent(false);
             TimerCallback tcb = CheckDBMaintenance;
 
             // The first check runs one minute after start, then every m_iTimeInterval minutes; the
@@ -92,6 +93,7 @@ namespace SelraNix.ML.DB.Maint
 
             //dispose of timer
             timer.Dispose();
+            m_autoEvent.Close();
 
             Trace.WriteLine("ScheduleTimer disposed...", CATEGORY);
         }
@@ -99,9 +101,8 @@ namespace SelraNix.ML.DB.Maint
         public void Stop()
         {
             Trace.WriteLine("DBMaintClass stopping ...", CATEGORY);
+            // The thread closes the event once it has seen it.
             m_autoEvent.Set();
-
-            m_autoEvent.Close();
         }
         /// <summary>
         /// Runs on a timer thread. Every exception is caught and logged here, so a failed run never

@@ -3,11 +3,9 @@ using System.Xml.Serialization;
 namespace SelraNix.ML.Quar
 {
     /// <summary>
-    /// The numeric values may be stored or compared, so keep them fixed. GreaterThanEqualsTo
-    /// reads from the bound's side: the bound is greater than or equal to the value, so it selects
-    /// the same values as LessThanEqual.
+    /// The numeric values may be stored or compared, so keep them fixed.
     /// </summary>
-    public enum CompareFields { Equal = 0, LessThan = 1, LessThanEqual = 2, GreaterThan = 3, GreaterThanEqual = 4, GreaterThanEqualsTo = LessThanEqual };
+    public enum CompareFields { Equal = 0, LessThan = 1, LessThanEqual = 2, GreaterThan = 3, GreaterThanEqual = 4 };
 
     /// <summary>
     /// Field names used in Filter.FieldName. Some differ from the QuarItemProps field names, for

@@ -133,13 +133,18 @@ namespace System.DirectoryServices
 		}
 	}
 
-	public class SearchResultCollection : IEnumerable
+	public class SearchResultCollection : IEnumerable, IDisposable
 	{
 		internal readonly List<SearchResult> m_results = new List<SearchResult>();
 
 		public IEnumerator GetEnumerator()
 		{
 			return m_results.GetEnumerator();
+		}
+
+		/// <summary>The results hold no handle of the directory here.</summary>
+		public void Dispose()
+		{
 		}
 	}
 

@@ -48,6 +48,16 @@ namespace ESE
         protected JetException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            returnCode = info.GetInt32("returnCode");
+        }
+
+        /// <summary>
+        /// Saves the return code with the exception, so that ErrorCode survives remoting.
+        /// </summary>
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("returnCode", returnCode);
         }
         #endregion
 

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Collections.Specialized;
 using System.Collections.Generic;
+using System.Linq;
 using System.DirectoryServices;
 using SelraNix.ML.Helpers;
 using System.DirectoryServices.ActiveDirectory;
@@ -79,12 +80,15 @@ namespace MEDigest
                             // A nonzero PageSize makes the searcher page results, so more entries
                             // than the server's per-query limit can be returned.
                             ds.PageSize = 1000;
-                            foreach (SearchResult sr in ds.FindAll())
+                            using (SearchResultCollection results = ds.FindAll())
+                            foreach (SearchResult sr in results)
                             {
                                 string sMail = "";
                                 string sProxyAddress = "";
                                 ResultPropertyCollection rpc = sr.Properties;
-                                foreach (string sPropKey in rpc.PropertyNames)
+                                // mail is read first, so each proxy address maps to the entry's
+                                // primary address whatever order the directory returns them in.
+                                foreach (string sPropKey in rpc.PropertyNames.Cast<string>().OrderBy(n => !string.Equals(n, "mail", System.StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     if (string.Equals(sPropKey, "mail", System.StringComparison.InvariantCultureIgnoreCase))
                                     {

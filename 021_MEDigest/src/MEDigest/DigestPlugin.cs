@@ -114,6 +114,9 @@ namespace MEDigest
                 // The thread is a foreground thread, so the process cannot exit until Stop sets
                 // m_autoEvent.
                 thread.IsBackground		= false;
+
+                // Created before the thread runs, so that a Stop that comes at once still finds it.
+                m_autoEvent		= new AutoResetEvent(false);
 				
                 thread.Start();
 				
@@ -130,9 +133,8 @@ namespace MEDigest
         {
             Trace.WriteLine("ME15 Digest unloading ...", CATEGORY);
             
-            // Signalize worker thread you are about to exit.
+            // Signalize worker thread you are about to exit; it closes the event when it has.
             m_autoEvent.Set();
-            m_autoEvent.Close();      
         }
 
         #endregion                           
@@ -153,7 +155,6 @@ namespace MEDigest
                 LifetimeServices.LeaseTime      = new TimeSpan(0, 15, 0);
 
                 m_config		= SelraNix.ML.MECS.Configuration.CreateInstance();
-                m_autoEvent		= new AutoResetEvent(false);       
                 
                 // Create an inferred delegate that invokes methods for the timer.
                 TimerCallback tcb	= new TimerCallback(this.CheckDigestSchedule);
@@ -168,6 +169,7 @@ namespace MEDigest
                 m_autoEvent.WaitOne(-1, false);
 
                 timer.Dispose();
+                m_autoEvent.Close();
                 Trace.WriteLine("ScheduleTimer disposed...", CATEGORY);
             }
             catch (Exception ex)

@@ -276,9 +276,15 @@ namespace Quar.QA
                     // Out of space: the message is delivered to its recipients with a [SPAM]
                     // subject instead of being quarantined, and the action bit is cleared.
                     FileStream fs = new FileStream(emailFile, FileMode.Open, FileAccess.Read);
-                    SendMail.SendWholeEMail(fs, sender, lRecips.ToArray());
-                    fs.Close();
-                    fs.Dispose();
+                    try
+                    {
+                        SendMail.SendWholeEMail(fs, sender, lRecips.ToArray());
+                    }
+                    finally
+                    {
+                        fs.Close();
+                        fs.Dispose();
+                    }
                     actions = actions - MES_ACTION_MOVE_TO_QUARANTINE;
                     item.Properties[ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION] = actions;
                     return true;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.DirectoryServices;
@@ -106,7 +107,8 @@ namespace SelraNix.ML.Quar
                             // server's per-query limit are still returned.
                             deSearch.PageSize = 1000;
 
-                            foreach (SearchResult sr in deSearch.FindAll())
+                            using (SearchResultCollection results = deSearch.FindAll())
+                            foreach (SearchResult sr in results)
                             {
                                 sMail = String.Empty;
                                 sProxy = String.Empty;
@@ -242,14 +244,17 @@ namespace SelraNix.ML.Quar
                     {
                         deSearch.PageSize = 1000;
 
-                        foreach (SearchResult sr in deSearch.FindAll())
+                        using (SearchResultCollection results = deSearch.FindAll())
+                        foreach (SearchResult sr in results)
                         {
                             sPrimaryEmail = "";
                             sProxyEmail = "";
 
                             ResultPropertyCollection props = sr.Properties;
 
-                            foreach (String name in props.PropertyNames)
+                            // mail is read first, so each proxy address maps to the entry's primary
+                            // address whatever order the directory returns the properties in.
+                            foreach (String name in props.PropertyNames.Cast<String>().OrderBy(n => !String.Equals(n, "mail", StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 if (String.Equals(name, "mail", StringComparison.InvariantCultureIgnoreCase))
                                 {
@@ -274,9 +279,8 @@ namespace SelraNix.ML.Quar
                                             sProxyEmail = s.Substring(5);
                                             if (!m_sdADUsers.ContainsKey(sProxyEmail))
                                             {
-                                                // Proxy addresses map to the primary address read so
-                                                // far for the same entry. Existing keys are never
-                                                // overwritten.
+                                                // Proxy addresses map to the primary address of the
+                                                // same entry. Existing keys are never overwritten.
                                                 m_sdADUsers.Add(sProxyEmail, sPrimaryEmail);
                                             }
                                         }

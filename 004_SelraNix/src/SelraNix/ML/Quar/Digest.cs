@@ -81,6 +81,10 @@ namespace SelraNix.ML.Quar
 				// A foreground thread keeps the host process alive until Stop releases it.
 				workerThread.IsBackground = false;
 
+				// Initialize synchronization object before the thread runs, so that a Stop that
+				// comes at once still finds it
+				m_autoEvent = new AutoResetEvent(false);
+
 				workerThread.Start();
 
 				return true;
@@ -97,10 +101,9 @@ namespace SelraNix.ML.Quar
 		{
 			Trace.WriteLine("QuarDigest unloading ...", CATEGORY);
 
-			// First signal the autoEvent so that the thread can come out of the loop
+			// Signal the autoEvent so that the thread can come out of the loop; the thread
+			// closes it when it has
 			m_autoEvent.Set();
-
-			m_autoEvent.Close();
 		}
 
 		/// <summary>
@@ -118,9 +121,6 @@ namespace SelraNix.ML.Quar
 				// Will help accessing configuration data
 				m_config = MECS.Configuration.CreateInstance();
 
-				// Initialize synchronization object
-				m_autoEvent = new AutoResetEvent(false);
-
 				TimerCallback timerDelegate = new TimerCallback(CheckDigestSchedule);
 
 				// Creates a new timer set to execute in {TIME_INTERVAL} and indefinitely thereafter.
@@ -132,6 +132,7 @@ namespace SelraNix.ML.Quar
 
 				// Allows The timer to be garbage collected.
 				executionTimer.Dispose();
+				m_autoEvent.Close();
 
 				Trace.WriteLine("ScheduleTimer disposed...", CATEGORY);
 			}
@@ -322,7 +323,7 @@ namespace SelraNix.ML.Quar
 					}
 
 					// When no user under this address had items, no mail is sent, but the
-					// last-sent date below is still updated.
+					// last-sent date after the loop is still updated.
 					if (!String.IsNullOrEmpty(sFinalXmlData))
 					{
 						// Create final XML
@@ -371,7 +372,7 @@ namespace SelraNix.ML.Quar
 							{
 								// The notification is disposed even when Submit throws. The outer
 								// catch then ends the whole run, so the remaining recipients are
-								// not processed on this tick.
+								// not processed on this tick, and the last-sent date stays.
 								no.Dispose();
 							}
 						}
@@ -380,10 +381,11 @@ namespace SelraNix.ML.Quar
                     {
                         Trace.WriteLine("Discarding sending of notification...", CATEGORY);
                     }
-
-					// Reset the last sent quarantine digest date to dtTo
-					m_config.SetLastSentQuarDigest(dtTo);
 				}
+
+				// Reset the last sent quarantine digest date to dtTo once every recipient was
+				// served, so a failure on the way sends the whole range again on the next run.
+				m_config.SetLastSentQuarDigest(dtTo);
 			}
 			catch (Exception e)
 			{
@@ -704,6 +706,8 @@ namespace SelraNix.ML.Quar
 		/// </summary>
 		private ArrayList GetQuarantineItemsForRecipient(string sUserId, DateTime dtFrom, DateTime dtTo)
 		{
+			IQuarSnapshot snap = null;
+
 			try
 			{
 				Trace.WriteLine(String.Format("Obtaining quarantine items from {0} to {1}...", dtFrom, dtTo), CATEGORY);
@@ -716,7 +720,7 @@ namespace SelraNix.ML.Quar
 				// Set to 1000 records per query (our MAX value). Let's hope we don't have
 				// more than a thousand quarantine items to get deliverd to the same
 				// recipient
-				IQuarSnapshot snap = m_quar.GetQuarSnapshot(1000);
+				snap = m_quar.GetQuarSnapshot(1000);
 
 				// Get the snapshot
 				snap.Generate(fDate, fUser);
@@ -739,9 +743,6 @@ namespace SelraNix.ML.Quar
 					Trace.WriteLine("No items found", CATEGORY);
 				}
 
-				// Release the snapshot
-				((IDisposable)snap).Dispose();
-
 				// alFirstQList would be null if it could not find items
 				// for the particular time
 				return(whatWeGot);
@@ -751,6 +752,12 @@ namespace SelraNix.ML.Quar
 				Trace.WriteLine("ERROR: [GetQuarantineItemsForRecipient] " + e.Message, CATEGORY);
 
 				return(null);
+			}
+			finally
+			{
+				// Release the snapshot
+				if (snap != null)
+					((IDisposable)snap).Dispose();
 			}
 		}
 

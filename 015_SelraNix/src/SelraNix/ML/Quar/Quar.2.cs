@@ -112,7 +112,8 @@ namespace SelraNix.ML.Quar
         /// <summary>
         /// Hands out a pooled QuarDAL, holding one semaphore slot per caller, with at most maxDals
         /// (14) out at once. On return q is null if shutdown is set or creating a new DAL failed
-        /// with a non-JET exception. A JetException is rethrown to the caller. Every caller must
+        /// with a non-JET exception. A JetException is rethrown to the caller with q null; a
+        /// failed creation gives its slot back either way. Every caller must
         /// pass q to FreeDAL in a finally block, even when q is null.
         /// </summary>
         internal void GetAvailableDAL(out QuarDAL q, Boolean skipCheck = false)
@@ -180,14 +181,18 @@ namespace SelraNix.ML.Quar
                         {
                             error("Database Error! Try Repairing the Database using esentutl.exe : " + e);
                         }
+                        // The failed DAL is not pooled: its semaphore slot is released here, and
+                        // the caller's FreeDAL(null) returns at once.
+                        q = null;
+                        dalcount.Release();
                         throw e;
                     }
                     catch (Exception e)
                     {
                         error("Failed to Initialise Quar " + e);
-                        // A failed creation returns null without releasing the semaphore slot it
-                        // took. FreeDAL(null) returns at once, so that slot stays taken.
+                        // A failed creation returns null and releases the semaphore slot it took.
                         q = null;
+                        dalcount.Release();
                         return;
                     }
 
@@ -628,9 +633,9 @@ namespace SelraNix.ML.Quar
 
 
                     IQuarSnapshot ss = new QuarSnapshotDAL(q, 50);
-                    // The filter selects items by itemage against the cutoff, and every selected
-                    // item is deleted below.
-                    ss.Generate("itemage", new Filter("itemage", currentTime.ToString(), currentTime.ToString()), CompareFields.GreaterThanEqualsTo);
+                    // The filter selects the items whose itemage is at or below the cutoff, and every
+                    // selected item is deleted below.
+                    ss.Generate("itemage", new Filter("itemage", currentTime.ToString(), currentTime.ToString()), CompareFields.LessThanEqual);
                     debug("Deleting items <= " + currentTime);
 
                     // Put in a list to avoid problems with deleting and retained records
@@ -643,8 +648,8 @@ namespace SelraNix.ML.Quar
                     Dictionary<string, string> users = null;
                     if (pqEnable > 0)
                     {
-                        // Maps a user id to an address. The post-quar check below indexes it
-                        // directly, so an id missing from this map throws and ends the run.
+                        // Maps a user id to an address. The post-quar check below takes an id
+                        // missing from this map, such as a user added since, as not listed.
                         users = q.GetAllUsers();
                         if (!System.IO.Directory.Exists(pqPath))
                             System.IO.Directory.CreateDirectory(pqPath);
@@ -670,7 +675,8 @@ namespace SelraNix.ML.Quar
                             {
                                 foreach (string id_u in id_users)
                                 {
-                                    if (postQuarUsers.ContainsKey(users[id_u]))
+                                    string id_address;
+                                    if (users.TryGetValue(id_u, out id_address) && postQuarUsers.ContainsKey(id_address))
                                     {
                                         if (pqEnable == 1)// 1:only to-addres, 2:to or cc-address
                                         {
@@ -694,12 +700,21 @@ namespace SelraNix.ML.Quar
                                 System.IO.Stream strm = null;
                                 q.GetItemData(id, out strm);
 
-                                // copy file from stream
-                                System.IO.FileStream fs = new System.IO.FileStream(System.IO.Path.Combine(pqPath, fileName), System.IO.FileMode.CreateNew);
-                                QuarHelp.CopyStream(strm, fs);
-                                fs.Close();
-                                strm.Close();
-                                strm.Dispose();
+                                // copy file from stream; an item without data has nothing to save
+                                if (strm != null)
+                                {
+                                    System.IO.FileStream fs = new System.IO.FileStream(System.IO.Path.Combine(pqPath, fileName), System.IO.FileMode.CreateNew);
+                                    try
+                                    {
+                                        QuarHelp.CopyStream(strm, fs);
+                                    }
+                                    finally
+                                    {
+                                        fs.Close();
+                                        strm.Close();
+                                        strm.Dispose();
+                                    }
+                                }
 
                             }
                         }

@@ -60,9 +60,9 @@ namespace SelraNix.ML.Quar
                 if (int.TryParse(strCache, out cacheSize) && cacheSize >= 50)
                 {
                     // Converts megabytes to pages. For example, 100 gives 100 * 1024 * 1024 / 8192
-                    // = 12800 pages. A value above about 2047 overflows the int product before the
-                    // division.
-                    _CacheSize = (cacheSize * 1024 * 1024) / _PageSize;
+                    // = 12800 pages. The product is taken in long, as 2048 MB or more overflows an
+                    // int.
+                    _CacheSize = (int)(((long)cacheSize * 1024 * 1024) / _PageSize);
                 }
             }         
         }
@@ -2113,10 +2113,13 @@ namespace SelraNix.ML.Quar
                     debug("ApproveSender: " + originaluser + " > " + itemid);
 
                     // Delegates to approveall, so the item is released to all owners and deleted.
-                    // A failure there is logged, but this command still returns true.
+                    // A failure there is logged and returned.
                     bool res = ExecCommand("approveall", itemid, null, input3, out output);
                     if(!res)
+                    {
                         error("Failed to Approve");
+                        return false;
+                    }
 
                     debug("ApproveSender...OK");
                 }

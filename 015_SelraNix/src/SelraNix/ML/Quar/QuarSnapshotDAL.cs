@@ -1026,6 +1026,7 @@ namespace SelraNix.ML.Quar
       catch (Exception e)
       {
         error(e.ToString());
+        throw;
       }
     }
 

@@ -131,10 +131,10 @@ namespace SelraNix.ML.Quar
                                     {
                                         // postEventLogging 1 saves the item when any recipient is
                                         // in userIDs; 2 saves it when any recipient is not in
-                                        // userIDs. The indexer throws KeyNotFoundException when a
-                                        // recipient id is missing from GetAllUsers, which ends the
-                                        // whole run.
-                                        if (userIDs.ContainsKey(lookupUserIDFromUniqueID[recipientId]))
+                                        // userIDs. A recipient id missing from GetAllUsers, such
+                                        // as a user added since, counts as not in userIDs.
+                                        string recipientAddress;
+                                        if (lookupUserIDFromUniqueID.TryGetValue(recipientId, out recipientAddress) && userIDs.ContainsKey(recipientAddress))
                                         {
                                             if (postEventLogging == 1)
                                             {
@@ -160,16 +160,24 @@ namespace SelraNix.ML.Quar
                                     Stream itemStream = null;
                                     quarDAL.GetItemData(itemID, out itemStream);
 
-                                    // CreateNew throws if the file already exists. The GUID name
-                                    // keeps names unique, so each save gets its own file.
-                                    FileStream fileStream = new FileStream(Path.Combine(savePath, fileName), FileMode.CreateNew);
-
-                                    QuarHelp.CopyStream(itemStream, fileStream);
-
-                                    itemStream.Close();
-                                    itemStream.Dispose();
-                                    fileStream.Close();
-                                    fileStream.Dispose();
+                                    // An item without data has nothing to save.
+                                    if (itemStream != null)
+                                    {
+                                        // CreateNew throws if the file already exists. The GUID name
+                                        // keeps names unique, so each save gets its own file.
+                                        FileStream fileStream = new FileStream(Path.Combine(savePath, fileName), FileMode.CreateNew);
+                                        try
+                                        {
+                                            QuarHelp.CopyStream(itemStream, fileStream);
+                                        }
+                                        finally
+                                        {
+                                            itemStream.Close();
+                                            itemStream.Dispose();
+                                            fileStream.Close();
+                                            fileStream.Dispose();
+                                        }
+                                    }
                                 }
                             }
                             // delete original

@@ -30,16 +30,16 @@ namespace SelraNix.ML.Quar
                 count = fs.Read(buf, 0, 5 * 1024);
                 if (count > 0)
                 {
-                    // A short read is treated as the end of the stream, so the loop stops after
-                    // the first partial block. A full 5 KB block is written without copying. For
-                    // example, 12,000 bytes produces two 5,120-byte writes and one 1,760-byte
-                    // write.
+                    // A short read is copied and the loop goes on until a read returns nothing,
+                    // since a stream may return less than asked before its end. A full 5 KB block
+                    // is written without copying. For example, 12,000 bytes read from a file
+                    // produces two 5,120-byte writes and one 1,760-byte write.
                     if (count != 5 * 1024)
                     {
                         byte[] tmpBuff = new byte[count];
                         System.Array.Copy(buf, tmpBuff, count);
                         msm.Write(iMessageId, tmpBuff);
-                        break;
+                        continue;
                     }
                     else
                     {
