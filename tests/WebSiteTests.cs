@@ -324,6 +324,22 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void ApprovingDeletingOrWhitelistingAnItemGoneSinceItsPreviewGivesTheErrorPage()
+		{
+			string id = Quarantine( "bob@corp.example", "gone@x.example", "Gone since", DateTime.Now );
+			Browser admin = Preview( "gone@x.example" );
+			string preview = admin.Page;
+			m_quar.DeleteQuarItem( id, null );
+
+			foreach( string button in new[] { "btnApproveUp", "btnDeleteUp", "btnWLApproveUp" } )
+			{
+				admin.Page = preview;
+				admin.Post( "", button, "x" );
+				Assert.Equal( "error.aspx", admin.Url );
+			}
+		}
+
+		[Fact]
 		public void DownloadGivesTheMessage()
 		{
 			string id = Quarantine( "bob@corp.example", "download@x.example", "Download me", DateTime.Now );
@@ -359,6 +375,10 @@ namespace BackEnd.Tests
 			admin.Get( "preview.aspx?id=no-such-item&uid=1" );
 			Assert.Equal( "approve.aspx", admin.Url );
 			Assert.Equal( "E-mail no-such-item cannot be shown.", admin.Label( "lblApprove" ) );
+			// A message frame asked for in a session with no preview is empty.
+			Browser fresh = Admin();
+			fresh.Get( "itemcontents.aspx" );
+			Assert.Equal( 200, fresh.Status );
 
 			admin.Get( "bin/SelraNix.Web.Quarantine.dll" );
 			Assert.Equal( 404, admin.Status );

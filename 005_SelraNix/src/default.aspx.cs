@@ -361,7 +361,7 @@ public partial class _default : System.Web.UI.Page
                 {
                     string[] values = SelraNix.Web.Quarantine.Helpers.Lists.SendRecpSearch;
                     // The first entry is preselected. ddlSenderRecp_SelectedIndexChanged treats
-                    // index 0 as sender-only.
+                    // index 0 ("Any") as taking no address.
                     ListItem item = new ListItem(this.StringsProvider1.GetString(this, values[0]), values[0]);
                     item.Selected = true;
 
@@ -436,8 +436,8 @@ public partial class _default : System.Web.UI.Page
     {
         if (m_bUserIsQuarAdmin)
         {
-            // Index 0 disables the address box and the alias checkbox.
-            if (ddlSenderRecp.SelectedIndex == 0)   //sender only
+            // Index 0 ("Any") takes no address: it disables the address box and the alias checkbox.
+            if (ddlSenderRecp.SelectedIndex == 0)   //any
             {
                 txtSendRecp.Enabled = false;
                 chkIncludeAliases.Enabled = false;

@@ -30,7 +30,8 @@ public class itemcontents : System.Web.UI.Page
 
         string[] sSubItems = Convert.ToString(Session["ContentType_Charset"]).Split(';');
         m_sContentType = sSubItems[0];
-        m_sCharset = sSubItems[1];
+        // Without the session's entry (an expired session) there is no charset, and no body below.
+        m_sCharset = sSubItems.Length > 1 ? sSubItems[1] : "";
 
         if (Session["Body_Stream"] != null)
         {
@@ -122,7 +123,7 @@ public class itemcontents : System.Web.UI.Page
                 try {
                     Response.ContentEncoding = Encoding.GetEncoding(destCodePage);
                 }
-                catch (NotSupportedException nsex)
+                catch (Exception nsex) when (nsex is NotSupportedException || nsex is ArgumentException)
                 {
                     FileLog("Warning: encoding not supported " + nsex.Message);
                     Response.ContentEncoding = Encoding.Default;
@@ -135,7 +136,7 @@ public class itemcontents : System.Web.UI.Page
                 {
                     reader = new StreamReader(divsrc, Encoding.GetEncoding(sourceCodePage), /* detectEncodingFromByteOrderMarks = */ true);
                 }
-                catch (NotSupportedException nsex)
+                catch (Exception nsex) when (nsex is NotSupportedException || nsex is ArgumentException)
                 {
                     FileLog("Warning: encoding not supported " + nsex.Message);
                     reader = new StreamReader(divsrc, Encoding.Default, /* detectEncodingFromByteOrderMarks = */ true);

@@ -84,8 +84,8 @@ public partial class preview : System.Web.UI.Page
             string sItemFromSession = Convert.ToString(Session["ITEM_DETAILS"]);
             if (!string.IsNullOrEmpty(sItemFromSession) && string.IsNullOrEmpty(Request.QueryString["id"]))
             {
-                PreviewEmailFromWebsite(sItemFromSession);
                 m_bAccessingWebsite = true;
+                PreviewEmailFromWebsite(sItemFromSession);
             }
             else
             {
@@ -278,11 +278,13 @@ public partial class preview : System.Web.UI.Page
             else
             {
                 ErrorLog("P2", "Item <" + m_sItemID + "> failed to be deleted");
+                return;
             }
         }
         catch (Exception ex)
         {
             ErrorLog("P3", ex);
+            return;
         }
 
         if (m_bAccessingWebsite)
@@ -313,11 +315,13 @@ public partial class preview : System.Web.UI.Page
                 else
                 {
                     ErrorLog("P4", "Item <" + m_sItemID + "> failed to be approved [ApproveAll]");
+                    return;
                 }
             }
             catch (Exception ex)
             {
                 ErrorLog("P5", ex);
+                return;
             }
 
             Response.Redirect(BACK_PAGE, true);
@@ -348,11 +352,13 @@ public partial class preview : System.Web.UI.Page
             else
             {
                 ErrorLog("P11", "Item <" + m_sItemID + "> failed to be approved and whitelisted");
+                return;
             }
         }
         catch (Exception ex)
         {
             ErrorLog("P12", ex);
+            return;
         }
 
         if (m_bAccessingWebsite)

@@ -221,7 +221,8 @@ namespace SelraNix.Web.Quarantine.Helpers
 							using (DirectorySearcher ds = new DirectorySearcher(de,	sLDAP_FILTER, m_saPropsToLoad))
 							{
 								ds.PageSize = 1000;
-								foreach (SearchResult sr in ds.FindAll())
+								using (SearchResultCollection results = ds.FindAll())
+								foreach (SearchResult sr in results)
 								{
 									String sMail = "";
 									String sProxy = "";
