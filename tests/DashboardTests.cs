@@ -105,6 +105,27 @@ namespace BackEnd.Tests
 			return OnUi( () => ( ( Telerik.WinControls.UI.RadChart ) Field( "BarChart" ) ).Series[ 0 ].Items.Count );
 		}
 
+		/// <summary>Makes the main form, as Dashboard.exe does first, and tells whether it could.</summary>
+		public bool Opens()
+		{
+			bool opened = false;
+			Thread ui = new Thread( () =>
+			{
+				try
+				{
+					new Dashboard.MainForm().Dispose();
+					opened = true;
+				}
+				catch( Exception )
+				{
+				}
+			} );
+			ui.SetApartmentState( ApartmentState.STA );
+			ui.Start();
+			ui.Join();
+			return opened;
+		}
+
 		public void Close()
 		{
 			OnUi( () => typeof( Dashboard.MainForm ).GetMethod( "ExitToolStripMenuItem_Click", BindingFlags.NonPublic | BindingFlags.Instance ).Invoke( m_form, new object[] { null, null } ) );
@@ -220,6 +241,25 @@ namespace BackEnd.Tests
 			}
 			// One bar for each of the 11 modules.
 			Assert.Equal( 11, Until( m_dashboard.Bars, b => b == 11 ) );
+		}
+
+		[Fact]
+		public void TheDashboardOpensWhenTheProductKeyHasNoLanguage()
+		{
+			string values = Path.Combine( m_host.ProductPath, "registry", "LocalMachine", "software", "landetro", "me15", "config", "values.xml" );
+			string seeded = File.ReadAllText( values );
+			File.WriteAllLines( values, File.ReadAllLines( values ).Where( l => !l.Contains( "name=\"language\"" ) ) );
+			// A domain of its own reads the registry afresh.
+			AppDomain domain = AppDomain.CreateDomain( "Dashboard2", null, m_domain.SetupInformation );
+			try
+			{
+				Assert.True( ( ( DashboardDriver ) domain.CreateInstanceAndUnwrap( typeof( DashboardDriver ).Assembly.FullName, typeof( DashboardDriver ).FullName ) ).Opens() );
+			}
+			finally
+			{
+				AppDomain.Unload( domain );
+				File.WriteAllText( values, seeded );
+			}
 		}
 
 		[Fact]

@@ -333,7 +333,8 @@ namespace Dashboard
 		private void ReadLanguageSetting()
 		{	
 			// The key is looked up under Wow6432Node first, then under the native path. If neither
-			// exists, m_language stays empty and SetCulture leaves the culture unchanged.
+			// exists, or the key has no language value, m_language is empty and SetCulture leaves
+			// the culture unchanged.
 			using(RegistryKey _hklm = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\LANDETRO\ME15\config"))
 			{
 				if(_hklm == null)
@@ -346,14 +347,14 @@ namespace Dashboard
 						}
 						else
 						{
-							m_language = (string)_syshklm.GetValue("language");
+							m_language = (string)_syshklm.GetValue("language", string.Empty);
 						}
 					}
 
 				}
 				else
 				{
-					m_language = (string)_hklm.GetValue("language");
+					m_language = (string)_hklm.GetValue("language", string.Empty);
 				}	
 			}
 			
@@ -582,10 +583,12 @@ namespace Dashboard
 			catch (Exception ex)
 			{
 				Trace.WriteLine("error: UpdateServicesStatus: updating service status: "  + ex.ToString(), CATEGORY);
+				// The array may not have been fetched at all, so there is nothing to show.
+				return;
 			}
 
 			// Invoke is synchronous, so the servicesStatus read on the UI thread is the array
-			// fetched above.
+			// fetched above. A failed fetch has returned before this point.
 			if (uiEnabled)
 			{
 				GenericUIDelegate uiDelegate =  new GenericUIDelegate(UpdateServicesStatusUI);
@@ -671,13 +674,19 @@ namespace Dashboard
 
 			if (m_PluginConnection != null)
 			{
+				// One update at a time: the entry list and the view are the same for all of them.
+				// Only pool threads take this lock, so the UI thread they invoke is never waiting
+				// for it.
+				Monitor.Enter(mtaLogLock);
 				try
 				{
 					mtaTempLogEntries = new ArrayList();
 
-					// A full fetch replaces the entry list, so the view is rebuilt from row 0.
+					// A full fetch replaces the entry list, so the view is rebuilt from row 0, and
+					// emptied of the rows another update may have added since a menu cleared it.
 					if ((_checkall) || (start2))
 					{
+						InvokeForUI(new GenericUIDelegate(UpdateMTALogClearUI));
 						mtaLogEntries = new List<MTALogEntry>();
 						//get all items for MTA log
 						mtaTempLogEntries = m_PluginConnection.UpdateMTAAllItems();
@@ -779,6 +788,10 @@ namespace Dashboard
 				catch (Exception ex)
 				{
 					Trace.WriteLine("error: UpdateMTALog: " + ex.ToString(), CATEGORY);
+				}
+				finally
+				{
+					Monitor.Exit(mtaLogLock);
 				}
 
 			}
@@ -1763,13 +1776,13 @@ namespace Dashboard
 		private void UpdateMenuItemSelectColumns()
 		{
 			// The order matters: rows are cleared, the flags are read from the menu, the headers
-			// are rebuilt, the default sort is set, and then the log is reloaded in full on the UI
-			// thread.
+			// are rebuilt, the default sort is set, and then the log is reloaded in full on a pool
+			// thread, which waits for an update in progress and invokes the UI as the polls do.
 			lstMTA.Items.Clear();
 			Update_mtaselectedcoloumns_setting_from_ui();
 			Update_mta_column_headers_from_setting();
 			SortDefaultColumn();
-			UpdateMTALog(true);
+			ThreadPool.QueueUserWorkItem(UpdateMTALog, true);
 		}
 
 		private void MenuItemLogFilter_StateChanged(object sender, EventArgs e)
@@ -1804,7 +1817,7 @@ namespace Dashboard
 		{
 			lstMTA.Items.Clear();
 			Update_mtaemailfilter_setting_from_ui();
-			UpdateMTALog(true);
+			ThreadPool.QueueUserWorkItem(UpdateMTALog, true);
 		}
 
 		private void CmbCountersFilter_SelectedIndexChanged(object sender, EventArgs e)

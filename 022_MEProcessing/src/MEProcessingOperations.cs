@@ -89,7 +89,9 @@ namespace MEProcessing
                     return null;
                 }
 
-                string exchangeInstallPath = rkSetup.GetValue("msiinstallpath") as string;
+                string exchangeInstallPath;
+                using (rkSetup)
+                    exchangeInstallPath = rkSetup.GetValue("msiinstallpath") as string;
 
                 if(String.IsNullOrEmpty(exchangeInstallPath))
                 {
@@ -202,7 +204,7 @@ namespace MEProcessing
                 // this wait early.
                 SetProcessExitCode = false;
 
-                Process oProcess = new Process();
+                using Process oProcess = new Process();
                 oProcess.StartInfo.FileName = sFileName;
                 // Any %VAR% tokens in the arguments are expanded before launch, and the expanded
                 // text is what gets logged.

@@ -337,7 +337,7 @@ namespace MESwitchBoard
             try
             {
                 SetProcessExitCode = false;
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo.FileName = sFileName;
                 sExpandedArgs = Environment.ExpandEnvironmentVariables(sArguments);
                 p.StartInfo.Arguments = sExpandedArgs;
@@ -465,13 +465,14 @@ namespace MESwitchBoard
         internal bool SetManagedTracingSettings(string sAppConfigFile, bool bEnableTracing)
         {
             string sXPathToSettings = "//configuration/system.diagnostics/trace/listeners";
+            System.Xml.XmlTextReader tr = null;
             try
             {
                 if (bEnableTracing) Trace.WriteLine("Enabling trace settings for " + sAppConfigFile, CATEGORY);
                 else Trace.WriteLine("Disabling trace settings for " + sAppConfigFile, CATEGORY);
 
                 System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
-                System.Xml.XmlTextReader tr = new System.Xml.XmlTextReader(sAppConfigFile);
+                tr = new System.Xml.XmlTextReader(sAppConfigFile);
                 tr.XmlResolver = null; // don't bother fetching the DTD, if any.
                 xDoc.Load(tr);
                 // Only the first <listeners> node matched is changed, even when several match.
@@ -542,6 +543,7 @@ namespace MESwitchBoard
             catch (Exception ex)
             {
                 Trace.WriteLine("Error: " + ex.Message, CATEGORY);
+                if (tr != null) tr.Close();
                 return false;
             }
         }

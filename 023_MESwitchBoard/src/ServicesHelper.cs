@@ -143,6 +143,7 @@ namespace MESwitchBoard
                     {
                         Trace.WriteLine("Service is disabled: cannot be stopped!", CATEGORY);
                         m_saCurrentDependentServices = null;
+                        sc.Close();
                         return true;
                     }
                     Trace.WriteLine("Stopping service: " + sServiceName, CATEGORY);
@@ -217,6 +218,7 @@ namespace MESwitchBoard
                     {
                         Trace.WriteLine("Service is disabled: cannot be started!", CATEGORY);
                         m_saCurrentDependentServices = null;
+                        sc.Close();
                         return true;
                     }
                     Trace.WriteLine("Starting service: " + sServiceName, CATEGORY);
