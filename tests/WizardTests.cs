@@ -18,11 +18,23 @@ namespace BackEnd.Tests
 	public class WizardDriver : MarshalByRefObject
 	{
 		private Thread m_main;
+		/// <summary>What Main threw, if it did.</summary>
+		public string Error;
 
 		public void Start( string[] args )
 		{
 			MethodInfo main = typeof( E2007Install.program ).GetMethod( "Main", BindingFlags.NonPublic | BindingFlags.Static );
-			m_main = new Thread( () => main.Invoke( null, new object[] { args } ) );
+			m_main = new Thread( () =>
+			{
+				try
+				{
+					main.Invoke( null, new object[] { args } );
+				}
+				catch( TargetInvocationException e )
+				{
+					Error = e.InnerException.ToString();
+				}
+			} );
 			m_main.SetApartmentState( ApartmentState.STA );
 			m_main.IsBackground = true;
 			m_main.Start();
@@ -195,6 +207,23 @@ namespace BackEnd.Tests
 			m_wizard.Click( "Next" );
 			InstallAndFinish();
 			Assert.Equal( Installed, Agents() );
+		}
+
+		[Fact]
+		public void WithoutTheProductsRegistryKeyTheWizardEndsAtOnce()
+		{
+			string ini = Path.Combine( m_host.HostDir, "registrykey.ini" );
+			File.WriteAllText( ini, "[registrykey]\r\n" );
+			try
+			{
+				Run();
+				Assert.True( m_wizard.Ended( 30 ) );
+				Assert.Null( m_wizard.Error );
+			}
+			finally
+			{
+				File.Copy( Path.Combine( m_host.HostDir, "stubs", "data", "registrykey.ini" ), ini, true );
+			}
 		}
 
 		[Fact]

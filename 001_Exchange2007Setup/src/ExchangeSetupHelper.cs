@@ -43,8 +43,8 @@ namespace Exchange2007Setup
 		}
 
 		/// <summary>
-		/// Returns the stored local domains as keys with empty values. A duplicate entry makes Add
-		/// throw, and the catch then returns an empty dictionary, so a read error and an empty list
+		/// Returns the stored local domains as keys with empty values; entries that differ only in
+		/// case are one key. A read error returns an empty dictionary, so it and an empty list
 		/// look the same.
 		/// </summary>
 		public static StringDictionary GetAcceptedDomain()
@@ -58,7 +58,7 @@ namespace Exchange2007Setup
 
 				
 				foreach ( System.Object obj in a)
-					t.Add((String)obj,"");
+					t[(String)obj] = "";
 
 
 				return(t);

@@ -164,7 +164,7 @@ namespace e2k7
         /// </summary>
         private Collection<PSObject> InvokeCommandLocal(string cmd)
         {
-            RunspaceInvoke invoker = new RunspaceInvoke();
+            using RunspaceInvoke invoker = new RunspaceInvoke();
            return  invoker.Invoke(cmd);
            
             
@@ -885,11 +885,9 @@ namespace e2k7
                  {
                      if (pipeLine != null)
                          pipeLine.Dispose();
-
-
+                     //end pipe
+                     runspace.Dispose();
                  }
-                 //end pipe
-                 runspace.Dispose();
 
 
                 // Grants the user impersonation rights limited to user mailboxes, through the
@@ -1067,10 +1065,11 @@ namespace e2k7
             // version number is at or above the given value, so that older servers are not picked
             // as the shell endpoint.
             string servFilter = "(&(objectClass=msExchExchangeServer)(versionNumber>=1937801568)(msExchServerSite=" + siteName + "))";
+            using (srchRoot)
             using (DirectorySearcher dSrch = new DirectorySearcher(srchRoot, servFilter, new string[] { "msexchcurrentserverroles", "networkaddress", "serialnumber" }, SearchScope.Subtree))
             {
                 dSrch.PageSize = 1000;
-                SearchResultCollection srchResult = dSrch.FindAll();
+                using (SearchResultCollection srchResult = dSrch.FindAll())
                 foreach (SearchResult result in srchResult)
                 {
                     // Roles are a bit mask, so a server holding several roles still matches as

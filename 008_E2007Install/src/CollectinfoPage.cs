@@ -111,10 +111,12 @@ namespace E2007Install
 				Trace.WriteLine("error: GatherInformation: " + exc.Message, CATEGORY); 
 			}
 
-			// SetWizardButtons and the cursor change are called from the worker thread, not
-			// through Invoke.
-			this.SetWizardButtons((Wizard.UI.WizardButtons.Next | Wizard.UI.WizardButtons.Back));
-			((Wizard.UI.WizardSheet)this.ParentForm).Cursor = Cursors.Arrow;
+			// The buttons and the cursor belong to the UI thread, so they are changed through Invoke.
+			this.ParentForm.Invoke(new MethodInvoker(delegate
+			{
+				this.SetWizardButtons((Wizard.UI.WizardButtons.Next | Wizard.UI.WizardButtons.Back));
+				((Wizard.UI.WizardSheet)this.ParentForm).Cursor = Cursors.Arrow;
+			}));
 			// This flag must be set before the Next click below, otherwise WizardNext would start
 			// another gathering thread instead of letting the page advance.
 			this.WorkerThreadFinished = true;
@@ -133,7 +135,8 @@ namespace E2007Install
 			if ((this.LocalWizardGlobalData.ModExch == 3)
 			    || (this.LocalWizardGlobalData.ModExch == 4))
 			{
-				this.SetWizardButtons(WizardButtons.Back);
+				// Next stays enabled for the click, which a disabled button would not take.
+				this.SetWizardButtons(WizardButtons.Back | WizardButtons.Next);
 				this.WorkerThreadFinished = false;
 				this.ClickTheNextButton();
 				// Disabling all buttons after the click keeps the user from navigating while the

@@ -156,7 +156,7 @@ namespace E2007Install
         private void buttonSaveDiskSelectFolder_Click(object sender, EventArgs e)
         {
             
-            FolderBrowserDialog dlg = new FolderBrowserDialog();
+            using FolderBrowserDialog dlg = new FolderBrowserDialog();
             dlg.SelectedPath = textBoxSaveDiskFolder.Text;
             if (dlg.ShowDialog() == DialogResult.OK)
             {
@@ -408,12 +408,11 @@ namespace E2007Install
         }
 
         /// <summary>
-        /// The match is not anchored, so any string containing "x@y" anywhere passes. For example,
-        /// "a b@c d" is accepted.
+        /// The whole string must be one "x@y" with no spaces, so "a b@c d" is refused.
         /// </summary>
         private bool validate_email(string s)
         {
-            Regex validate_email_regex = new Regex(@"[^@]+@[^@]+");
+            Regex validate_email_regex = new Regex(@"^[^@\s]+@[^@\s]+$");
             return validate_email_regex.IsMatch(s);
         }
     }

@@ -206,11 +206,15 @@ namespace E2007Install
 
             }
 
-            // enable back and next buttons
-            SetWizardButtons(WizardButtons.Back | WizardButtons.Next);
+            // The buttons and the cursor belong to the UI thread, so they are changed through Invoke.
+            this.ParentForm.Invoke(new MethodInvoker(delegate
+            {
+                // enable back and next buttons
+                SetWizardButtons(WizardButtons.Back | WizardButtons.Next);
 
-            // release mouse
-            this.ParentForm.Cursor = Cursors.Arrow;
+                // release mouse
+                this.ParentForm.Cursor = Cursors.Arrow;
+            }));
 
             // change status
             WorkerThreadFinished = true;

@@ -92,7 +92,7 @@ namespace E2007Install
 
         private void buttonConfigureProxy_Click(object sender, EventArgs e)
         {
-            ProxySettingsFrm pxysettingsfrm = new ProxySettingsFrm(this.proxysettings);
+            using ProxySettingsFrm pxysettingsfrm = new ProxySettingsFrm(this.proxysettings);
             pxysettingsfrm.ShowDialog();
         }
 

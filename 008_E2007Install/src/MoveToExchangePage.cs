@@ -113,7 +113,7 @@ namespace E2007Install
                 }
                 else
                 {
-                    this.radioButtonUseFollowingUser.Checked = true;
+                    this.radioButtonCreateUser.Checked = true;
                 }
             }
         }

@@ -174,7 +174,8 @@ namespace E2007Install
                 else
                     e2k7.hlp.SetEDTNotperimetersmtp(0);
 
-                e2k7.hlp.SetMAXPerimeters(checkBoxGFIMAXProtection.Checked ? 1 : 0);
+                // A box left ticked but disabled, as a perimeter server leaves it, does not apply.
+                e2k7.hlp.SetMAXPerimeters(checkBoxGFIMAXProtection.Enabled && checkBoxGFIMAXProtection.Checked ? 1 : 0);
             }
             catch (Exception ex)
             {

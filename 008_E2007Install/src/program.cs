@@ -238,16 +238,24 @@ namespace E2007Install
 
         private static int GetModexch()
         {
-            // The registry value is cast straight to int, so "modexch" has to be stored as a
-            // DWORD. When the key or value is absent the default -1 comes back, and Main treats
-            // that as "Exchange not detected" and exits.
-            return (int)Microsoft.Win32.Registry.GetValue(GetBaseRegistryKey() + @"\CONFIG", "modexch", -1);
+            // The registry value is cast to int, so "modexch" has to be stored as a DWORD. When the
+            // key or value is absent, or registrykey.ini names no key, -1 comes back, and Main
+            // treats that as "Exchange not detected" and exits.
+            try
+            {
+                return (int)(Microsoft.Win32.Registry.GetValue(GetBaseRegistryKey() + @"\CONFIG", "modexch", -1) ?? -1);
+            }
+            catch (ArgumentException)
+            {
+                // Without usekey the path has no root key.
+                return -1;
+            }
         }
 
         /// <summary>
         /// Builds the HKLM path from "usekey" in registrykey.ini, which sits in the folder of
         /// e2k7wiz.exe. It returns an empty string when the path has no backslash or the INI entry
-        /// is missing or empty, and GetModexch then reads just "\CONFIG".
+        /// is missing or empty, and GetModexch then finds no key.
         /// </summary>
         private static string GetBaseRegistryKey()
         {

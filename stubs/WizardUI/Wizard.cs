@@ -2,7 +2,7 @@
 // with Back, Next, Finish and Cancel. Next and Back raise the page's WizardNext or WizardBack with
 // the neighbouring page's name as NewPage, then show the page NewPage names unless the handler
 // cancels; Finish raises WizardFinish and closes; Cancel and closing ask QueryCancel. A page sets
-// which buttons it allows; Next's PerformClick still raises Click when the page has disabled it.
+// which buttons it allows; a button's PerformClick raises Click only while it is enabled.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -29,12 +29,13 @@ namespace Wizard.UI
 
 	public delegate void WizardPageEventHandler( object sender, WizardPageEventArgs e );
 
-	/// <summary>A button whose PerformClick raises Click whether it is enabled or not.</summary>
+	/// <summary>A button whose PerformClick raises Click only while it is enabled.</summary>
 	public class WizardButton : Button
 	{
 		public new void PerformClick()
 		{
-			OnClick( EventArgs.Empty );
+			if( Enabled )
+				OnClick( EventArgs.Empty );
 		}
 	}
 
