@@ -150,6 +150,8 @@ namespace BackEnd.Tests
 
 			m_host.Restart( "PFTrainingPassword", "wrong" );
 			Assert.Equal( 0x80004005u, helper.test() );
+			// A folder of that name deeper down is not the folder the path names.
+			Directory.CreateDirectory( Path.Combine( folders, "Archive", "Nowhere" ) );
 			m_host.Restart( "PFTrainingPassword", "bob-secret", "PFTrainingHamFolder", "/Public Folders/Nowhere" );
 			Assert.Equal( 0x80004005u, helper.test() );
 			File.WriteAllText( Path.Combine( folders, "Spam", "3.eml" ), "Subject: Pills\r\n\r\neven more pills\r\n" );

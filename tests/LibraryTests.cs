@@ -34,12 +34,14 @@ namespace BackEnd.Tests
 			Assert.Equal( "john@x.com", helper.ExtractEmailAddress( "\"John Smith\" <john@x.com>" ) );
 			Assert.Null( helper.GetException() );
 			Assert.Equal( "jane@y.org", helper.ExtractEmailAddress( "jane@y.org" ) );
+			Assert.Equal( "john@x.com", helper.ExtractEmailAddress( "Smith, John (Sales) <john@x.com>" ) );
 
 			// A rejected form gives an empty string; GetException holds only an exception behind a
 			// failure, and a plain rejection throws none.
 			Assert.Equal( "", helper.ExtractEmailAddress( "no..dots@x.com" ) );
 			Assert.Equal( "", helper.ExtractEmailAddress( "two@at@x.com" ) );
 			Assert.Equal( "", helper.ExtractEmailAddress( "John Smith" ) );
+			Assert.Equal( "", helper.ExtractEmailAddress( "smith,john@x.com" ) );
 			Assert.Null( helper.GetException() );
 		}
 

@@ -161,7 +161,9 @@ namespace SelraNix.ML.QAS.Plugins
 						sTmp = sAddress.Trim();
 						if (sTmp.Length > 0 && sTmp.IndexOf('@') != -1)
 						{
+							// The first address is the sender the notice goes to.
 							ndr.Sender += sTmp;
+							break;
 						}
 					}
 				}

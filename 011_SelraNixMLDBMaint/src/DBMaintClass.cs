@@ -136,7 +136,12 @@ namespace SelraNix.ML.DB.Maint
                         DateTime dtRetention = DateTime.Now.AddMonths(-_reportingSettings.RetentionPeriod).Date;
                         Trace.WriteLine("Retention Date: " + dtRetention, CATEGORY);
 
-                        System.Threading.Monitor.TryEnter(objLock);
+                        // A purge already running elsewhere is left to finish alone.
+                        if (!System.Threading.Monitor.TryEnter(objLock))
+                        {
+                            Trace.WriteLine("Another purge is running.", CATEGORY);
+                            return;
+                        }
                         // A database type that matches neither case deletes nothing.
                         switch (_reportingSettings.ReportingDatabaseType)
                         {

@@ -430,8 +430,9 @@ namespace SelraNix.ML.QAS.Plugins
 				}
 
 				System.Diagnostics.Trace.WriteLine(string.Format("Domain:{0} Username:{1}", sDomain, sUsername), CATEGORY);
-					
-				return true;
+
+				// A name in neither format gives no user, which is a failure.
+				return sUsername != null;
 			}
 			
 			catch (Exception e)

@@ -50,10 +50,13 @@ namespace SelraNix.ML.QAS.Plugins
 			m_host = Host;
 			m_sProductPath=ConfigurationManager.AppSettings["ProductPath"];
 			m_sMiddleQueue=ConfigurationManager.AppSettings["AntispamMiddleQueuePath"];
+			if (string.IsNullOrEmpty(m_sProductPath))
+			{
+				Trace.WriteLine("ERROR: ProductPath is not set", CATEGORY);
+				return false;
+			}
 			if (string.IsNullOrEmpty(m_sMiddleQueue))
 			{
-				// If ProductPath is also missing, m_sProductPath is null here. The EndsWith call
-				// below then throws, and Init never reaches its return.
 				m_sMiddleQueue=Path.Combine(m_sProductPath, "MiddleQueue");
 			}
             //We need to make sure these paths end in \

@@ -373,9 +373,9 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
                     szCurrentFolderId = GetRootFolderId(esb);
                 }
 
-                // Deep traversal means each segment can match at any depth below the current
-                // folder, not only among its direct children.
-                folder = GetFolder(esb, szCurrentFolderId, names[i], FolderQueryTraversalType.Deep);
+                // Shallow traversal: each segment is looked for among the direct children of the
+                // folder found so far, so a folder of that name deeper down is not taken.
+                folder = GetFolder(esb, szCurrentFolderId, names[i], FolderQueryTraversalType.Shallow);
                 if (folder == null)
                 {
                     return null;

@@ -101,7 +101,9 @@ public class MangIStream : IStream, IDisposable
             throw new ObjectDisposedException("Stream already disposed");
         }
 
-        tooread = (int)cb;
+        // A caller asks for a large count to copy the whole stream, so no more than what is left
+        // is read.
+        tooread = (int)Math.Min(cb, origStream.Length - origStream.Position);
         buffer = new byte[tooread]; // array to store stream object in
         // Unmanaged int that the target stream fills with its written count. It is freed at the
         // end of this method.

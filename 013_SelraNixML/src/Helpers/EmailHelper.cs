@@ -153,9 +153,10 @@ namespace SelraNix.ML.Helpers
 								// "a@b"@x.com holds one counted '@'.
 								case EXTRACT_STATE.ES_POSSIBLEEMAILADDRESS:
 								case EXTRACT_STATE.ES_EMAILADDRESS:
-									if (bAtSymbolPresent)
+									if (bAtSymbolPresent || cPrev == '.')
 									{
-										// There can only be one '@'
+										// There can only be one '@', and the local part cannot
+										// end with '.'.
 										// Another such is an error.
 										bInvalidCharPresent				= true;
 									} 
@@ -184,9 +185,9 @@ namespace SelraNix.ML.Helpers
 								// local_part or domain could not have start with '.'.
 								bInvalidCharPresent					= true;
 							}
-							else if(nCnt == 0 || nCnt == sFullRecipient.Length - 1)
+							else if(sTemp.Length == 0 || nCnt == sFullRecipient.Length - 1 || sFullRecipient[nCnt + 1] == '>')
 							{
-								// Dot at start or end.
+								// Dot at start or end, of the string or of the bracketed address.
 								bInvalidCharPresent					= true;
 							}
 							else
@@ -265,6 +266,13 @@ namespace SelraNix.ML.Helpers
 											// pending-termination flag.
 											bPossibleTerminationForPossibleEmailAddress = false;
 										}										
+									}
+									else if (nState == EXTRACT_STATE.ES_POSSIBLEEMAILADDRESS)
+									{
+										// Could be part of a display name before "<", such as
+										// "Smith, John <j@x.com>": like a space, it fails the
+										// result unless a "<" follows.
+										bPossibleSpaceInEmailAddress	= true;
 									}
 									else
 									{

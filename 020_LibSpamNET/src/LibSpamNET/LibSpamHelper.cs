@@ -63,7 +63,7 @@ namespace LibSpamNET
 
             msgptr = Marshal.StringToHGlobalAnsi(msg);
             msgunsafe = (sbyte*)(msgptr.ToPointer());
-            lsnative->extractTokens(msgunsafe, (uint)lstrlenA(msgunsafe));
+            lsnative->_SPAM.extractTokens(msgunsafe, (uint)lstrlenA(msgunsafe));
             Marshal.FreeHGlobal(msgptr);
             // frees the memory of unmanaged char* string
         }

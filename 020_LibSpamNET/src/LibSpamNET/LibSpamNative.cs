@@ -23,19 +23,13 @@ namespace LibSpamNET
     }
 
     /// <summary>
-    /// The native token database: its ham table, and its spam table, which its own extractTokens
-    /// fills.
+    /// The native token database: its ham table and its spam table.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public unsafe struct LibSpamNative
     {
         public LibSpamTable _HAM;
         public LibSpamTable _SPAM;
-
-        public void extractTokens(sbyte* text, uint length)
-        {
-            _SPAM.extractTokens(text, length);
-        }
     }
 
     public partial class LibSpamHelper

@@ -777,43 +777,55 @@ namespace MEDigest
 							}
 
 							Trace.WriteLine("Creating notification object ...", CATEGORY);
-							using (NotificationObject notifyObj = new NotificationObject("http://templates.landetro.com/selranix/digest"))
+							try
 							{
-								Trace.WriteLine("Notification created", CATEGORY);
-								// Prepare message envelope.
-								MessageEnvelope env         = new MessageEnvelope();
-								env.Sender                  = sFrom;
-								env.AddRecipient		    (kvp.Key);
-								//
-								sbXML.Length                = 0;
-								sbXML.AppendFormat("<SPAMDIGEST><DATE_RANGE><START>{0}</START><END>{1}</END></DATE_RANGE>"
-									, startDate.ToString(Thread.CurrentThread.CurrentUICulture)
-									, endDate.ToString(Thread.CurrentThread.CurrentUICulture));
-
-								foreach (MEDigestContext mec in alTransforms)
+								using (NotificationObject notifyObj = new NotificationObject("http://templates.landetro.com/selranix/digest"))
 								{
-									// Process our read data					
-									mec.dstBuf.Position				= 0;
-									string sDummy					= mec.dstReader.ReadToEnd();
-									sbXML.Append(sDummy);
+									Trace.WriteLine("Notification created", CATEGORY);
+									// Prepare message envelope.
+									MessageEnvelope env         = new MessageEnvelope();
+									env.Sender                  = sFrom;
+									env.AddRecipient		    (kvp.Key);
+									//
+									sbXML.Length                = 0;
+									sbXML.AppendFormat("<SPAMDIGEST><DATE_RANGE><START>{0}</START><END>{1}</END></DATE_RANGE>"
+										, startDate.ToString(Thread.CurrentThread.CurrentUICulture)
+										, endDate.ToString(Thread.CurrentThread.CurrentUICulture));
 
-									// Each context is closed right after its text is appended. If
-									// Submit throws, the list is not cleared, and the next
-									// recipient would try to read these closed streams.
-									mec.CloseStreams();
-								}
+									foreach (MEDigestContext mec in alTransforms)
+									{
+										// Process our read data					
+										mec.dstBuf.Position				= 0;
+										string sDummy					= mec.dstReader.ReadToEnd();
+										sbXML.Append(sDummy);
 
-								sbXML.Append("</SPAMDIGEST>");
-								string sXML = sbXML.ToString();
+										// Each context is closed right after its text is appended; the
+										// list is cleared below whether or not the mail went out.
+										mec.CloseStreams();
+									}
+
+									sbXML.Append("</SPAMDIGEST>");
+									string sXML = sbXML.ToString();
 									
-								notifyObj.ResolveTemplates  (sXML);
-								notifyObj.Submit			(env);
-								Trace.WriteLine             (string.Format("User notification sent: {0} => {1}",env.Sender, kvp.Key), CATEGORY);
-								//
+									notifyObj.ResolveTemplates  (sXML);
+									notifyObj.Submit			(env);
+									Trace.WriteLine             (string.Format("User notification sent: {0} => {1}",env.Sender, kvp.Key), CATEGORY);
+									//
+									alTransforms.Clear();
+									//
+									Thread.Sleep(200);
+								}// using (NotificationObject notifyObj...
+							}
+							catch (Exception ex)
+							{
+								// One recipient's failure does not keep the others from their digest.
+								Trace.WriteLine("ERROR: On recipient < " + kvp.Key + ">", CATEGORY);
+								DebugHelper.LogError(ex, CATEGORY);
+							}
+							finally
+							{
 								alTransforms.Clear();
-								//
-								Thread.Sleep(200);
-							}// using (NotificationObject notifyObj...
+							}
 						}// foreach (KeyValuePair
 					
 						Trace.WriteLine("Send-out of recipients digest finished", CATEGORY);
