@@ -226,7 +226,9 @@ namespace MEDigest
                                         if (dNewSaEmailAddrs.ContainsKey(sPrimaryAddress))
                                         {
                                             List<string> lstPrimaryEmails = dNewSaEmailAddrs[sPrimaryAddress];
-                                            lstPrimaryEmails.Add(sCurrEmail);
+                                            // An address listed twice is aggregated once.
+                                            if (!lstPrimaryEmails.Contains(sCurrEmail))
+                                                lstPrimaryEmails.Add(sCurrEmail);
                                             dNewSaEmailAddrs[sPrimaryAddress] = lstPrimaryEmails;
                                         }
                                         else
