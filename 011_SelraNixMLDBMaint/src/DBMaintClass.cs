@@ -101,7 +101,7 @@ namespace SelraNix.ML.DB.Maint
         public void Stop()
         {
             Trace.WriteLine("DBMaintClass stopping ...", CATEGORY);
-            // The thread closes the event once it has seen it.
+            // The worker thread closes the event once it has seen it.
             m_autoEvent.Set();
         }
         /// <summary>

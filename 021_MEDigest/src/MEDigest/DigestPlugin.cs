@@ -133,7 +133,7 @@ namespace MEDigest
         {
             Trace.WriteLine("ME15 Digest unloading ...", CATEGORY);
             
-            // Signalize worker thread you are about to exit; it closes the event when it has.
+            // Signalize worker thread you are about to exit; the thread then closes the event.
             m_autoEvent.Set();
         }
 

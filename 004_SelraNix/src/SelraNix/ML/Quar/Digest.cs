@@ -101,8 +101,8 @@ namespace SelraNix.ML.Quar
 		{
 			Trace.WriteLine("QuarDigest unloading ...", CATEGORY);
 
-			// Signal the autoEvent so that the thread can come out of the loop; the thread
-			// closes it when it has
+			// Signal the autoEvent so that the thread can come out of the loop; the thread then
+			// closes it
 			m_autoEvent.Set();
 		}
 
