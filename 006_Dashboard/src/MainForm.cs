@@ -674,19 +674,13 @@ namespace Dashboard
 
 			if (m_PluginConnection != null)
 			{
-				// One update at a time: the entry list and the view are the same for all of them.
-				// Only pool threads take this lock, so the UI thread they invoke is never waiting
-				// for it.
-				Monitor.Enter(mtaLogLock);
 				try
 				{
 					mtaTempLogEntries = new ArrayList();
 
-					// A full fetch replaces the entry list, so the view is rebuilt from row 0, and
-					// emptied of the rows another update may have added since a menu cleared it.
+					// A full fetch replaces the entry list, so the view is rebuilt from row 0.
 					if ((_checkall) || (start2))
 					{
-						InvokeForUI(new GenericUIDelegate(UpdateMTALogClearUI));
 						mtaLogEntries = new List<MTALogEntry>();
 						//get all items for MTA log
 						mtaTempLogEntries = m_PluginConnection.UpdateMTAAllItems();
@@ -788,10 +782,6 @@ namespace Dashboard
 				catch (Exception ex)
 				{
 					Trace.WriteLine("error: UpdateMTALog: " + ex.ToString(), CATEGORY);
-				}
-				finally
-				{
-					Monitor.Exit(mtaLogLock);
 				}
 
 			}
@@ -1777,7 +1767,8 @@ namespace Dashboard
 		{
 			// The order matters: rows are cleared, the flags are read from the menu, the headers
 			// are rebuilt, the default sort is set, and then the log is reloaded in full on a pool
-			// thread, which waits for an update in progress and invokes the UI as the polls do.
+			// thread, which invokes the UI as the polls do: the UI thread never waits on
+			// mtaLogLock, which a poll holds while it invokes the UI.
 			lstMTA.Items.Clear();
 			Update_mtaselectedcoloumns_setting_from_ui();
 			Update_mta_column_headers_from_setting();
