@@ -1095,7 +1095,6 @@ namespace e2k7
                     }
                 }
             }
-            srchRoot.Dispose();
             if (string.IsNullOrEmpty(server))
             {
 

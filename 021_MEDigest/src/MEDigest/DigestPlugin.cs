@@ -800,7 +800,7 @@ namespace MEDigest
 										sbXML.Append(sDummy);
 
 										// Each context is closed right after its text is appended; the
-										// list is cleared below whether or not the mail went out.
+										// list is cleared below, or in the catch when the mail fails.
 										mec.CloseStreams();
 									}
 
@@ -821,9 +821,6 @@ namespace MEDigest
 								// One recipient's failure does not keep the others from their digest.
 								Trace.WriteLine("ERROR: On recipient < " + kvp.Key + ">", CATEGORY);
 								DebugHelper.LogError(ex, CATEGORY);
-							}
-							finally
-							{
 								alTransforms.Clear();
 							}
 						}// foreach (KeyValuePair

@@ -697,24 +697,8 @@ namespace SelraNix.ML.Quar
 
                                 debug("PostQuar Saving Email to " + fileName);
 
-                                System.IO.Stream strm = null;
-                                q.GetItemData(id, out strm);
-
-                                // copy file from stream; an item without data has nothing to save
-                                if (strm != null)
-                                {
-                                    System.IO.FileStream fs = new System.IO.FileStream(System.IO.Path.Combine(pqPath, fileName), System.IO.FileMode.CreateNew);
-                                    try
-                                    {
-                                        QuarHelp.CopyStream(strm, fs);
-                                    }
-                                    finally
-                                    {
-                                        fs.Close();
-                                        strm.Close();
-                                        strm.Dispose();
-                                    }
-                                }
+                                // copy file from stream
+                                QuarHelp.SaveItemData(q, id, System.IO.Path.Combine(pqPath, fileName));
 
                             }
                         }

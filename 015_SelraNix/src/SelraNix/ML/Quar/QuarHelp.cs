@@ -58,6 +58,20 @@ namespace SelraNix.ML.Quar
             }
         }
 
+        /// <summary>
+        /// Copies the item's raw message into a new file, and closes both. An item without data
+        /// has nothing to save. CreateNew throws if the file already exists.
+        /// </summary>
+        internal static void SaveItemData(QuarDAL q, string itemId, string file)
+        {
+            Stream strm;
+            q.GetItemData(itemId, out strm);
+            if (strm == null)
+                return;
+            using (strm)
+                CopyStream(strm, new FileStream(file, FileMode.CreateNew));
+        }
+
         // for fields like AVStatusEx, get "include"/"exclude" state and ensure and set Dirs and EmailList        
         public static void QuarSave (string fieldName, out int quarSave, out string quarDir, out Dictionary<string, Int32> quarEmailsArr)
         {

@@ -157,27 +157,9 @@ namespace SelraNix.ML.Quar
                                 {
                                     string fileName = Guid.NewGuid() + ".txt";
                                     Quar.debug("PostQuar Saving Email to " + fileName);
-                                    Stream itemStream = null;
-                                    quarDAL.GetItemData(itemID, out itemStream);
-
-                                    // An item without data has nothing to save.
-                                    if (itemStream != null)
-                                    {
-                                        // CreateNew throws if the file already exists. The GUID name
-                                        // keeps names unique, so each save gets its own file.
-                                        FileStream fileStream = new FileStream(Path.Combine(savePath, fileName), FileMode.CreateNew);
-                                        try
-                                        {
-                                            QuarHelp.CopyStream(itemStream, fileStream);
-                                        }
-                                        finally
-                                        {
-                                            itemStream.Close();
-                                            itemStream.Dispose();
-                                            fileStream.Close();
-                                            fileStream.Dispose();
-                                        }
-                                    }
+                                    // The GUID name keeps names unique, so each save gets its
+                                    // own file.
+                                    QuarHelp.SaveItemData(quarDAL, itemID, Path.Combine(savePath, fileName));
                                 }
                             }
                             // delete original
