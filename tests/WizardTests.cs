@@ -46,16 +46,34 @@ namespace BackEnd.Tests
 			return m_main.Join( seconds * 1000 );
 		}
 
+		/// <summary>
+		/// The open windows. The wizard's UI thread may open or close one while this thread reads
+		/// the list, which then throws: it is read again.
+		/// </summary>
+		private static Form[] OpenForms()
+		{
+			for( ; ; )
+			{
+				try
+				{
+					return Application.OpenForms.Cast<Form>().ToArray();
+				}
+				catch( InvalidOperationException )
+				{
+				}
+			}
+		}
+
 		private static Form Find( Func<Form, bool> match )
 		{
 			for( int wait = 0; wait < 300; wait++ )
 			{
-				Form form = Application.OpenForms.Cast<Form>().FirstOrDefault( match );
+				Form form = OpenForms().FirstOrDefault( match );
 				if( form != null && form.IsHandleCreated )
 					return form;
 				Thread.Sleep( 100 );
 			}
-			throw new TimeoutException( "no such window: " + string.Join( ", ", Application.OpenForms.Cast<Form>().Select( f => f.GetType().Name + " " + f.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance )?.GetValue( f ) ) ) );
+			throw new TimeoutException( "no such window: " + string.Join( ", ", OpenForms().Select( f => f.GetType().Name + " " + f.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance )?.GetValue( f ) ) ) );
 		}
 
 		private static Wizard.UI.WizardSheet Sheet
@@ -73,7 +91,7 @@ namespace BackEnd.Tests
 			for( int wait = 0; ( string ) sheet.Invoke( new Func<string>( () => sheet.CurrentPage?.Visible == true ? sheet.CurrentPage.Name : null ) ) != page; wait++ )
 			{
 				if( wait == 600 )
-					throw new TimeoutException( "the wizard stays on another page than " + page + ": " + string.Join( ", ", Application.OpenForms.Cast<Form>().Select( f => f.GetType().Name + " " + f.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance )?.GetValue( f ) ) ) + " " + sheet.Invoke( new Func<string>( () => sheet.CurrentPage?.Name ) ) );
+					throw new TimeoutException( "the wizard stays on another page than " + page + ": " + string.Join( ", ", OpenForms().Select( f => f.GetType().Name + " " + f.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance )?.GetValue( f ) ) ) + " " + sheet.Invoke( new Func<string>( () => sheet.CurrentPage?.Name ) ) );
 				Thread.Sleep( 100 );
 			}
 		}
@@ -123,7 +141,7 @@ namespace BackEnd.Tests
 			string text = ( string ) box.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( box );
 			box.BeginInvoke( new MethodInvoker( () => box.DialogResult = answer ) );
 			// Gone before the next box is looked for, which would otherwise find this one again.
-			for( int wait = 0; Application.OpenForms.Cast<Form>().Contains( box ) && wait < 300; wait++ )
+			for( int wait = 0; OpenForms().Contains( box ) && wait < 300; wait++ )
 				Thread.Sleep( 100 );
 			return text;
 		}
