@@ -9,7 +9,7 @@ using System.Diagnostics;
 using Bdev.Net.Dns;
 using System.Collections.Specialized;
 using System.Net;
-using e2k7;
+using Exchange2007Setup;
 
 namespace E2007Install
 {
@@ -235,7 +235,7 @@ namespace E2007Install
             try
             {
                 // Failure to save is only traced; the wizard still moves to the next page.
-                e2k7.hlp.SetAcceptedDomain(LocalWizardGlobalData.AcceptedDomains);
+                ExchangeSetupHelper.SetAcceptedDomain(LocalWizardGlobalData.AcceptedDomains);
             }
             catch (Exception ex)
             {

@@ -6,7 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Wizard.UI;
-using e2k7;
+using Exchange2007Setup;
 using DNS=Bdev.Net.Dns;
 
 namespace E2007Install
@@ -50,7 +50,7 @@ namespace E2007Install
 		{
 			try
 			{
-				LocalWizardGlobalData.HostDNSName = hlp.GetHostDNSName();
+				LocalWizardGlobalData.HostDNSName = ExchangeSetupHelper.GetHostDNSName();
 				Trace.WriteLine("HostDNSName: " + LocalWizardGlobalData.HostDNSName, CATEGORY);
 
 				// The agent results are reset before each gathering pass so the completion page
@@ -59,12 +59,12 @@ namespace E2007Install
 				LocalWizardGlobalData.InstallRoutedAgentSuccess = false;
 				LocalWizardGlobalData.InstallSmtpAgentSuccess = false;
 
-				hlp.SetIsMailboxServer(this.LocalWizardGlobalData.IsMailboxServer);
-				hlp.SetIsEdgeServer(this.LocalWizardGlobalData.IsEdgeServer);
-				hlp.SetIsHubTransportServer(this.LocalWizardGlobalData.IsHubTransportServer);
-				hlp.SetIsUnifiedMessagingServer(this.LocalWizardGlobalData.IsUnifiedMessagingServer);
-				hlp.SetIsClientAccessServer(this.LocalWizardGlobalData.IsClientAccessServer);
-				hlp.SetExchangeServer(this.LocalWizardGlobalData.ModExch);
+				ExchangeSetupHelper.SetIsMailboxServer(this.LocalWizardGlobalData.IsMailboxServer);
+				ExchangeSetupHelper.SetIsEdgeServer(this.LocalWizardGlobalData.IsEdgeServer);
+				ExchangeSetupHelper.SetIsHubTransportServer(this.LocalWizardGlobalData.IsHubTransportServer);
+				ExchangeSetupHelper.SetIsUnifiedMessagingServer(this.LocalWizardGlobalData.IsUnifiedMessagingServer);
+				ExchangeSetupHelper.SetIsClientAccessServer(this.LocalWizardGlobalData.IsClientAccessServer);
+				ExchangeSetupHelper.SetExchangeServer(this.LocalWizardGlobalData.ModExch);
 
 				// Pickup and replay folders are only looked up for edge or hub transport roles;
 				// for other roles both values keep whatever they held before.
@@ -74,7 +74,7 @@ namespace E2007Install
 					if (LocalWizardGlobalData.SMTPPickupFolder != null)
 					{
 						Trace.WriteLine("SMTP Pickup Folder: " + LocalWizardGlobalData.SMTPPickupFolder, CATEGORY);
-						hlp.SetSMTPPickupFolder(LocalWizardGlobalData.SMTPPickupFolder);
+						ExchangeSetupHelper.SetSMTPPickupFolder(LocalWizardGlobalData.SMTPPickupFolder);
 					}
 					else
 					{
@@ -85,7 +85,7 @@ namespace E2007Install
 					if (LocalWizardGlobalData.SMTPReplayFolder != null)
 					{
 						Trace.WriteLine("SMTP Replay Folder: " + LocalWizardGlobalData.SMTPReplayFolder, CATEGORY);
-						hlp.SetSMTPReplayFolder(LocalWizardGlobalData.SMTPReplayFolder);
+						ExchangeSetupHelper.SetSMTPReplayFolder(LocalWizardGlobalData.SMTPReplayFolder);
 					}
 					else
 					{
@@ -145,7 +145,7 @@ namespace E2007Install
 			}
 			else
 			{
-				this.LocalWizardGlobalData.AcceptedDomains = hlp.GetAcceptedDomain();
+				this.LocalWizardGlobalData.AcceptedDomains = ExchangeSetupHelper.GetAcceptedDomain();
 				this.ClickTheNextButton();
 			}
 		}

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using Wizard.UI;
+using Exchange2007Setup;
 using System.ComponentModel;
 using System.Net;
 using System.Diagnostics;
@@ -39,7 +40,7 @@ namespace E2007Install
                     LocalWizardGlobalData.DNSServerUseDefault = true;
                     // With the default option, an empty server string is passed along with the
                     // true flag.
-                    e2k7.hlp.SetDNSServer(true, "");
+                    ExchangeSetupHelper.SetDNSServer(true, "");
                 }
                 else
                 {
@@ -47,7 +48,7 @@ namespace E2007Install
                     if (textBoxDNSServer.Text.Length > 0)
                     {
                         LocalWizardGlobalData.DNSServerCustom = textBoxDNSServer.Text;
-                        e2k7.hlp.SetDNSServer(false, textBoxDNSServer.Text);
+                        ExchangeSetupHelper.SetDNSServer(false, textBoxDNSServer.Text);
                     }
                     else
                     {

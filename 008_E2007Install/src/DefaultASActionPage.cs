@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Diagnostics;
 using Wizard.UI;
+using Exchange2007Setup;
 using System.IO;
 using IISVirtualDirectory;
 using System.Text.RegularExpressions;
@@ -188,7 +189,7 @@ namespace E2007Install
                             // 544.
                             set_actionflag(2048, false);
                             LocalWizardGlobalData.MoveToExchangeFolder = false;                            
-                            e2k7.hlp.SetIsUserQuarEnabled(this.checkBoxQuarantineReport.Checked);
+                            ExchangeSetupHelper.SetIsUserQuarEnabled(this.checkBoxQuarantineReport.Checked);
                         }
                         else
                         {
@@ -295,33 +296,33 @@ namespace E2007Install
         /// </summary>
         private void set_actionflag(int flag, bool ignore_newsenders)
         {
-            e2k7.hlp.SetActionFlag("antispam1", flag);
-            e2k7.hlp.SetActionFlag("antispam2", flag);
-            e2k7.hlp.SetActionFlag("blacklist", flag);
-            e2k7.hlp.SetActionFlag("dnsbl", flag);
-            e2k7.hlp.SetActionFlag("mailware", flag);
+            ExchangeSetupHelper.SetActionFlag("antispam1", flag);
+            ExchangeSetupHelper.SetActionFlag("antispam2", flag);
+            ExchangeSetupHelper.SetActionFlag("blacklist", flag);
+            ExchangeSetupHelper.SetActionFlag("dnsbl", flag);
+            ExchangeSetupHelper.SetActionFlag("mailware", flag);
             if (ignore_newsenders == false)
             {
-                e2k7.hlp.SetActionFlag("newsenders", flag);
+                ExchangeSetupHelper.SetActionFlag("newsenders", flag);
             }
-            e2k7.hlp.SetActionFlag("purbl", flag);
-            e2k7.hlp.SetActionFlag("spamscore", flag);
-            e2k7.hlp.SetActionFlag("spf", flag);
-            e2k7.hlp.SetActionFlag("surbl", flag);
+            ExchangeSetupHelper.SetActionFlag("purbl", flag);
+            ExchangeSetupHelper.SetActionFlag("spamscore", flag);
+            ExchangeSetupHelper.SetActionFlag("spf", flag);
+            ExchangeSetupHelper.SetActionFlag("surbl", flag);
         }
 
         private void set_move_to_folder(string val)
         {
-            e2k7.hlp.SetMoveToFolder("antispam1", val);
-            e2k7.hlp.SetMoveToFolder("antispam2", val);
-            e2k7.hlp.SetMoveToFolder("blacklist", val);
-            e2k7.hlp.SetMoveToFolder("dnsbl", val);
-            e2k7.hlp.SetMoveToFolder("mailware", val);
-            e2k7.hlp.SetMoveToFolder("newsenders", val);
-            e2k7.hlp.SetMoveToFolder("purbl", val);
-            e2k7.hlp.SetMoveToFolder("spamscore", val);
-            e2k7.hlp.SetMoveToFolder("spf", val);
-            e2k7.hlp.SetMoveToFolder("surbl", val);
+            ExchangeSetupHelper.SetMoveToFolder("antispam1", val);
+            ExchangeSetupHelper.SetMoveToFolder("antispam2", val);
+            ExchangeSetupHelper.SetMoveToFolder("blacklist", val);
+            ExchangeSetupHelper.SetMoveToFolder("dnsbl", val);
+            ExchangeSetupHelper.SetMoveToFolder("mailware", val);
+            ExchangeSetupHelper.SetMoveToFolder("newsenders", val);
+            ExchangeSetupHelper.SetMoveToFolder("purbl", val);
+            ExchangeSetupHelper.SetMoveToFolder("spamscore", val);
+            ExchangeSetupHelper.SetMoveToFolder("spf", val);
+            ExchangeSetupHelper.SetMoveToFolder("surbl", val);
         }
 
         private void set_forward_to_email(string val)
@@ -331,16 +332,16 @@ namespace E2007Install
              * its just for future additions so that it uses the same 
              * forward email setting
              */
-            e2k7.hlp.SetForwardToEmail("antispam1", val);
-            e2k7.hlp.SetForwardToEmail("antispam2", val);
-            e2k7.hlp.SetForwardToEmail("blacklist", val);
-            e2k7.hlp.SetForwardToEmail("dnsbl", val);
-            e2k7.hlp.SetForwardToEmail("mailware", val);
-            e2k7.hlp.SetForwardToEmail("newsenders", val);
-            e2k7.hlp.SetForwardToEmail("purbl", val);
-            e2k7.hlp.SetForwardToEmail("spamscore", val);
-            e2k7.hlp.SetForwardToEmail("spf", val);
-            e2k7.hlp.SetForwardToEmail("surbl", val);
+            ExchangeSetupHelper.SetForwardToEmail("antispam1", val);
+            ExchangeSetupHelper.SetForwardToEmail("antispam2", val);
+            ExchangeSetupHelper.SetForwardToEmail("blacklist", val);
+            ExchangeSetupHelper.SetForwardToEmail("dnsbl", val);
+            ExchangeSetupHelper.SetForwardToEmail("mailware", val);
+            ExchangeSetupHelper.SetForwardToEmail("newsenders", val);
+            ExchangeSetupHelper.SetForwardToEmail("purbl", val);
+            ExchangeSetupHelper.SetForwardToEmail("spamscore", val);
+            ExchangeSetupHelper.SetForwardToEmail("spf", val);
+            ExchangeSetupHelper.SetForwardToEmail("surbl", val);
         }
 
         private void DefaultASActionPage_QueryCancel(object sender, CancelEventArgs e)
@@ -370,12 +371,12 @@ namespace E2007Install
                     if (iis.CreateVirtualDirectory(1, "SpamQuarantine", System.IO.Path.Combine(LocalWizardGlobalData.ProductPath, "Quarantine", "wwwroot"), out err_output))
                     {
                         Trace.WriteLine("Microsoft IIS WWW virtual directory created", CATEGORY);
-                        e2k7.hlp.SetQuarSiteId(1);
+                        ExchangeSetupHelper.SetQuarSiteId(1);
                         iis.getSiteIdURL(1, out iiswww_url);
                         iiswww_url += "/";
                         iiswww_url += "SpamQuarantine";
                         iiswww_url += "/";
-                        e2k7.hlp.SetQuarURL(1, iiswww_url);
+                        ExchangeSetupHelper.SetQuarURL(1, iiswww_url);
                         return true;
                     }
 
@@ -389,13 +390,13 @@ namespace E2007Install
                 else
                 {
                     Trace.WriteLine("Microsoft IIS WWW virtual directory already exists", CATEGORY);
-                    e2k7.hlp.SetQuarSiteId(1);
+                    ExchangeSetupHelper.SetQuarSiteId(1);
                     string iisdefaultwww_url;
                     iis.getSiteIdURL(1, out iisdefaultwww_url);
                     iisdefaultwww_url += "/";
                     iisdefaultwww_url += "SpamQuarantine";
                     iisdefaultwww_url += "/";
-                    e2k7.hlp.SetQuarURL(1, iisdefaultwww_url);
+                    ExchangeSetupHelper.SetQuarURL(1, iisdefaultwww_url);
                     return true;
                 }
             }

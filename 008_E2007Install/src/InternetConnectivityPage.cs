@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Wizard.UI;
+using Exchange2007Setup;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using LANDETROCryptoStub;
@@ -51,7 +52,7 @@ namespace E2007Install
                 {
                     // A direct connection turns the proxy off and stores empty address and
                     // credentials, port 8080 and type 0, which match the ProxySettings defaults.
-                    e2k7.hlp.SetProxySettings(
+                    ExchangeSetupHelper.SetProxySettings(
                             false, "", 8080, false, "", "", 0);                   
                 }
                 else
@@ -62,7 +63,7 @@ namespace E2007Install
                     {
                         // Only the encrypted form of the password is passed on;
                         // proxysettings.password itself keeps the text as entered.
-                        e2k7.hlp.SetProxySettings(
+                        ExchangeSetupHelper.SetProxySettings(
                                                             true,
                                                             proxysettings.address,
                                                             proxysettings.port,

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Text;
 using System.Windows.Forms;
 using Wizard.UI;
+using Exchange2007Setup;
 using System.Diagnostics;
 using Microsoft.Win32;
 
@@ -94,7 +95,7 @@ namespace E2007Install
 
                 try
                 {
-                    e2k7.hlp.GetMoveToExchangeUsernamePassword(out user, out encrypt_pw);
+                    ExchangeSetupHelper.GetMoveToExchangeUsernamePassword(out user, out encrypt_pw);
                 }
                 catch (Exception E)
                 {
@@ -281,7 +282,7 @@ namespace E2007Install
             try
             {
                 string encrypt_pw = E2007Install.EncDec.Encrypt(pw, passPhrase, saltValue, "SHA1", 2, initVector, 256);
-                e2k7.hlp.SetMoveToExchangeUsernamePassword(user, encrypt_pw);
+                ExchangeSetupHelper.SetMoveToExchangeUsernamePassword(user, encrypt_pw);
                 return (true);
             }
             catch (System.Exception E)
@@ -349,9 +350,9 @@ namespace E2007Install
 
             try
             {
-                flag = e2k7.hlp.GetActionFlag(id);
+                flag = ExchangeSetupHelper.GetActionFlag(id);
                 flag |= 4;      // move to: on
-                e2k7.hlp.SetActionFlag(id,flag);
+                ExchangeSetupHelper.SetActionFlag(id,flag);
             }
             catch (System.Exception E)
             {
@@ -367,11 +368,11 @@ namespace E2007Install
 
             try
             {
-                flag = e2k7.hlp.GetActionFlag(id);
+                flag = ExchangeSetupHelper.GetActionFlag(id);
                 flag &= ~32;
                 flag &= ~512;
                 flag |= 4;      // move to: on
-                e2k7.hlp.SetActionFlag(id,flag);
+                ExchangeSetupHelper.SetActionFlag(id,flag);
             }
             catch (System.Exception E)
             {

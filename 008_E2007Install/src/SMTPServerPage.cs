@@ -6,13 +6,13 @@ namespace E2007Install
     using System.Windows.Forms;
     using System.Diagnostics;
     using Wizard.UI;
-    using e2k7;
+    using Exchange2007Setup;
 
 
     /// <summary>
     /// Wizard page asking whether this server receives internet mail directly; when it does not,
     /// the perimeter server addresses and the hosted protection choice are collected and stored
-    /// through e2k7.hlp on Next.
+    /// through ExchangeSetupHelper on Next.
     /// </summary>
     public class SMTPServerPage: InternalWizardPage
     {
@@ -157,14 +157,14 @@ namespace E2007Install
             {
                 // Addresses are stored before validation, so an empty list is still written even
                 // when Next is then cancelled.
-                e2k7.hlp.SetPerimeterIPs(LocalWizardGlobalData.PerimeterIPList);
+                ExchangeSetupHelper.SetPerimeterIPs(LocalWizardGlobalData.PerimeterIPList);
 
                 if (radioButtonNotPerimeterServer.Checked == true)
                 {
                     // Not receiving mail directly needs at least one perimeter address or hosted
                     // protection; otherwise the user is warned and stays on the page.
                     if (LocalWizardGlobalData.PerimeterIPList.Keys.Count > 0 || checkBoxGFIMAXProtection.Checked)
-                        e2k7.hlp.SetEDTNotperimetersmtp(1);
+                        ExchangeSetupHelper.SetEDTNotperimetersmtp(1);
                     else
                     {
                         MessageBox.Show(resources.SMTPSPECIFYSERVER, resources.WizardHeading, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -172,10 +172,10 @@ namespace E2007Install
                     }
                 }
                 else
-                    e2k7.hlp.SetEDTNotperimetersmtp(0);
+                    ExchangeSetupHelper.SetEDTNotperimetersmtp(0);
 
                 // A box left ticked but disabled, as a perimeter server leaves it, does not apply.
-                e2k7.hlp.SetMAXPerimeters(checkBoxGFIMAXProtection.Enabled && checkBoxGFIMAXProtection.Checked ? 1 : 0);
+                ExchangeSetupHelper.SetMAXPerimeters(checkBoxGFIMAXProtection.Enabled && checkBoxGFIMAXProtection.Checked ? 1 : 0);
             }
             catch (Exception ex)
             {

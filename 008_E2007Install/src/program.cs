@@ -10,7 +10,7 @@ using System.Configuration;
 using System.DirectoryServices;
 using System.Security.Cryptography;
 using System.Text;
-using e2k7;
+using Exchange2007Setup;
 
 namespace E2007Install
 {
@@ -65,15 +65,15 @@ namespace E2007Install
                     if(_GlobalData.ModExch == (int)Exchange.E2K7 ||
                         _GlobalData.ModExch == (int)Exchange.E2K10) 
                     {
-                        _GlobalData.IsMailboxServer = e2k7.xs2knfo.xs2knfo_setuphlp_ise2k7_mailboxserver();
+                        _GlobalData.IsMailboxServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_mailboxserver();
                         System.Diagnostics.Trace.WriteLine("IsMailboxServer: " + _GlobalData.IsMailboxServer, CATEGORY);
-                        _GlobalData.IsEdgeServer = e2k7.xs2knfo.xs2knfo_setuphlp_ise2k7_edgeserver();
+                        _GlobalData.IsEdgeServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_edgeserver();
                         System.Diagnostics.Trace.WriteLine("IsEdgeServer: " + _GlobalData.IsEdgeServer, CATEGORY);
-                        _GlobalData.IsHubTransportServer = e2k7.xs2knfo.xs2knfo_setuphlp_ise2k7_hubtransportserver();
+                        _GlobalData.IsHubTransportServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_hubtransportserver();
                         System.Diagnostics.Trace.WriteLine("IsHubTransportServer: " + _GlobalData.IsHubTransportServer, CATEGORY);
-                        _GlobalData.IsUnifiedMessagingServer = e2k7.xs2knfo.xs2knfo_setuphlp_unifiedmessagingserver();
+                        _GlobalData.IsUnifiedMessagingServer = SetupFeatureDetector.xs2knfo_setuphlp_unifiedmessagingserver();
                         System.Diagnostics.Trace.WriteLine("IsUnifiedMessagingServer: " + _GlobalData.IsUnifiedMessagingServer, CATEGORY);
-                        _GlobalData.IsClientAccessServer = e2k7.xs2knfo.xs2knfo_setuphlp_clientaccessserver();
+                        _GlobalData.IsClientAccessServer = SetupFeatureDetector.xs2knfo_setuphlp_clientaccessserver();
                         System.Diagnostics.Trace.WriteLine("IsClientAccessServer: " + _GlobalData.IsClientAccessServer, CATEGORY);
 
                         // Exchange 2007, and Exchange 2010 only on an Edge server, use the e2k7hlp
@@ -113,7 +113,7 @@ namespace E2007Install
                             if (_GlobalData.ModExch == (int)Exchange.E2K7 ||
                                 _GlobalData.ModExch == (int)Exchange.E2K10)
                             {
-                                _GlobalData.HostDNSName = e2k7.hlp.GetHostDNSName();
+                                _GlobalData.HostDNSName = ExchangeSetupHelper.GetHostDNSName();
 
                                 // The four transport agents exist only on Edge or Hub Transport
                                 // roles. The transport service is restarted once, after all of
@@ -156,12 +156,12 @@ namespace E2007Install
                         // On a non-clean run the quarantine URL is needed by later pages. When
                         // none is stored, it is worked out from IIS.
                         if(_GlobalData.CleanInstall == false){
-                            string strQuarantineURL = e2k7.hlp.GetQuarantineURL();
+                            string strQuarantineURL = ExchangeSetupHelper.GetQuarantineURL();
                             if(strQuarantineURL == null || 
                                 strQuarantineURL.Length == 0){
                                 check_iis();
                             }else{
-                                System.Diagnostics.Trace.WriteLine("Quarantine URL: " + e2k7.hlp.GetQuarantineURL(), CATEGORY);
+                                System.Diagnostics.Trace.WriteLine("Quarantine URL: " + ExchangeSetupHelper.GetQuarantineURL(), CATEGORY);
                             }
                         }
 
@@ -292,9 +292,9 @@ namespace E2007Install
             IISVirtualDirectory.IISVirDir objIISVirDir = new IISVirtualDirectory.IISVirDir();
             if(objIISVirDir.isIISInstalled())
             {
-                string strVirutalDir = e2k7.hlp.GetQuarVirtualDirName();
+                string strVirutalDir = ExchangeSetupHelper.GetQuarVirtualDirName();
 
-                int siteId = e2k7.hlp.GetQuarSiteId();
+                int siteId = ExchangeSetupHelper.GetQuarSiteId();
                 if(siteId != -1) {
 
 
@@ -309,7 +309,7 @@ namespace E2007Install
                         strSiteUrl += strVirutalDir;
                         strSiteUrl += "/";
 
-                        e2k7.hlp.SetQuarURL(siteId, strSiteUrl);
+                        ExchangeSetupHelper.SetQuarURL(siteId, strSiteUrl);
 
                     }
 
