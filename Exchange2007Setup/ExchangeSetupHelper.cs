@@ -23,14 +23,14 @@ namespace Exchange2007Setup
 			
 			try
 			{
-                System.Collections.ArrayList t = new System.Collections.ArrayList();
+                ArrayList domains = new ArrayList();
         		
 				SelraNix.ML.MECS.IConfiguration c = 	SelraNix.ML.MECS.Configuration.CreateInstance();
 				foreach (string domain in sc.Keys)
 				{
-					t.Add(domain);
+					domains.Add(domain);
 				}
-				c.SetLocalDomains(t);
+				c.SetLocalDomains(domains);
 				c.WriteRefresh();
 
 			}
@@ -51,23 +51,19 @@ namespace Exchange2007Setup
 		{
 			try
 			{
-				StringDictionary t = new StringDictionary();
+				StringDictionary domains = new StringDictionary();
 				SelraNix.ML.MECS.IConfiguration c = SelraNix.ML.MECS.Configuration.CreateInstance();
 				
-				ArrayList a = c.GetLocalDomains();
-
-				
-				foreach ( System.Object obj in a)
-					t[(String)obj] = "";
+				foreach ( string domain in c.GetLocalDomains())
+					domains[domain] = "";
 
 
-				return(t);
+				return(domains);
 				
 			}
 			catch (Exception ex)
 			{
-				// The trace text reads SetAcceptedDomain even though this is the getter.
-				Trace.WriteLine("error: SetAcceptedDomain exception: "  + ex.Message,CATEGORY);
+				Trace.WriteLine("error: GetAcceptedDomain exception: "  + ex.Message,CATEGORY);
 				return(new StringDictionary());
 			}
 		}
@@ -106,14 +102,14 @@ namespace Exchange2007Setup
                 strDomainList += (string)arr[i];
             }
                     
-            IntPtr pDomainList = System.IntPtr.Zero; 
+            IntPtr pIPAddresses = IntPtr.Zero; 
 
             Trace.WriteLine("ResolvePerimeterIPs: checking domains: " + strDomainList, CATEGORY);
 
             int iCount = 0;
-            // The native call allocates a BSTR into pDomainList and sets the two perimeter flags,
+            // The native call allocates a BSTR into pIPAddresses and sets the two perimeter flags,
             // so it overwrites the defaults set above.
-            int dw = Exchange2007Setup.PerimRes.GetMXRecordsList(strDomainList, out iCount, ref pDomainList,
+            int dw = PerimRes.GetMXRecordsList(strDomainList, out iCount, ref pIPAddresses,
                                                     out bLocalHostIsPerimeter, out bMultiplePerimeterServers);
             // The list is read only when the call returns zero and reports at least one address.
             // On any other result iplist is left as it was, and a BSTR handed back is not freed
@@ -123,14 +119,12 @@ namespace Exchange2007Setup
                 string strList;
                 // The string is copied into managed memory before FreeBSTR, because the native
                 // buffer cannot be read after it is released.
-                strList = Marshal.PtrToStringBSTR(pDomainList);
+                strList = Marshal.PtrToStringBSTR(pIPAddresses);
                 Trace.WriteLine("ResolvePerimeterIPs: Perimeter IP list: " + strList, CATEGORY);
-                Marshal.FreeBSTR(pDomainList);
-                string sz = ",";
-                char[] separator = sz.ToCharArray(); 
+                Marshal.FreeBSTR(pIPAddresses);
                 // Split keeps empty entries, so a trailing or doubled comma in the native list
                 // adds an empty string to iplist.
-                string[] words = strList.Split(separator);
+                string[] words = strList.Split(',');
                 foreach (string w in words)
                 {
                     // Addresses are appended, not replaced, so repeat calls with the same list add
@@ -154,12 +148,12 @@ namespace Exchange2007Setup
 			{
 				SelraNix.ML.MECS.IConfiguration c = 	SelraNix.ML.MECS.Configuration.CreateInstance();
 
-				ArrayList t = new ArrayList();
+				ArrayList ips = new ArrayList();
   
-				foreach ( string t2 in iplist.Keys)
-					t.Add(t2);
+				foreach ( string ip in iplist.Keys)
+					ips.Add(ip);
 				
-				c.SetPerimeterIPsList(t);
+				c.SetPerimeterIPsList(ips);
 				c.WriteRefresh(); 
 
 			}
@@ -182,14 +176,12 @@ namespace Exchange2007Setup
 			try
 			{
 				SelraNix.ML.MECS.IConfiguration c = 	SelraNix.ML.MECS.Configuration.CreateInstance();
-				StringDictionary  t = new StringDictionary();
+				StringDictionary  ips = new StringDictionary();
 
-				ArrayList t2 = c.GetPerimeterIPsList();
-  
-				foreach ( System.Object t3 in t2)
-					t.Add((string)t3,"");
+				foreach ( string ip in c.GetPerimeterIPsList())
+					ips.Add(ip,"");
 				
-				return(t);
+				return(ips);
 			}
 			catch (Exception ex)
 			{
@@ -250,14 +242,14 @@ namespace Exchange2007Setup
          /// <summary>
          /// Returns false on any exception, as SetSMTPPickupFolder does.
          /// </summary>
-         public static bool SetSMTPReplayFolder(string pickupfolder)
+         public static bool SetSMTPReplayFolder(string replayfolder)
         {
             bool fReturn = false;
             try
             {
                 SelraNix.ML.MECS.IConfiguration c = SelraNix.ML.MECS.Configuration.CreateInstance();
 
-                c.SetSMTPReplayFolder(pickupfolder);
+                c.SetSMTPReplayFolder(replayfolder);
 
                 c.WriteRefresh();
                 fReturn = true;
