@@ -88,7 +88,7 @@ namespace BackEnd.Tests
 				raw[ "subject" ] = "Forwarded";
 				raw[ "Old-Message-ID" ] = "<1@x.example>";
 				raw[ "Message-ID" ] = "";
-				MEC.NotificationServices.MessageEnvelope envelope = new MEC.NotificationServices.MessageEnvelope { Sender = "a@x.example" };
+				MessageEnvelope envelope = new MessageEnvelope { Sender = "a@x.example" };
 				envelope.AddRecipient( "fwd@z.example" );
 				raw.Submit( envelope );
 			}

@@ -96,7 +96,7 @@ namespace SelraNix.ML.QAS.Plugins
 			{
 				// Flags are reset before anything else, so the host sees Clear even when an
 				// exception makes this method return false.
-				flags = PluginFlags.Clear;
+				flags = PluginFlags.PLUGIN_NONE;
 
 				string sMesID = Convert.ToString(item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_MESSAGE_ID]);
 

@@ -154,7 +154,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// </summary>
         internal bool DoProcessItem(Item item, out PluginFlags flags)
         {
-            flags = PluginFlags.IPF_NONE;
+            flags = PluginFlags.PLUGIN_NONE;
             bool trace_divider = true;          //on by default
             bool executed = false;
 

@@ -30,7 +30,7 @@ namespace SelraNix.ML.QAS.Plugins
 	/// </summary>
 	public sealed class SaveToDiskPlugin: IPlugin
 	{
-		private readonly int ACTIONID = MEC.ItemSchema.MES_ACTION_SAVE_TO_FOLDER;
+		private readonly int ACTIONID = ItemSchema.MES_ACTION_SAVE_TO_FOLDER;
 		private const int MAX_PATH = 260;
 		private const string CATEGORY = "QAS.SaveToDisk";
 		private const string DIVIDER = "==========================================================================";
@@ -90,10 +90,10 @@ namespace SelraNix.ML.QAS.Plugins
 			{
 				// The output flags are always reset to zero, even when neither action applies or
 				// an exception is caught below.
-				flags=(PluginFlags)0;
+				flags=PluginFlags.PLUGIN_NONE;
 				bool ShouldContinue=true;
-				string msgid=Convert.ToString(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_MESSAGE_ID]);
-				int lActions=Convert.ToInt32(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION]);
+				string msgid=Convert.ToString(item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_MESSAGE_ID]);
+				int lActions=Convert.ToInt32(item.Properties[ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION]);
 				int lGlbActions;
 				bool doGlobal;
 				SaveToDiskInfoClass SDI;
@@ -117,16 +117,16 @@ namespace SelraNix.ML.QAS.Plugins
 							// are set. If ACTIONID ever spans several bits, this still clears
 							// exactly those bits, because all of them were checked to be present.
 							lActions-=ACTIONID;
-							item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION]=lActions;
+							item.Properties[ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION]=lActions;
 						}
 					}
 				}
-				doGlobal=Convert.ToBoolean(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_TRIGGER_GLOBAL_ACTION]);
+				doGlobal=Convert.ToBoolean(item.Properties[ItemSchema.MES_ACTIONS_PROP_TRIGGER_GLOBAL_ACTION]);
 				// The global action is only considered when the trigger property converts to true.
 				// A missing property converts to false here, so processing ends successfully
 				// without checking the global bitmask.
 				if (!doGlobal) return true;
-				lGlbActions=Convert.ToInt32(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION]);
+				lGlbActions=Convert.ToInt32(item.Properties[ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION]);
 				if ((lGlbActions & ACTIONID)==ACTIONID)
 				{
 					if (ShouldContinue) Trace.WriteLine(DIVIDER, CATEGORY);
@@ -143,7 +143,7 @@ namespace SelraNix.ML.QAS.Plugins
 							// failed save leaves the bit set, so the action stays pending on the
 							// item.
 							lGlbActions-=ACTIONID;
-							item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION]=lGlbActions;
+							item.Properties[ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION]=lGlbActions;
 						}
 					}
 				}
@@ -171,13 +171,13 @@ namespace SelraNix.ML.QAS.Plugins
 				SaveToDiskInfoClass SDI = new SaveToDiskInfoClass();
 				//Get filename and folder
 				Trace.WriteLine("Getting filename and folder...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_MOVE2FOLDER_PROP_FOLDER]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_MOVE2FOLDER_PROP_FOLDER]==null)
 				{
 					Trace.WriteLine("ERROR: MES_ACTIONS_MOVE2FOLDER_PROP_FOLDER="+
 						"null", CATEGORY);
 					return null;
 				}
-				string fullpath=Convert.ToString(item.Properties[MEC.ItemSchema.MES_ACTIONS_MOVE2FOLDER_PROP_FOLDER]).Trim();
+				string fullpath=Convert.ToString(item.Properties[ItemSchema.MES_ACTIONS_MOVE2FOLDER_PROP_FOLDER]).Trim();
 				if (fullpath.Length==0)
 				{
 					Trace.WriteLine("ERROR: MES_ACTIONS_MOVE2FOLDER_PROP_FOLDER is empty", CATEGORY);
@@ -198,33 +198,33 @@ namespace SelraNix.ML.QAS.Plugins
 				string sText="";
 				//Get raw data full path
 				Trace.WriteLine("Getting raw data filename...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.PROPID_ItemRawDataFile]==null)
+				if (item.Properties[ItemSchema.PROPID_ItemRawDataFile]==null)
 				{
 					Trace.WriteLine("ERROR: Raw data filename not found!", CATEGORY);
 					return null;
 				}
-				sText=item.Properties[MEC.ItemSchema.PROPID_ItemRawDataFile].ToString();
+				sText=item.Properties[ItemSchema.PROPID_ItemRawDataFile].ToString();
 				Trace.WriteLine("Raw filename = <"+sText+">", CATEGORY);
 				// The raw data file name is resolved against the middle queue folder, not against
 				// the item's own location.
 				SDI.RawDataFullPath=m_sMiddleQueue+sText;
 				//Get subject
 				Trace.WriteLine("Getting subject...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]==null)
 				{
 					Trace.WriteLine("ERROR: Subject not found!", CATEGORY);
 					return null;
 				}
-				SDI.Subject=Convert.ToString(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]);
+				SDI.Subject=Convert.ToString(item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]);
 				Trace.WriteLine("Subject: "+SDI.Subject, CATEGORY);
 				//Get sender
 				Trace.WriteLine("Getting sender...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER]==null)
 				{
 					Trace.WriteLine("ERROR: Sender not found!", CATEGORY);
 					return null;
 				}
-				Array SendersList=(Array)item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER];
+				Array SendersList=(Array)item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER];
 				// Each element is cast to string, so a non-string entry throws and the whole
 				// lookup returns null. Every entry that contains '@' is appended with no separator
 				// between them.
@@ -233,12 +233,12 @@ namespace SelraNix.ML.QAS.Plugins
 				Trace.WriteLine("Sender = <"+SDI.Sender+">", CATEGORY);
 				//Get recipients
 				Trace.WriteLine("Getting the recipients list...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST]==null)
 				{
 					Trace.WriteLine("ERROR: Recipients not found!", CATEGORY);
 					return null;
 				}
-				SDI.Recipients=(Array)item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
+				SDI.Recipients=(Array)item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
 				Trace.WriteLine("MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST found.", CATEGORY);
 				return SDI;
 			}
@@ -263,13 +263,13 @@ namespace SelraNix.ML.QAS.Plugins
 				SaveToDiskInfoClass SDI = new SaveToDiskInfoClass();
 				//Get filename and folder
 				Trace.WriteLine("Getting filename & folder from the global action details...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER]==null)
 				{
 					Trace.WriteLine("ERROR: MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER="+
 						"null", CATEGORY);
 					return null;
 				}
-				string fullpath=Convert.ToString(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER]).Trim();
+				string fullpath=Convert.ToString(item.Properties[ItemSchema.MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER]).Trim();
 				if (fullpath.Length==0)
 				{
 					Trace.WriteLine("ERROR: MES_ACTIONS_PROP_GLOBAL_ACTION_MOVE_FOLDER is empty", CATEGORY);
@@ -287,42 +287,42 @@ namespace SelraNix.ML.QAS.Plugins
 				string sText="";
 				//Get raw data full path
 				Trace.WriteLine("Getting raw data filename...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.PROPID_ItemRawDataFile]==null)
+				if (item.Properties[ItemSchema.PROPID_ItemRawDataFile]==null)
 				{
 					Trace.WriteLine("ERROR: Raw data filename not found!", CATEGORY);
 					return null;
 				}
-				sText=item.Properties[MEC.ItemSchema.PROPID_ItemRawDataFile].ToString();
+				sText=item.Properties[ItemSchema.PROPID_ItemRawDataFile].ToString();
 				Trace.WriteLine("Raw filename = <"+sText+">", CATEGORY);
 				SDI.RawDataFullPath=m_sMiddleQueue+sText;
 				//Get subject
 				Trace.WriteLine("Getting subject...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]==null)
 				{
 					Trace.WriteLine("ERROR: Subject not found!", CATEGORY);
 					return null;
 				}
-				SDI.Subject=Convert.ToString(item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]);
+				SDI.Subject=Convert.ToString(item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SUBJECT]);
 				Trace.WriteLine("Subject: "+SDI.Subject, CATEGORY);
 				//Get sender
 				Trace.WriteLine("Getting sender...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER]==null)
 				{
 					Trace.WriteLine("ERROR: Sender not found!", CATEGORY);
 					return null;
 				}
-				Array SendersList=(Array)item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER];
+				Array SendersList=(Array)item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_SENDER];
 				foreach (string sender in SendersList)
 					if (sender.IndexOf('@')>-1) SDI.Sender+=sender.Trim();
 				Trace.WriteLine("Sender = <"+SDI.Sender+">", CATEGORY);
 				//Get recipients
 				Trace.WriteLine("Getting the recipients list...", CATEGORY);
-				if (item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST]==null)
+				if (item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST]==null)
 				{
 					Trace.WriteLine("ERROR: Recipients not found!", CATEGORY);
 					return null;
 				}
-				SDI.Recipients=(Array)item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
+				SDI.Recipients=(Array)item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
 				Trace.WriteLine("MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST found.", CATEGORY);
 				return SDI;
 			}

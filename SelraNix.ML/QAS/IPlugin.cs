@@ -16,8 +16,6 @@ namespace SelraNix.ML.QAS
 	[Flags]
 	public enum PluginFlags
 	{
-		Clear					= 0,
-		IPF_NONE				= 0,
 		PLUGIN_NONE				= 0,
 		DOESNT_NEED_RAW_DATA	= 0x1
 	}

@@ -1,16 +1,8 @@
 using System;
+using SelraNix.ML.NS;
 
 namespace MEC.NotificationServices
 {
-	[Serializable]
-	public class MessageEnvelope : SelraNix.ML.NS.MessageEnvelope
-	{
-	}
-
-	public abstract class MessagingSubsystem : SelraNix.ML.NS.MessagingSubsystem
-	{
-	}
-
 	/// <summary>
 	/// The notification service, as remote clients reach it.
 	/// </summary>

@@ -8,6 +8,7 @@ using System.IO;
 
 using MEC;
 using MEC.NotificationServices;
+using SelraNix.ML.NS;
 using SelraNix.ML.MECS;
 using SelraNix.ML.Helpers;
 namespace SelraNix.ML.QAS.Plugins

@@ -65,7 +65,7 @@ namespace ML.Svc
 
 			foreach( IPlugin plugin in m_plugins )
 			{
-				PluginFlags flags = PluginFlags.Clear;
+				PluginFlags flags = PluginFlags.PLUGIN_NONE;
 				try
 				{
 					if( !plugin.ProcessItem( item, new Hashtable(), ref flags ) )

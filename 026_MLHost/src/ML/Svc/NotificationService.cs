@@ -34,12 +34,7 @@ namespace ML.Svc
 			return null;
 		}
 
-		public override SelraNix.ML.NS.MessagingSubsystem GetMessaging()
-		{
-			return new Messaging( this );
-		}
-
-		MEC.NotificationServices.MessagingSubsystem MEC.NotificationServices.INotificationServices.GetMessaging()
+		public override MessagingSubsystem GetMessaging()
 		{
 			return new Messaging( this );
 		}
@@ -78,7 +73,7 @@ namespace ML.Svc
 			}
 		}
 
-		private class Messaging : MEC.NotificationServices.MessagingSubsystem
+		private class Messaging : MessagingSubsystem
 		{
 			private readonly NotificationService m_service;
 			private readonly Dictionary<int, MemoryStream> m_raw = new Dictionary<int, MemoryStream>();

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using ESE;
 using MEC;
 using MEC.NotificationServices;
+using SelraNix.ML.NS;
 using System.Text;
 using System.IO;
 
