@@ -94,7 +94,7 @@ namespace SelraNix.ML.QAS.Plugins
 		{
 			try
 			{
-				// Flags are reset before anything else, so the host sees Clear even when an
+				// Flags are reset before anything else, so the host sees PLUGIN_NONE even when an
 				// exception makes this method return false.
 				flags = PluginFlags.PLUGIN_NONE;
 
@@ -162,7 +162,7 @@ namespace SelraNix.ML.QAS.Plugins
 						if (sTmp.Length > 0 && sTmp.IndexOf('@') != -1)
 						{
 							// The first address is the sender the notice goes to.
-							ndr.Sender += sTmp;
+							ndr.Sender = sTmp;
 							break;
 						}
 					}
@@ -177,10 +177,10 @@ namespace SelraNix.ML.QAS.Plugins
 					return null;
 				}
 				
-				Array aReceipients = (Array)item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
+				Array aRecipients = (Array)item.Properties[ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
 				int count = 0;
 				sTmp = "";
-				foreach (string sAddress in aReceipients)
+				foreach (string sAddress in aRecipients)
 				{
 					if (sAddress != null)
 					{
@@ -316,7 +316,6 @@ namespace SelraNix.ML.QAS.Plugins
 				foreach (string sMimeRecipient in ndr.Recipients)
 				{
 					// Create an attachment name
-					sFileName = "";
 					// The counter is shared by every call on this instance, so the lock keeps
 					// attachment names unique when items are processed concurrently. The name is
 					// padded to at least five digits: 1 gives "ATT00001.dat", and 123456 gives
@@ -336,7 +335,6 @@ namespace SelraNix.ML.QAS.Plugins
 					{
 						// Create delivery-status message
 						Trace.WriteLine("Creating delivery-status report...", CATEGORY);
-						buff = null;
 						buff = CreateDeliveryStatusAttachment(sMimeRecipient, ndr.MachineName);
 						if (buff == null)
 						{
@@ -360,7 +358,6 @@ namespace SelraNix.ML.QAS.Plugins
 						try
 						{
 							buffFile = new FileStream(ndr.RawDataFullPath,FileMode.Open);
-							buff = null;
 							// Convert.ToInt32 throws on files over int.MaxValue bytes. The outer
 							// catch turns that into false.
 							buff = ReadFully(buffFile, Convert.ToInt32(buffFile.Length));
@@ -516,9 +513,7 @@ namespace SelraNix.ML.QAS.Plugins
 				sb.AppendFormat("X-Supplementary-Info: {0}\r\n", sMachineName);
 				sb.AppendFormat("X-Display-Name: {0}\r\n\r\n", sRecipient);
 				// The report is UTF-8 encoded, so non-ASCII addresses become multibyte sequences.
-				byte [] data = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
-
-				return data;
+				return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
 			}
 			catch (Exception ex)
 			{
