@@ -195,13 +195,13 @@ namespace SelraNix.ML.Quar
                 // default naming context.
                 m_sdDomains.Clear();
 
-                String sFilterEmails = "LDAP://{0}/rootDSE";
+                String sRootDSEPath = "LDAP://{0}/rootDSE";
                 foreach (Domain domain in domainCollection)
                 {
-                    String sDomainPath = String.Format(sFilterEmails, domain.Name);
+                    String sDomainPath = String.Format(sRootDSEPath, domain.Name);
                     using (DirectoryEntry dsRootDSE = new DirectoryEntry(sDomainPath))
                     {
-                        sDomainPath = "LDAP://" + dsRootDSE.Properties[("defaultNamingContext")].Value;
+                        sDomainPath = "LDAP://" + dsRootDSE.Properties["defaultNamingContext"].Value;
                         Trace.WriteLine("Found domain: "+domain.Name+","+sDomainPath, CATEGORY);
                         m_sdDomains.Add(domain.Name, sDomainPath);
                     }
@@ -227,7 +227,6 @@ namespace SelraNix.ML.Quar
         {
             try
             {
-                string sMail = string.Empty;
                 string sPrimaryEmail = string.Empty;
                 string sProxyEmail = string.Empty;
 
@@ -235,7 +234,7 @@ namespace SelraNix.ML.Quar
 
                 foreach (System.Collections.DictionaryEntry entry in m_sdDomains)
                 {
-                    sDomainName = (string)Convert.ToString(entry.Value);
+                    sDomainName = Convert.ToString(entry.Value);
 
                     Trace.WriteLine("GetADUsers:Querying " + sDomainName, CATEGORY);
 
@@ -298,8 +297,6 @@ namespace SelraNix.ML.Quar
                 // Errors are only traced, so the cache may be left partly filled.
                 Trace.WriteLine("ERROR:[GetADUsers] "+e.Message, CATEGORY);
             }
-
-            return;
         }
 
         private Dictionary<string, List<UserIdEmail>> CheckUsersAndAggregate(Dictionary<string, string> dictRecp)
@@ -327,7 +324,6 @@ namespace SelraNix.ML.Quar
                                 {
                                     lstUser = dictQuarUsers[sPrimaryEmail];
                                     lstUser.Add(new UserIdEmail(keyvalue.Key, keyvalue.Value));
-                                    dictQuarUsers[sPrimaryEmail] = lstUser;
                                 }
                                 else
                                 {

@@ -10,7 +10,6 @@ namespace SelraNix.ML.Quar
 	using System.Text;
 	using System.Threading;
 
-	using SelraNix.Range;
 	using global::ML.Svc;
 	using SelraNix.ML.Helpers;
 	using SelraNix.ML.MECS;
@@ -411,13 +410,13 @@ namespace SelraNix.ML.Quar
 				// The remote proxy is created once and reused for the life of the plugin.
 				// Activator.GetObject does not contact the server, so a bad URL only fails on the
 				// first real call.
-				if( (Object)m_quar == null )
+				if( m_quar == null )
 				{
 					Trace.WriteLine("Obtaining IQuar object...", CATEGORY);
 
 					m_quar = (IQuar) Activator.GetObject(typeof(IQuar), m_sQuarUrl);
 
-					if ((Object)m_quar == null)
+					if (m_quar == null)
 					{
 						Trace.WriteLine("ERROR: IQuar object is NULL", CATEGORY);
 						return false;
