@@ -304,7 +304,7 @@ public partial class _default : System.Web.UI.Page
             Session["FILTERS_RECPS_WITH_EMAIL"] = filters_recps_with_email;
             if (filters_others.Count > 0)
             {
-                Session["FILTERS_OTHERS"] = (filters_others.ToArray()); //set in the Session
+                Session["FILTERS_OTHERS"] = filters_others.ToArray(); //set in the Session
                 FileLog("_default:Storing [FILTERS_OTHERS] array in session");
             }
             else
@@ -636,19 +636,19 @@ public partial class _default : System.Web.UI.Page
                 }
 
                 FileLog("_default:Casting IQuarInfo obj...");
-                IQuarInfo m_qi = (IQuarInfo)obj;
+                IQuarInfo qi = (IQuarInfo)obj;
 
                 FileLog("_default:GetNumberItems()");
-                lblEmailsValue.Text = Convert.ToString(m_qi.GetNumberItems());
+                lblEmailsValue.Text = Convert.ToString(qi.GetNumberItems());
                 FileLog("_default:GetRetentionDays()");
                 lblPeriodValue.Text = String.Format("{0} {1}",
-                    m_qi.GetRetentionDays(), this.StringsProvider1.GetString(this, "Days"));
+                    qi.GetRetentionDays(), this.StringsProvider1.GetString(this, "Days"));
                 FileLog("_default:GetDBSize()");
                 lblStoreValue.Text = String.Format(this.StringsProvider1.GetString(this, "MBFormat"),
-                    m_qi.GetDBSize());
+                    qi.GetDBSize());
                 FileLog("_default:GetDriveFreeSpace()");
                 lblFreeSpaceValue.Text = String.Format(this.StringsProvider1.GetString(this, "MBFormat"),
-                    m_qi.GetDriveFreeSpace());
+                    qi.GetDriveFreeSpace());
                 FileLog("_default:Quar info obtained");
             }
         }

@@ -65,7 +65,7 @@ public class itemcontents : System.Web.UI.Page
                 // we need to have the full size of the stream in hand,
                 // in order to be able to re-scrub the stream at given positions in case 
                 // scrubber state isn't correctly preserved.
-                m_lFullSize = (long)streamBytes.LongLength;
+                m_lFullSize = streamBytes.LongLength;
                 m_fileBytes = new byte[m_lFullSize];
                 streamBytes.CopyTo(m_fileBytes, 0);
 

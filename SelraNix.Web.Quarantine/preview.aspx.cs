@@ -76,8 +76,6 @@ public partial class preview : System.Web.UI.Page
                     separator = ";";
                 }
                 Environment.SetEnvironmentVariable("PATH", envPath + separator + m_sMimeComDLLPath);
-
-                envPath = Environment.GetEnvironmentVariable("PATH");
             }
 
 
@@ -430,7 +428,7 @@ public partial class preview : System.Web.UI.Page
             IMimeMessage rtfMessageItem = MimeLibrary.CreateMimeMessage(ptrLicenceItem);
 
             rtfMessageItem.Load(istreamItem);
-            IMimeEntity rtfPartItem = (IMimeEntity)(object)rtfMessageItem;
+            IMimeEntity rtfPartItem = (IMimeEntity)rtfMessageItem;
 
             FileLog("preview:MIME message is loaded successfully");
 
@@ -514,8 +512,7 @@ public partial class preview : System.Web.UI.Page
                     object streamObj = mimeEntity.GetData();
                     if (streamObj != null)
                     {
-                        StreamOnIStream stm = new StreamOnIStream((IStream)streamObj);
-                        m_bodyStream = stm;
+                        m_bodyStream = new StreamOnIStream((IStream)streamObj);
                     }
 
                     m_sCharset = mimeEntity.Charset;

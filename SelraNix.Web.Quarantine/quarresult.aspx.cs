@@ -187,7 +187,7 @@ public partial class QuarResult : System.Web.UI.Page
             //Used for RecipientASP (to preserve on postback): It will hold the recipients with valid email
             if(Session["FILTERS_RECPS_WITH_EMAIL"]!=null)
             {
-                filtersRecpsWithEmail = (Filter[])(Session["FILTERS_RECPS_WITH_EMAIL"]);
+                filtersRecpsWithEmail = (Filter[])Session["FILTERS_RECPS_WITH_EMAIL"];
                 // Copies each recipient filter with Value reused as both values, so the filters
                 // sent to the snapshot carry only the address. The originals, with their display
                 // text in Value2, are kept for the criteria labels.
@@ -382,7 +382,7 @@ public partial class QuarResult : System.Web.UI.Page
                 }
             }
 
-            if (bFiltersRecip && bSender != false)
+            if (bFiltersRecip && bSender)
             {
                 rows[1] = string.Format(tableRowFormat, StringsProvider1.GetString(this, "SenderRecp"), HttpUtility.HtmlEncode(sSenderRecps));
             }

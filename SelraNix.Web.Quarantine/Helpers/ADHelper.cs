@@ -10,6 +10,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.Linq;
+using System.Security.Claims;
 
 
 namespace SelraNix.Web.Quarantine.Helpers
@@ -327,7 +329,7 @@ namespace SelraNix.Web.Quarantine.Helpers
 			bool bRet;
 			try
 			{
-				foreach (IdentityReference ir in System.Linq.Enumerable.Select(((System.Security.Claims.ClaimsIdentity)HttpContext.Current.User.Identity).FindAll(System.Security.Claims.ClaimTypes.Role), c => new NTAccount(c.Value)))
+				foreach (IdentityReference ir in ((ClaimsIdentity)HttpContext.Current.User.Identity).FindAll(ClaimTypes.Role).Select(c => new NTAccount(c.Value)))
 				{
 					IdentityReference ntAcct = ir.Translate(typeof(NTAccount));
 					m_lstUserGroups.Add(ntAcct.Value);
