@@ -72,15 +72,15 @@ namespace Dashboard
 		/// Stays true until the first P2E poll succeeds. While it is true, both log views scroll to
 		/// their last row even with auto-scroll off.
 		/// </summary>
-		private bool start = true;
+		private bool firstP2EPoll = true;
 		/// <summary>
 		/// Forces the first MTA poll to fetch every item instead of only the latest ones.
 		/// </summary>
-		private bool start2 = true;
+		private bool firstMTAPoll = true;
 		/// <summary>
 		/// UpdateP2E receives true only on the first call.
 		/// </summary>
-		private bool start_p2e = true;
+		private bool firstP2ERequest = true;
 
 		/// <summary>
 		/// ListViewSortIcon uses this to move the sort arrow from the old column; -1 means no
@@ -679,13 +679,13 @@ namespace Dashboard
 					mtaTempLogEntries = new ArrayList();
 
 					// A full fetch replaces the entry list, so the view is rebuilt from row 0.
-					if ((_checkall) || (start2))
+					if ((_checkall) || (firstMTAPoll))
 					{
 						mtaLogEntries = new List<MTALogEntry>();
 						//get all items for MTA log
 						mtaTempLogEntries = m_PluginConnection.UpdateMTAAllItems();
  
-						start2 = false;
+						firstMTAPoll = false;
 						_listViewStart = 0;
 						// Cleared before the check below, so a full reload keeps its batch.
 						managedAttendantRestarted = false;
@@ -762,9 +762,9 @@ namespace Dashboard
                         InvokeForUI(uiDelegateInt, new object[] { _listViewStart });
                     }
 
-					// The start flag keeps the view scrolling to the bottom until the first P2E
+					// firstP2EPoll keeps the view scrolling to the bottom until the first P2E
 					// poll succeeds.
-					if ((autoScrollToolStripMenuItem.Checked) || (start))
+					if ((autoScrollToolStripMenuItem.Checked) || (firstP2EPoll))
 					{
 						GenericUIDelegate uiDelegate =  new GenericUIDelegate(UpdateMTALogUIIndex);   
 						InvokeForUI( uiDelegate);   
@@ -841,7 +841,7 @@ namespace Dashboard
 			// whose text has not changed keeps its earlier result.
 			for (int i = pointer; i < mtaLogEntries.Count; i++)
 			{
-				MTALogEntry _mtaLogEntry = (MTALogEntry)mtaLogEntries[i];
+				MTALogEntry _mtaLogEntry = mtaLogEntries[i];
 
 				// When no filter changed and no new entries arrived, nothing is re-evaluated.
 				if ((!allFiltersMatch) || (updated))
@@ -854,8 +854,7 @@ namespace Dashboard
 						// An empty box matches every entry.
 						if (txtBoxSubject.Text.Length > 0)
 						{
-							int startindex = -1;
-							startindex = _mtaLogEntry.Subject.IndexOf(txtBoxSubject.Text, StringComparison.CurrentCultureIgnoreCase);
+							int startindex = _mtaLogEntry.Subject.IndexOf(txtBoxSubject.Text, StringComparison.CurrentCultureIgnoreCase);
 							if (startindex > -1) _mtaLogEntry.SearchableSubject = true;
 							else _mtaLogEntry.SearchableSubject = false;
 						}
@@ -872,8 +871,7 @@ namespace Dashboard
 					{
 						if (txtBoxSender.Text.Length > 0)
 						{
-							int startindex = -1;
-							startindex = _mtaLogEntry.Sender.IndexOf(txtBoxSender.Text, StringComparison.CurrentCultureIgnoreCase);
+							int startindex = _mtaLogEntry.Sender.IndexOf(txtBoxSender.Text, StringComparison.CurrentCultureIgnoreCase);
 							if (startindex > -1) _mtaLogEntry.SearchableSender = true;
 							else _mtaLogEntry.SearchableSender = false;
 						}
@@ -890,8 +888,7 @@ namespace Dashboard
 					{
 						if (txtBoxMessageId.Text.Length > 0)
 						{
-							int startindex = -1;
-							startindex = _mtaLogEntry.MessageID.IndexOf(txtBoxMessageId.Text, StringComparison.CurrentCultureIgnoreCase);
+							int startindex = _mtaLogEntry.MessageID.IndexOf(txtBoxMessageId.Text, StringComparison.CurrentCultureIgnoreCase);
 							if (startindex > -1) _mtaLogEntry.SearchableMessageId = true;
 							else _mtaLogEntry.SearchableMessageId = false;
 						}
@@ -907,8 +904,7 @@ namespace Dashboard
 					{
 						if (txtBoxRecipient.Text.Length > 0)
 						{
-							int startindex = -1;
-							startindex = _mtaLogEntry.Recipient.IndexOf(txtBoxRecipient.Text, StringComparison.CurrentCultureIgnoreCase);
+							int startindex = _mtaLogEntry.Recipient.IndexOf(txtBoxRecipient.Text, StringComparison.CurrentCultureIgnoreCase);
 							if (startindex > -1) _mtaLogEntry.SearchableRecipient = true;
 							else _mtaLogEntry.SearchableRecipient = false;
 						}
@@ -926,12 +922,12 @@ namespace Dashboard
 			try
 			{
 				//EMAIL FILTER CHANGES
-				bool showdelivered = (MenuItemDeliveredEmail.CheckState == CheckState.Checked) ? true : false;
-				bool showblocked = (MenuItemBlockedEmail.CheckState == CheckState.Checked) ? true : false;
-				bool showwhitelisted = (MenuItemWhitelistedEmail.CheckState == CheckState.Checked) ? true : false;
-				bool showfailed = (MenuItemFailedEmail.CheckState == CheckState.Checked) ? true : false;
-				bool showinbound = (MenuItemInboundEmail.CheckState == CheckState.Checked) ? true : false;
-				bool showoutbound = (MenuItemOutboundEmail.CheckState == CheckState.Checked) ? true : false;
+				bool showdelivered = MenuItemDeliveredEmail.CheckState == CheckState.Checked;
+				bool showblocked = MenuItemBlockedEmail.CheckState == CheckState.Checked;
+				bool showwhitelisted = MenuItemWhitelistedEmail.CheckState == CheckState.Checked;
+				bool showfailed = MenuItemFailedEmail.CheckState == CheckState.Checked;
+				bool showinbound = MenuItemInboundEmail.CheckState == CheckState.Checked;
+				bool showoutbound = MenuItemOutboundEmail.CheckState == CheckState.Checked;
 
 				// A row is built only when the entry's type is exactly one of the four checked
 				// types, its direction is checked, and all four text filters match. If every type
@@ -941,13 +937,13 @@ namespace Dashboard
 				for (int i = pointer; i < mtaLogEntries.Count; i++)
 				{
 					//Get list view item
-					MTALogEntry _mtaLogEntry = (MTALogEntry)mtaLogEntries[i];
+					MTALogEntry _mtaLogEntry = mtaLogEntries[i];
 
 					//Show all filters here
-					if ((_mtaLogEntry.MessageType2 == LogEntryMessageType.Delivered && showdelivered == true) ||
-							(_mtaLogEntry.MessageType2 == LogEntryMessageType.Blocked && showblocked == true) ||
-							(_mtaLogEntry.MessageType2 == LogEntryMessageType.Whitelisted && showwhitelisted == true) ||
-							(_mtaLogEntry.MessageType2 == LogEntryMessageType.Failed && showfailed == true))
+					if ((_mtaLogEntry.MessageType == LogEntryMessageType.Delivered && showdelivered == true) ||
+							(_mtaLogEntry.MessageType == LogEntryMessageType.Blocked && showblocked == true) ||
+							(_mtaLogEntry.MessageType == LogEntryMessageType.Whitelisted && showwhitelisted == true) ||
+							(_mtaLogEntry.MessageType == LogEntryMessageType.Failed && showfailed == true))
 					{
 						if ((_mtaLogEntry.MessageDirection == LogEntryMessageDirection.Inbound && showinbound == true) ||
 								(_mtaLogEntry.MessageDirection == LogEntryMessageDirection.Outbound && showoutbound == true))
@@ -984,8 +980,7 @@ namespace Dashboard
 				switch (tag)
 				{
 					case "ProcessedTime":
-						DateTime _temp = LogEntry.ProcessedTime;
-						value = _temp.ToString();
+						value = LogEntry.ProcessedTime.ToString();
 						break;
 					case "Sender":
 						value = LogEntry.Sender;
@@ -1019,21 +1014,21 @@ namespace Dashboard
 					_mtalogitem = new ListViewItem(value);
 					
 					// mta icon logging
-					if (LogEntry.MessageType2 == LogEntryMessageType.Delivered)
+					if (LogEntry.MessageType == LogEntryMessageType.Delivered)
                     {
                         // Indexes 0 to 3 are the Log_Info, Log_Action, Log_Whitelist and Log_Error
                         // images of imageListMTALogging.
                         _mtalogitem.ImageIndex = 0;
                     }
-                    else if (LogEntry.MessageType2 == LogEntryMessageType.Blocked)
+                    else if (LogEntry.MessageType == LogEntryMessageType.Blocked)
                     {
                         _mtalogitem.ImageIndex = 1;
                     }
-                    else if (LogEntry.MessageType2 == LogEntryMessageType.Whitelisted)
+                    else if (LogEntry.MessageType == LogEntryMessageType.Whitelisted)
                     {
                         _mtalogitem.ImageIndex = 2;
                     }
-                    else if (LogEntry.MessageType2 == LogEntryMessageType.Failed)
+                    else if (LogEntry.MessageType == LogEntryMessageType.Failed)
                     {
                         _mtalogitem.ImageIndex = 3;
                     }
@@ -1050,9 +1045,9 @@ namespace Dashboard
 			try
 			{
 				GetP2ELog();
-				// start is cleared only after a successful read, so a failed first read keeps the
+				// firstP2EPoll is cleared only after a successful read, so a failed first read keeps the
 				// scroll-to-end behaviour for both logs.
-				start = false;
+				firstP2EPoll = false;
 
 			}
 			catch (SocketException soe)
@@ -1077,8 +1072,8 @@ namespace Dashboard
 
 		private void GetP2ELog()
 		{
-			string logentries = m_PluginConnection.UpdateP2E(start_p2e);
-			start_p2e = false;
+			string logentries = m_PluginConnection.UpdateP2E(firstP2ERequest);
+			firstP2ERequest = false;
 
 			string logentry = "";
 			bool changed = false;
@@ -1110,7 +1105,7 @@ namespace Dashboard
 
 			if (changed)
 			{
-				if (autoScrollToolStripMenuItem.Checked || start)
+				if (autoScrollToolStripMenuItem.Checked || firstP2EPoll)
 				{
 					GenericUIDelegate uiDelegate =  new GenericUIDelegate(UpdateP2ELogUIIndex);
 					InvokeForUI( uiDelegate );  
@@ -1322,28 +1317,28 @@ namespace Dashboard
 
 		private void Update_mtaemailfilter_ui_from_setting()
 		{
-			if (((int)mtaemailfilter & (int)LogEntryMessageType.Delivered) == (int)LogEntryMessageType.Delivered)
+			if ((mtaemailfilter & LogEntryMessageType.Delivered) == LogEntryMessageType.Delivered)
 				MenuItemDeliveredEmail.CheckState = CheckState.Checked;
 			else
 				MenuItemDeliveredEmail.CheckState = CheckState.Unchecked;
-			if (((int)mtaemailfilter & (int)LogEntryMessageType.Blocked) == (int)LogEntryMessageType.Blocked)
+			if ((mtaemailfilter & LogEntryMessageType.Blocked) == LogEntryMessageType.Blocked)
 				MenuItemBlockedEmail.CheckState = CheckState.Checked;
 			else
 				MenuItemBlockedEmail.CheckState = CheckState.Unchecked;
-			if (((int)mtaemailfilter & (int)LogEntryMessageType.Whitelisted) == (int)LogEntryMessageType.Whitelisted)
+			if ((mtaemailfilter & LogEntryMessageType.Whitelisted) == LogEntryMessageType.Whitelisted)
 				MenuItemWhitelistedEmail.CheckState = CheckState.Checked;
 			else
 				MenuItemWhitelistedEmail.CheckState = CheckState.Unchecked;
-			if (((int)mtaemailfilter & (int)LogEntryMessageType.Failed) == (int)LogEntryMessageType.Failed)
+			if ((mtaemailfilter & LogEntryMessageType.Failed) == LogEntryMessageType.Failed)
 				MenuItemFailedEmail.CheckState = CheckState.Checked;
 			else
 				MenuItemFailedEmail.CheckState = CheckState.Unchecked;
 			
-			if (((int)mtaemaildirection & (int)LogEntryMessageDirection.Inbound) == (int)LogEntryMessageDirection.Inbound)
+			if ((mtaemaildirection & LogEntryMessageDirection.Inbound) == LogEntryMessageDirection.Inbound)
 				MenuItemInboundEmail.CheckState = CheckState.Checked;
 			else
 				MenuItemInboundEmail.CheckState = CheckState.Unchecked;
-			if (((int)mtaemaildirection & (int)LogEntryMessageDirection.Outbound) == (int)LogEntryMessageDirection.Outbound)
+			if ((mtaemaildirection & LogEntryMessageDirection.Outbound) == LogEntryMessageDirection.Outbound)
 				MenuItemOutboundEmail.CheckState = CheckState.Checked;
 			else
 				MenuItemOutboundEmail.CheckState = CheckState.Unchecked;

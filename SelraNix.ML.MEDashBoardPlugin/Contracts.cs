@@ -81,7 +81,7 @@ namespace SelraNix.ML.MEDashBoardPlugin
 		public string Recipient { get; set; }
 		public string Subject { get; set; }
 		public string Description { get; set; }
-		public LogEntryMessageType MessageType2 { get; set; }
+		public LogEntryMessageType MessageType { get; set; }
 		public LogEntryMessageDirection MessageDirection { get; set; }
 		public bool SearchableSubject { get; set; } = true;
 		public bool SearchableSender { get; set; } = true;
