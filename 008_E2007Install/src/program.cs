@@ -83,7 +83,7 @@ namespace E2007Install
                             (_GlobalData.ModExch == (int)Exchange.E2K10 && _GlobalData.IsEdgeServer) )
                         {
                             Assembly e2k7HlpAssembly = Assembly.Load("e2k7hlp");
-                            _GlobalData.pIE2kxBase = (e2k7.IE2kxBase)e2k7HlpAssembly.CreateInstance("e2k7.e27khlp");
+                            _GlobalData.pIE2kxBase = (e2k7.IE2kxBase)e2k7HlpAssembly.CreateInstance("e2k7.e2k7hlp");
                             if (_GlobalData.ModExch == (int)Exchange.E2K7)
                             {
                                 _GlobalData.pIE2kxBase.SetExchangePSSnapin("Microsoft.Exchange.Management.PowerShell.Admin");

@@ -232,7 +232,7 @@ namespace e2k7
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("error: IsAgentEnabled exception: " + ex.Message, CATEGORY);
+                Trace.WriteLine("error: GetAgentPriority exception: " + ex.Message, CATEGORY);
 
             }
             return iPriority;
@@ -317,9 +317,7 @@ namespace e2k7
         {
             try
             {
-                // The trace string contains a non-ASCII dash before "priority"; it is only logged
-                // and never run.
-                string cmd = @"Set-TransportAgent -Identity """ + strAgentIdentity + @""" –priority "+ priority;
+                string cmd = @"Set-TransportAgent -Identity """ + strAgentIdentity + @""" -Priority "+ priority;
                 Trace.WriteLine("executing: " + cmd, CATEGORY);
                 Command command = new Command("Set-TransportAgent");
                 command.Parameters.Add("Identity", strAgentIdentity);
@@ -518,7 +516,7 @@ namespace e2k7
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("error: IsHubTransportServer exception: " + ex.Message, CATEGORY);
+                Trace.WriteLine("error: IsUnifiedMessagingServer exception: " + ex.Message, CATEGORY);
 
             }
 
@@ -529,7 +527,7 @@ namespace e2k7
         public bool IsClientAccessServer(string HostDNSName)
         {
 
-            bool um = false;
+            bool cas = false;
             try
             {
 
@@ -543,17 +541,17 @@ namespace e2k7
                     PSPropertyInfo info = psObj.Properties["IsClientAccessServer"];
                     if (info != null)
                     {
-                        um = (bool)info.Value;
+                        cas = (bool)info.Value;
                     }
                 }
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("error: IsHubTransportServer exception: " + ex.Message, CATEGORY);
+                Trace.WriteLine("error: IsClientAccessServer exception: " + ex.Message, CATEGORY);
 
             }
 
-            return um;
+            return cas;
         }
 
         public string GetPickupFolder(string HostDNSName)
@@ -607,7 +605,7 @@ namespace e2k7
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("error: GetPickupFolder exception: " + ex.Message, CATEGORY);
+                Trace.WriteLine("error: GetReplayFolder exception: " + ex.Message, CATEGORY);
 
             }
 
@@ -821,14 +819,14 @@ namespace e2k7
 
         
 
-        public bool ManagementroleassignmentExists(string assigment)
+        public bool ManagementroleassignmentExists(string assignment)
         {
-            Trace.WriteLine("ManagementroleassignmentExists(" + assigment + ")", CATEGORY);
+            Trace.WriteLine("ManagementroleassignmentExists(" + assignment + ")", CATEGORY);
             try
             {
                 Command command = new Command("get-Managementroleassignment");
 
-                command.Parameters.Add("Identity", assigment);
+                command.Parameters.Add("Identity", assignment);
 
                 Collection<PSObject> powerShellOutput = InvokeCommand(command);
 
@@ -911,15 +909,15 @@ namespace e2k7
             }
         }
 
-        public bool GetManagementroleassignmentUser(string assigment, out string user)
+        public bool GetManagementroleassignmentUser(string assignment, out string user)
         {
-            Trace.WriteLine("GetManagementroleassignmentUser(" + assigment + ")", CATEGORY);
+            Trace.WriteLine("GetManagementroleassignmentUser(" + assignment + ")", CATEGORY);
             user = "";
             try
             {
                 Command command = new Command("get-Managementroleassignment");
 
-                command.Parameters.Add("Identity", assigment);
+                command.Parameters.Add("Identity", assignment);
 
                 Collection<PSObject> powerShellOutput = InvokeCommand(command);
 
@@ -970,20 +968,20 @@ namespace e2k7
             }
         }
 
-        public bool RemoveManagementroleassignment(string assigment)
+        public bool RemoveManagementroleassignment(string assignment)
         {
-            Trace.WriteLine("RemoveManagementroleassignmentExists(" + assigment + ")", CATEGORY);
+            Trace.WriteLine("RemoveManagementroleassignment(" + assignment + ")", CATEGORY);
             try
             {
                 Command command = new Command("remove-managementroleassignment");
-                command.Parameters.Add("Identity", assigment);
+                command.Parameters.Add("Identity", assignment);
                 command.Parameters.Add("Confirm", false);
                 InvokeCommand(command);
                 return true;
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("error: RemoveManagementroleassignmentExists exception: " + ex.Message, CATEGORY);
+                Trace.WriteLine("error: RemoveManagementroleassignment exception: " + ex.Message, CATEGORY);
                 return false;
 
 

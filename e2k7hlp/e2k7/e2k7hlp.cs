@@ -7,7 +7,7 @@ namespace e2k7
     /// The Exchange 2007 helper: e2k10hlp's work, with the Exchange cmdlets run in a local
     /// runspace that loads the Exchange management snap-in.
     /// </summary>
-    public class e27khlp : e2k10hlp, IE2kxBase
+    public class e2k7hlp : e2k10hlp, IE2kxBase
     {
         private string m_snapin = "Microsoft.Exchange.Management.PowerShell.Admin";
 
