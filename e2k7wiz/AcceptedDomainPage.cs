@@ -21,8 +21,8 @@ namespace E2007Install
         public AcceptedDomainPage(ref GlobalData WizardGlobalData)
         {
             InitializeComponent();
-            wizardBanner1.Title = WizardGlobalData.MyManager.GetString("AccepteddomainsTitle"); ;
-            wizardBanner1.Subtitle = WizardGlobalData.MyManager.GetString("AccepteddomainsSubtitle"); ;
+            wizardBanner1.Title = WizardGlobalData.MyManager.GetString("AccepteddomainsTitle");
+            wizardBanner1.Subtitle = WizardGlobalData.MyManager.GetString("AccepteddomainsSubtitle");
 
             LocalWizardGlobalData = WizardGlobalData;
 

@@ -132,8 +132,8 @@ namespace E2007Install
 		/// </summary>
 		private void CollectinfoPage_SetActive(object sender, System.ComponentModel.CancelEventArgs e)
 		{
-			if ((this.LocalWizardGlobalData.ModExch == 3)
-			    || (this.LocalWizardGlobalData.ModExch == 4))
+			if ((this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K7)
+			    || (this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K10))
 			{
 				// Next stays enabled for the click, which a disabled button would not take.
 				this.SetWizardButtons(WizardButtons.Back | WizardButtons.Next);
@@ -158,8 +158,8 @@ namespace E2007Install
 
 		private void CollectinfoPage_WizardNext(object sender, Wizard.UI.WizardPageEventArgs e)
 		{
-			if ((this.LocalWizardGlobalData.ModExch == 3)
-				|| (this.LocalWizardGlobalData.ModExch == 4))
+			if ((this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K7)
+				|| (this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K10))
 			{
 				// On the first click the page starts the worker and cancels navigation; the
 				// worker's own click arrives once WorkerThreadFinished is true and is let through.

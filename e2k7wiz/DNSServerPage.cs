@@ -17,7 +17,7 @@ namespace E2007Install
         
         public DNSServerPage(GlobalData WizardGlobalData)
         {
-            Trace.WriteLine ("MoveToExchangePage::DNSServerPage()", CATEGORY);
+            Trace.WriteLine ("DNSServerPage::DNSServerPage()", CATEGORY);
             InitializeComponent();
             LocalWizardGlobalData = WizardGlobalData;
 

@@ -22,7 +22,7 @@ namespace E2007Install
         /// </summary>
         public DefaultASActionPage(GlobalData WizardGlobalData)
         {
-            Trace.WriteLine ("MoveToExchangePage::DefaultASActionPage()", CATEGORY);
+            Trace.WriteLine ("DefaultASActionPage::DefaultASActionPage()", CATEGORY);
             InitializeComponent();
             wizardBanner1.Subtitle = resources.DefaultActionSubTitle;
             wizardBanner1.Title = resources.DefaultActionTitle;
@@ -42,8 +42,8 @@ namespace E2007Install
              */
             if (this.LocalWizardGlobalData.ModExch == 1 ||
                 this.LocalWizardGlobalData.ModExch == 2 ||
-                (this.LocalWizardGlobalData.ModExch == 3 && this.LocalWizardGlobalData.IsMailboxServer) ||
-                (this.LocalWizardGlobalData.ModExch == 4 && this.LocalWizardGlobalData.IsMailboxServer))
+                (this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K7 && this.LocalWizardGlobalData.IsMailboxServer) ||
+                (this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K10 && this.LocalWizardGlobalData.IsMailboxServer))
             {                
                 // FindStringExact returns -1 when the entry was never added, and the code then
                 // falls back to index 0, which is quarantine, the first item added.
@@ -120,8 +120,8 @@ namespace E2007Install
              */
             if (this.LocalWizardGlobalData.ModExch == 1 ||
                 this.LocalWizardGlobalData.ModExch == 2 ||
-                this.LocalWizardGlobalData.ModExch == 3 ||
-                this.LocalWizardGlobalData.ModExch == 4)
+                this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K7 ||
+                this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K10)
             {
                 // ModExch 1 gets the server folder entry but never the junk entry.
                 if(this.LocalWizardGlobalData.ModExch != 1)
@@ -129,8 +129,8 @@ namespace E2007Install
                 
                 // This condition must agree with set_default_action. If it does not, the default
                 // lookup misses and the selection falls back to quarantine.
-                if (((this.LocalWizardGlobalData.ModExch == 3 ||
-                    this.LocalWizardGlobalData.ModExch == 4) &&
+                if (((this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K7 ||
+                    this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K10) &&
                     this.LocalWizardGlobalData.IsMailboxServer) ||
                     (this.LocalWizardGlobalData.ModExch == 1 ||
                     this.LocalWizardGlobalData.ModExch == 2))
@@ -274,10 +274,10 @@ namespace E2007Install
                     /* Skip the expert options screen unless exchange 2007 or exchange 2010
                      * is used together with move to exchange folder.
                      */
-                    if ((this.LocalWizardGlobalData.ModExch != 3 &&
-                         this.LocalWizardGlobalData.ModExch != 4) ||
-                        ((this.LocalWizardGlobalData.ModExch == 3 ||
-                          this.LocalWizardGlobalData.ModExch == 4) &&
+                    if ((this.LocalWizardGlobalData.ModExch != (int)Exchange.E2K7 &&
+                         this.LocalWizardGlobalData.ModExch != (int)Exchange.E2K10) ||
+                        ((this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K7 ||
+                          this.LocalWizardGlobalData.ModExch == (int)Exchange.E2K10) &&
                         !LocalWizardGlobalData.MoveToExchangeFolder))
                     {
                         e.NewPage = "E2k7InstallationPage";

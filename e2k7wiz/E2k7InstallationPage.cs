@@ -64,9 +64,9 @@ namespace E2007Install
 
             // Only ModExch values 3 and 4 are handled here; 4 is shown as "2010" and 3 as "2007".
             // Any other value skips the page.
-            if (LocalWizardGlobalData.ModExch == 3 || LocalWizardGlobalData.ModExch == 4)
+            if (LocalWizardGlobalData.ModExch == (int)Exchange.E2K7 || LocalWizardGlobalData.ModExch == (int)Exchange.E2K10)
             {
-                string exchangeversion = (LocalWizardGlobalData.ModExch == 4) ? "2010" : "2007";
+                string exchangeversion = (LocalWizardGlobalData.ModExch == (int)Exchange.E2K10) ? "2010" : "2007";
                 label1.Text = String.Format(LocalWizardGlobalData.MyManager.GetString("EXCHDETECTEDROLES"), exchangeversion);
 
                 // set wizard buttons: enable Back and Next buttons
@@ -257,7 +257,7 @@ namespace E2007Install
             {
                 // MoveToExchangePage is reached only when ModExch is 4 and MoveToExchangeFolder is
                 // set; every other clean install goes back to DefaultASActionPage.
-                if (LocalWizardGlobalData.ModExch == 4 && LocalWizardGlobalData.MoveToExchangeFolder)
+                if (LocalWizardGlobalData.ModExch == (int)Exchange.E2K10 && LocalWizardGlobalData.MoveToExchangeFolder)
                 {
                     e.NewPage = "MoveToExchangePage";
                 }

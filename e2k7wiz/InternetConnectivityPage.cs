@@ -32,7 +32,7 @@ namespace E2007Install
 		
         public	InternetConnectivityPage(GlobalData WizardGlobalData)
 		{
-			Trace.WriteLine("MoveToExchangePage::InternetConnectivityPage()", CATEGORY);
+			Trace.WriteLine("InternetConnectivityPage::InternetConnectivityPage()", CATEGORY);
 
             InitializeComponent();
             wizardBanner1.Subtitle = resources.ConnectivitySubTitle;

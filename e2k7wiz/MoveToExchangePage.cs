@@ -386,7 +386,7 @@ namespace E2007Install
 
             if (LocalWizardGlobalData.CleanInstall)
             {
-                if ((LocalWizardGlobalData.ModExch == 4) &&
+                if ((LocalWizardGlobalData.ModExch == (int)Exchange.E2K10) &&
                     (LocalWizardGlobalData.MoveToExchangeFolder)
                    )
                 {

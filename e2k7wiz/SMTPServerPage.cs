@@ -33,7 +33,7 @@ namespace E2007Install
 
         public SMTPServerPage(GlobalData WizardGlobalData)
         {
-			Trace.WriteLine("MoveToExchangePage::SMTPServerPage()", CATEGORY);
+			Trace.WriteLine("SMTPServerPage::SMTPServerPage()", CATEGORY);
 
 			InitializeComponent();
             wizardBanner1.Subtitle = resources.SMTPServersSubtitle;

@@ -33,7 +33,7 @@ namespace E2007Install
 			WelcomeMessageOne.Text = LocalWizardGlobalData.MyManager.GetString("WelcomeMessage");
 			
             // append message for second part
-            string productName = LocalWizardGlobalData.ModExch == 4 ? "2010" : "2007";
+            string productName = LocalWizardGlobalData.ModExch == (int)Exchange.E2K10 ? "2010" : "2007";
 
 			// The WelcomeMessage2 resource string must contain a {0} placeholder for the version.
 			WelcomeMessageTwo.Text = string.Format(LocalWizardGlobalData.MyManager.GetString("WelcomeMessage2"), productName);

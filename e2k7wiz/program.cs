@@ -292,21 +292,21 @@ namespace E2007Install
             IISVirtualDirectory.IISVirDir objIISVirDir = new IISVirtualDirectory.IISVirDir();
             if(objIISVirDir.isIISInstalled())
             {
-                string strVirutalDir = ExchangeSetupHelper.GetQuarVirtualDirName();
+                string strVirtualDir = ExchangeSetupHelper.GetQuarVirtualDirName();
 
                 int siteId = ExchangeSetupHelper.GetQuarSiteId();
                 if(siteId != -1) {
 
 
 
-                    if(objIISVirDir.VirtualDirExists(siteId, strVirutalDir)) {
+                    if(objIISVirDir.VirtualDirExists(siteId, strVirtualDir)) {
                         System.Diagnostics.Trace.WriteLine("Microsoft IIS WWW virtual directory already exists", CATEGORY);
 
                         string strSiteUrl;
                         objIISVirDir.getSiteIdURL(siteId, out strSiteUrl);
 
                         strSiteUrl += "/";
-                        strSiteUrl += strVirutalDir;
+                        strSiteUrl += strVirtualDir;
                         strSiteUrl += "/";
 
                         ExchangeSetupHelper.SetQuarURL(siteId, strSiteUrl);
