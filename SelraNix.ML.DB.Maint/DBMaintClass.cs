@@ -4,8 +4,6 @@ using FirebirdSql.Data.FirebirdClient;
 
 using Microsoft.Win32;
 using System.Diagnostics;
-
-using System.Diagnostics;
 using System.Threading;
 
 using ML.Svc;
@@ -41,7 +39,7 @@ namespace SelraNix.ML.DB.Maint
                 AppSettingsReader appReader = new AppSettingsReader();
                 // The setting is read as text and converted, so a missing or non-numeric value
                 // lands in the catch and falls back to 360 minutes.
-                m_iTimeInterval = Convert.ToInt32(appReader.GetValue("ReportingDBRetentionTimeInterval", System.Type.GetType("System.String")));
+                m_iTimeInterval = Convert.ToInt32(appReader.GetValue("ReportingDBRetentionTimeInterval", typeof(string)));
             }
             catch (System.Exception e)
             {
