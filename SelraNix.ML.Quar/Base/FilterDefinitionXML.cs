@@ -56,8 +56,8 @@ namespace SelraNix.ML.Quar.Base
 
             // Trimming to the first '<' and the last '>' removes the mark and the trailing bytes;
             // a value ending in text after the last '>' would be cut.
-            strsession = strsession.Substring(strsession.IndexOf(Convert.ToChar(60)));
-            strsession = strsession.Substring(0, strsession.LastIndexOf(Convert.ToChar(62)) + 1);
+            strsession = strsession.Substring(strsession.IndexOf('<'));
+            strsession = strsession.Substring(0, strsession.LastIndexOf('>') + 1);
             return (strsession);
         }
 
