@@ -602,7 +602,7 @@ namespace SelraNix.ML.Quar
             {
                 try
                 {
-                    _retention = true; ;
+                    _retention = true;
 
                     debug("Retention Timer...");
                     lastRetention = System.DateTime.Now;

@@ -1426,7 +1426,7 @@ namespace SelraNix.ML.Quar
             }
             if (result != 0) throw new JetException("Error finding Item", result);
 
-            string emailAddress = ESE_Engine.GetColumnString(sessid, userInfo.tb_ID, userInfo.pCol_userEmailAddress, 255); ;
+            string emailAddress = ESE_Engine.GetColumnString(sessid, userInfo.tb_ID, userInfo.pCol_userEmailAddress, 255);
             debug("GetUserAddress " + emailAddress);
 
             return emailAddress;

@@ -1141,7 +1141,7 @@ namespace SelraNix.ML.Quar
     }
     private static void debug(string msg)
     {
-      Trace.WriteLine(msg, _cat); ;
+      Trace.WriteLine(msg, _cat);
     }
     private static void error(string msg)
     {
