@@ -407,31 +407,31 @@ namespace SelraNix.ML.AST.EWSPFolders.EWS
             FolderResponseShapeType folderResp = new FolderResponseShapeType();
             folderResp.BaseShape = DefaultShapeNamesType.AllProperties;
 
-            PathToUnindexedFieldType m_pathFolderName = new PathToUnindexedFieldType();
-            m_pathFolderName.FieldURI = UnindexedFieldURIType.folderDisplayName;
+            PathToUnindexedFieldType pathFolderName = new PathToUnindexedFieldType();
+            pathFolderName.FieldURI = UnindexedFieldURIType.folderDisplayName;
 
             ConstantValueType cv = new ConstantValueType();
             cv.Value = szFolderName;
 
-            FieldURIOrConstantType m_structConstant = new FieldURIOrConstantType();
-            m_structConstant.Item = cv;
+            FieldURIOrConstantType structConstant = new FieldURIOrConstantType();
+            structConstant.Item = cv;
 
-            ContainsExpressionType m_structContainsExpression = new ContainsExpressionType();
-            m_structContainsExpression.Constant = cv;
-            m_structContainsExpression.Item = m_pathFolderName;
-            m_structContainsExpression.ContainmentComparison = ContainmentComparisonType.IgnoreCase;
-            m_structContainsExpression.ContainmentComparisonSpecified = true;
-            m_structContainsExpression.ContainmentMode = ContainmentModeType.FullString;
-            m_structContainsExpression.ContainmentModeSpecified = true;
+            ContainsExpressionType containsExpression = new ContainsExpressionType();
+            containsExpression.Constant = cv;
+            containsExpression.Item = pathFolderName;
+            containsExpression.ContainmentComparison = ContainmentComparisonType.IgnoreCase;
+            containsExpression.ContainmentComparisonSpecified = true;
+            containsExpression.ContainmentMode = ContainmentModeType.FullString;
+            containsExpression.ContainmentModeSpecified = true;
 
-            RestrictionType m_structRestrictionType = new RestrictionType();
-            m_structRestrictionType.Item = m_structContainsExpression;
+            RestrictionType restriction = new RestrictionType();
+            restriction.Item = containsExpression;
 
             FindFolderType findReq = new FindFolderType();
             findReq.Traversal = folderQueryTraversal;
             findReq.ParentFolderIds = parentFolderId;
             findReq.FolderShape = folderResp;
-            findReq.Restriction = m_structRestrictionType;
+            findReq.Restriction = restriction;
 
             FindFolderResponseType findResponse = esb.FindFolder(findReq);
 
