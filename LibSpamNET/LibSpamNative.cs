@@ -59,7 +59,7 @@ namespace LibSpamNET
         /// </summary>
         private unsafe void Extract(Stream email, bool ham)
         {
-            MangIStream stream = new MangIStream(email);
+            StreamHelper.ManagedIStream stream = new StreamHelper.ManagedIStream(email);
             MemoryStream text = new MemoryStream();
             byte[] buffer = new byte[8192];
             IntPtr read = Marshal.AllocHGlobal(sizeof(int));
