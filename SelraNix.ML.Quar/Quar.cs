@@ -534,7 +534,7 @@ namespace SelraNix.ML.Quar
             try
             {
                 System.Configuration.AppSettingsReader ar = new System.Configuration.AppSettingsReader();
-                Object timeOut = ar.GetValue("SFAutoPurge", System.Type.GetType("System.String"));
+                Object timeOut = ar.GetValue("SFAutoPurge", typeof(string));
                 // SFAutoPurge is read in minutes and converted to milliseconds. For example 30
                 // gives 30 * 60 * 1000 = 1,800,000 ms. A missing or non-numeric value falls back
                 // to 720 minutes.
