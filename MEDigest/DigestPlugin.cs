@@ -61,8 +61,8 @@ namespace MEDigest
             try
             {                
                 AppSettingsReader reader = new AppSettingsReader();                
-                m_sTempPath = reader.GetValue("TempPath", Type.GetType("System.String")).ToString(); 
-                string sProductPath = reader.GetValue("ProductPath", Type.GetType("System.String")).ToString();
+                m_sTempPath = reader.GetValue("TempPath", typeof(string)).ToString(); 
+                string sProductPath = reader.GetValue("ProductPath", typeof(string)).ToString();
 
                 //
                 // Append path for reporter.dll's dependencies
@@ -73,21 +73,21 @@ namespace MEDigest
                 string sAppPathReporter = sProductPath + "\\Reporter";
                 if (sOldPath.Contains(sAppPathReporter) == false)
                 {
-                    string sDummy = "";
+                    string sSeparator = "";
                     // A separator is added only when PATH does not already end in ';'. This avoids
                     // ";;" and also avoids gluing two folder names together.
                     if (sOldPath.TrimEnd().EndsWith(";") == false) {
-                        sDummy = ";";
+                        sSeparator = ";";
                     }
 
-                    Environment.SetEnvironmentVariable("PATH", sOldPath + sDummy + sAppPathReporter);
+                    Environment.SetEnvironmentVariable("PATH", sOldPath + sSeparator + sAppPathReporter);
                 }
                 
                 // Only the first char of the setting is used. If reading any setting throws, the
                 // lookup mode falls back to '2' and the postmaster to empty, so the sender falls
                 // back to the administrator.
-                m_cDigestUserLookup = Convert.ToChar(reader.GetValue("DigestUserLookup", Type.GetType("System.String")));
-                m_sDigestPostmaster = Convert.ToString(reader.GetValue("DigestPostmaster", Type.GetType("System.String")));
+                m_cDigestUserLookup = Convert.ToChar(reader.GetValue("DigestUserLookup", typeof(string)));
+                m_sDigestPostmaster = Convert.ToString(reader.GetValue("DigestPostmaster", typeof(string)));
             }
             catch (Exception ex)
             {
@@ -352,8 +352,8 @@ namespace MEDigest
                         
                         // Process our read data					
                         mecTransform.dstBuf.Position    = 0;
-                        string sDummy                   = mecTransform.dstReader.ReadToEnd();
-                        sbXML.Append(sDummy);
+                        string sDigestXml                   = mecTransform.dstReader.ReadToEnd();
+                        sbXML.Append(sDigestXml);
                             
                         sbXML.Append("</SPAMDIGEST>");
                         string sXML = sbXML.ToString();
@@ -566,8 +566,8 @@ namespace MEDigest
 											
 	                                        // Process our read data					
 		                                    mecTransform.dstBuf.Position        = 0;
-	                                        string sDummy                       = mecTransform.dstReader.ReadToEnd();
-		                                    sbXML.Append(sDummy);
+	                                        string sDigestXml                       = mecTransform.dstReader.ReadToEnd();
+		                                    sbXML.Append(sDigestXml);
 											
 											sbXML.Append("</SPAMDIGEST>");
 											string sXML = sbXML.ToString();
@@ -682,19 +682,19 @@ namespace MEDigest
             } 
             else // Have users.
             {                       
-                string sDummy           = "";
+                string sUserList           = "";
 				arrUsers                = new string[arlUsersList.Count];
                 for (int i=0; i<arlUsersList.Count; i++) 
                 {
                     // Entries are lowercased and trimmed before being passed to the lookup, so
                     // matching in this method ignores case and surrounding spaces.
                     arrUsers[i]         = Convert.ToString(arlUsersList[i]).ToLower().Trim();
-                    sDummy             += arrUsers[i] + ";";
+                    sUserList             += arrUsers[i] + ";";
                 }
                 
                 Trace.WriteLine(string.Format("{0}[{1}]"
                     , (bIncludeUsers == true ? "SendOnlyTo" : "Exclude")
-                    , sDummy), CATEGORY);
+                    , sUserList), CATEGORY);
             }
 
             /// params done - perform ADUser lookups and get users.
@@ -796,8 +796,8 @@ namespace MEDigest
 									{
 										// Process our read data					
 										mec.dstBuf.Position				= 0;
-										string sDummy					= mec.dstReader.ReadToEnd();
-										sbXML.Append(sDummy);
+										string sDigestXml					= mec.dstReader.ReadToEnd();
+										sbXML.Append(sDigestXml);
 
 										// Each context is closed right after its text is appended; the
 										// list is cleared below, or in the catch when the mail fails.
@@ -846,19 +846,19 @@ namespace MEDigest
 		{
 			try 
 			{
-                string sDummy       = sEmailAddress.Trim();
-                if (IsDigestPostmasterValid(sDummy) == false) {
+                string sAddress       = sEmailAddress.Trim();
+                if (IsDigestPostmasterValid(sAddress) == false) {
                     // Not valid.
                     return false;
                 }
 
 				/// extract domain
-				int iPos            = sDummy.IndexOf('@');
+				int iPos            = sAddress.IndexOf('@');
 				if (iPos == -1) {
 					return false;//-->
 				}
 
-				string sDomain      = sDummy.Substring(iPos + 1);
+				string sDomain      = sAddress.Substring(iPos + 1);
 				//
 				// Check and compare domains.
 				//
@@ -868,7 +868,7 @@ namespace MEDigest
 					}
 				}
 
-				Trace.WriteLine(string.Format("Discarding <{0}> since it is not in local domains", sDummy), CATEGORY);
+				Trace.WriteLine(string.Format("Discarding <{0}> since it is not in local domains", sAddress), CATEGORY);
 				return false;		
 			}
 			catch (Exception ex) 
