@@ -45,7 +45,7 @@ namespace MEDigest
                     string sMask = @"LDAP://{0}/rootDSE";
                     foreach (Domain oDomain in dcDomains)
                     {
-                        string sUrl = string.Format(sMask, new string[] { oDomain.Name });
+                        string sUrl = string.Format(sMask, oDomain.Name);
                         using (DirectoryEntry deDomain = new DirectoryEntry(sUrl))
                         {
                             // Each domain's rootDSE is read to get its default naming context,
