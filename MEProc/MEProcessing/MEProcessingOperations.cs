@@ -13,7 +13,7 @@ namespace MEProcessing
         /// thread while CreateProcess polls it.
         /// </summary>
         private static object objLock = "MEProcessingLock";
-        private bool m_bSetProcessExitCode;
+        private bool m_bProcessExited;
         internal enum MEProcess
         {
             Enable = 1,
@@ -30,13 +30,13 @@ namespace MEProcessing
         {
             if(args == null)
             {
-                Console.WriteLine("ERROR: No argument specified in command line!" + "\r\nUsage: MEProc.exe [-enable|-disable]");
+                Console.WriteLine("ERROR: No argument specified in command line!" + USAGE);
                 return -1;
             }
 
             if(args.Length != 1)
             {
-                Console.WriteLine("ERROR: Only 1 argument must be specified in command line!" + "\r\nUsage: MEProc.exe [-enable|-disable]");
+                Console.WriteLine("ERROR: Only 1 argument must be specified in command line!" + USAGE);
                 return -2;
             }
 
@@ -58,13 +58,13 @@ namespace MEProcessing
                 }
                 else
                 {
-                    Console.WriteLine("ERROR: Specified argument is invalid!" + "\r\nUsage: MEProc.exe [-enable|-disable]");
+                    Console.WriteLine("ERROR: Specified argument is invalid!" + USAGE);
                     return -3;
                 }
             }
             else
             {
-                Console.WriteLine("ERROR: No argument specified in command line!" + "\r\nUsage: MEProc.exe [-enable|-disable]");
+                Console.WriteLine("ERROR: No argument specified in command line!" + USAGE);
                 return -1;
             }
         }
@@ -175,13 +175,13 @@ namespace MEProcessing
             }
         }
 
-        private bool SetProcessExitCode
+        private bool ProcessExited
         {
             get
             {
                 lock(objLock)
                 {
-                    return m_bSetProcessExitCode;
+                    return m_bProcessExited;
                 }
             }
 
@@ -189,7 +189,7 @@ namespace MEProcessing
             {
                 lock(objLock)
                 {
-                    m_bSetProcessExitCode = value;
+                    m_bProcessExited = value;
                 }
             }
         }
@@ -202,7 +202,7 @@ namespace MEProcessing
             {
                 // The flag is reset before each start so that a previous agent's exit does not end
                 // this wait early.
-                SetProcessExitCode = false;
+                ProcessExited = false;
 
                 using Process oProcess = new Process();
                 oProcess.StartInfo.FileName = sFileName;
@@ -218,7 +218,7 @@ namespace MEProcessing
                 oProcess.Exited += new EventHandler(Process_Exited);
                 oProcess.Start();
                 // wait till the Exited handler has set the flag.
-                while(SetProcessExitCode == false)
+                while(ProcessExited == false)
                     Thread.Sleep(150);
 
                 // ExitCode is read only after the Exited handler has run, when it is available.
@@ -253,7 +253,7 @@ namespace MEProcessing
         /// </summary>
         private void Process_Exited(object sender, EventArgs e)
         {
-            SetProcessExitCode = true;
+            ProcessExited = true;
         }
     }
 }
