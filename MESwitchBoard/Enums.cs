@@ -1,16 +1,13 @@
 namespace MESwitchBoard
 {
     /// <summary>
-    /// The Exchange server the product runs on, from the configuration's modexch value. E2K3 and
-    /// E2K7 are the names Operations uses for the same servers.
+    /// The Exchange server the product runs on, from the configuration's modexch value.
     /// </summary>
     public enum MSExchangeInstalled
     {
         Error = -1,
         NonExchange2007 = 0,
-        E2K3 = NonExchange2007,
         Exchange2007 = 1,
-        E2K7 = Exchange2007,
         Exchange2010 = 2
     }
 
@@ -21,7 +18,6 @@ namespace MESwitchBoard
     {
         Unknown,
         X86,
-        Platform_x86 = X86,
         X64
     }
 }

@@ -72,14 +72,14 @@ namespace MESwitchBoard
         #region Helpers for the main Form
 
         // set once the last started process has exited
-        public bool SetProcessExitCode
+        public bool ProcessExited
         {
             get
             {
                 bool bRes;
                 lock (objLock)
                 {
-                    bRes = m_bSetProcessExitCode;
+                    bRes = m_bProcessExited;
                 }
                 return bRes;
             }
@@ -87,7 +87,7 @@ namespace MESwitchBoard
             {
                 lock (objLock)
                 {
-                    m_bSetProcessExitCode = value;
+                    m_bProcessExited = value;
                 }
             }
         }
@@ -157,7 +157,7 @@ namespace MESwitchBoard
         private string m_sProductFolder = "";
         private string m_sDebugFolder = "";
         private int m_iMSExchangeInstalled = -1;
-        private bool m_bSetProcessExitCode = false;
+        private bool m_bProcessExited = false;
         /// <summary>
         /// The lock object is static, so every Helpers instance shares it. The flag it guards is
         /// written on the Exited event thread and read by the waiting loop.
@@ -336,7 +336,7 @@ namespace MESwitchBoard
             string sExpandedArgs = "";
             try
             {
-                SetProcessExitCode = false;
+                ProcessExited = false;
                 using Process p = new Process();
                 p.StartInfo.FileName = sFileName;
                 sExpandedArgs = Environment.ExpandEnvironmentVariables(sArguments);
@@ -354,7 +354,7 @@ namespace MESwitchBoard
                 // process runs. The flag is cleared before Start so that an earlier process's exit
                 // cannot end this wait. There is no timeout: if the child never exits, this call
                 // never returns.
-                while (!SetProcessExitCode)
+                while (!ProcessExited)
                 {
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(100);
@@ -580,7 +580,7 @@ namespace MESwitchBoard
         /// </summary>
         private void Process_Exited(object sender, EventArgs e)
         {
-            SetProcessExitCode = true;
+            ProcessExited = true;
         }
 
         // Gets the language registry value and sets the corresponding culture

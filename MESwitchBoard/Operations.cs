@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.ServiceProcess;
 using System.ComponentModel;
-using SelraNix.Exchange;
 using LANDETRO.Common.Win.Localization;
 using MESwitchBoard.Properties;
 using System.Resources;
@@ -62,7 +61,7 @@ namespace MESwitchBoard
                 if (m_opt.EnableMEProcessing > -1)
                 {
                     // E2K7 or greater
-                    if (m_hlp.ExchangeInstalled >= MSExchangeInstalled.E2K7)
+                    if (m_hlp.ExchangeInstalled >= MSExchangeInstalled.Exchange2007)
                     {
                         ws = new ThreadStart(MEProcessing_E2K7_WorkerThread);
                     }
@@ -123,7 +122,7 @@ namespace MESwitchBoard
                 bool ok = false;
                 bool AllOK = true;
                 string sService;
-                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.E2K3)
+                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.NonExchange2007)
                 {
                     sService = m_svc.ExchServices[(int)ServicesHelper.ExchServiceEntries.E2K3];
                 }
@@ -217,7 +216,7 @@ namespace MESwitchBoard
                     // Executing the manual steps...
                     for (int intCt = 0; intCt < arg_values_e40.Length; intCt++)
                     {                        
-                        if (myPlatform == Platform.Platform_x86)
+                        if (myPlatform == Platform.X86)
                         {
                             ok = m_hlp.CreateProcess(AppNames[intCt], arg_values_e40[intCt]);
                         }
@@ -242,7 +241,7 @@ namespace MESwitchBoard
                     // Executing the manual steps...
                     for (int intCt = 0; intCt < arg_values_min_e40.Length; intCt++)
                     {                        
-                        if (myPlatform == Platform.Platform_x86)
+                        if (myPlatform == Platform.X86)
                         {
                             // Reverse index into AppNames. For example, with 8 entries, intCt 0
                             // uses AppNames[7] (sinkadmin) with "rinboundsink", and intCt 5 uses
@@ -346,7 +345,7 @@ namespace MESwitchBoard
                 // The service name is chosen the same way as in the other workers: E2K3 gets its
                 // own entry and every other version uses the E55 entry.
                 string sService;
-                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.E2K3)
+                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.NonExchange2007)
                 {
                     sService = m_svc.ExchServices[(int)ServicesHelper.ExchServiceEntries.E2K3];
                 }
@@ -405,7 +404,7 @@ namespace MESwitchBoard
 
                 bool AllOK = true;
                 string sService;
-                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.E2K3)
+                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.NonExchange2007)
                 {
                     sService = m_svc.ExchServices[(int)ServicesHelper.ExchServiceEntries.E2K3];
                 }
@@ -493,7 +492,7 @@ namespace MESwitchBoard
 
                 bool AllOK = true;
                 string sService;
-                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.E2K3)
+                if (m_hlp.ExchangeInstalled == MSExchangeInstalled.NonExchange2007)
                 {
                     sService = m_svc.ExchServices[(int)ServicesHelper.ExchServiceEntries.E2K3];
                 }
@@ -640,7 +639,7 @@ namespace MESwitchBoard
                         m_rslt.SetText(m_resources.GetString("RES_KeepCopy"));
                         Trace.WriteLine("*** OPERATION: Enabling email copy ***", CATEGORY);
                         // Find out if E2K7 or not					
-                        if (m_hlp.ExchangeInstalled >= MSExchangeInstalled.E2K7)
+                        if (m_hlp.ExchangeInstalled >= MSExchangeInstalled.Exchange2007)
                         {
                             // write XML
                             if (m_hlp.WriteToProductConfigFile("SourceArchives", "1") == false)
@@ -666,7 +665,7 @@ namespace MESwitchBoard
                         m_rslt.SetText(m_resources.GetString("RES_NoKeepCopy"));
                         Trace.WriteLine("*** OPERATION: Disabling email copy ***", CATEGORY);
                         // Find out if E2K7 or not
-                        if (m_hlp.ExchangeInstalled >= MSExchangeInstalled.E2K7)
+                        if (m_hlp.ExchangeInstalled >= MSExchangeInstalled.Exchange2007)
                         {
                             // write XML
                             if (m_hlp.WriteToProductConfigFile("SourceArchives", "0") == false)

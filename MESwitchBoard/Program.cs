@@ -5,7 +5,6 @@ using MESwitchBoard.Properties;
 using System.ComponentModel;
 using System.Threading;
 using System.Runtime.InteropServices;
-using SelraNix.Exchange;
 
 namespace MESwitchBoard
 {

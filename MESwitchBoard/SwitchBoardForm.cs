@@ -20,7 +20,7 @@ namespace MESwitchBoard
         public SwitchBoardForm(Helpers help)
         {
             m_help = help;
-            bool bE2K7 = help.ExchangeInstalled >= MSExchangeInstalled.E2K7;
+            bool bE2K7 = help.ExchangeInstalled >= MSExchangeInstalled.Exchange2007;
             Text = m_resources.GetString("MSG_Caption_MESwitchboard");
             ClientSize = new Size(460, 360);
             FormBorderStyle = FormBorderStyle.FixedSingle;
