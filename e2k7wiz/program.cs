@@ -47,162 +47,158 @@ namespace E2007Install
 		
 			bool CleanArg = false;
 			bool MoveToExch = false;
-            {
-				{
-                    System.Runtime.Remoting.RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
-                    
-
-                    _GlobalData.ModExch = GetModexch();
-                    if (_GlobalData.ModExch == -1)
-                    {
-                        System.Diagnostics.Trace.WriteLine("error: failed to detect Exchange", CATEGORY);
-                        return;
-                    }
-
-
-                        
+            System.Runtime.Remoting.RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
             
-                    if(_GlobalData.ModExch == (int)Exchange.E2K7 ||
-                        _GlobalData.ModExch == (int)Exchange.E2K10) 
-                    {
-                        _GlobalData.IsMailboxServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_mailboxserver();
-                        System.Diagnostics.Trace.WriteLine("IsMailboxServer: " + _GlobalData.IsMailboxServer, CATEGORY);
-                        _GlobalData.IsEdgeServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_edgeserver();
-                        System.Diagnostics.Trace.WriteLine("IsEdgeServer: " + _GlobalData.IsEdgeServer, CATEGORY);
-                        _GlobalData.IsHubTransportServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_hubtransportserver();
-                        System.Diagnostics.Trace.WriteLine("IsHubTransportServer: " + _GlobalData.IsHubTransportServer, CATEGORY);
-                        _GlobalData.IsUnifiedMessagingServer = SetupFeatureDetector.xs2knfo_setuphlp_unifiedmessagingserver();
-                        System.Diagnostics.Trace.WriteLine("IsUnifiedMessagingServer: " + _GlobalData.IsUnifiedMessagingServer, CATEGORY);
-                        _GlobalData.IsClientAccessServer = SetupFeatureDetector.xs2knfo_setuphlp_clientaccessserver();
-                        System.Diagnostics.Trace.WriteLine("IsClientAccessServer: " + _GlobalData.IsClientAccessServer, CATEGORY);
 
-                        // Exchange 2007, and Exchange 2010 only on an Edge server, use the e2k7hlp
-                        // helper with a PowerShell snap-in chosen by version. Every other 2010
-                        // role uses e2k10hlp, and no snap-in is set for it here.
-                        if (_GlobalData.ModExch == (int)Exchange.E2K7 || 
-                            (_GlobalData.ModExch == (int)Exchange.E2K10 && _GlobalData.IsEdgeServer) )
-                        {
-                            Assembly e2k7HlpAssembly = Assembly.Load("e2k7hlp");
-                            _GlobalData.pIE2kxBase = (e2k7.IE2kxBase)e2k7HlpAssembly.CreateInstance("e2k7.e2k7hlp");
-                            if (_GlobalData.ModExch == (int)Exchange.E2K7)
-                            {
-                                _GlobalData.pIE2kxBase.SetExchangePSSnapin("Microsoft.Exchange.Management.PowerShell.Admin");
-                            }
-                            else
-                            {
-                                _GlobalData.pIE2kxBase.SetExchangePSSnapin("Microsoft.Exchange.Management.PowerShell.E2010");
-                            }
-                        }
-                        else
-                        {
-                            Assembly e2k10HlpAssembly = Assembly.Load("e2k10hlp");
-                            _GlobalData.pIE2kxBase = (e2k7.IE2kxBase)e2k10HlpAssembly.CreateInstance("e2k7.e2k10hlp");
-                        }
-                    }
-
-
-					// Arguments are read in order and "uninstall" returns at once. Any "clean" or
-					// "movetoexch" after it is never seen, and no wizard is shown.
-					foreach (string strArg in args)
-                    {
-						if (strArg == "uninstall")
-                        {
-                            // The role flags and pIE2kxBase are set only for Exchange 2007 and
-                            // 2010. For any other ModExch value, uninstall does nothing and just
-                            // returns.
-                            if (_GlobalData.ModExch == (int)Exchange.E2K7 ||
-                                _GlobalData.ModExch == (int)Exchange.E2K10)
-                            {
-                                _GlobalData.HostDNSName = ExchangeSetupHelper.GetHostDNSName();
-
-                                // The four transport agents exist only on Edge or Hub Transport
-                                // roles. The transport service is restarted once, after all of
-                                // them are removed.
-                                if (_GlobalData.IsEdgeServer || _GlobalData.IsHubTransportServer) {
-                                    System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsRtSubmittedAgentIdentity", CATEGORY);
-                                    _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsRtSubmittedAgent");
-                                    System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsRtRoutedAgentIdentity", CATEGORY);
-                                    _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsRtRoutedAgent");
-                                    System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsSmtpAgentIdentity", CATEGORY);
-                                    _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsSmtpAgent");
-                                    System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsSmtp2AgentIdentity", CATEGORY);
-                                    _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsSmtp2Agent");
-                                    _GlobalData.pIE2kxBase.RestartTransportService();
-                                }
-                            }
-
-                            return;
-                        }
-						if (strArg == "clean")
-						{
-							CleanArg = true;
-							_GlobalData.CleanInstall = true;
-						}
-						if (strArg == "movetoexch")
-							MoveToExch = true;
-					}
-
-
-					// Configure and start the wizard
-					WizardSheet wizardSheet = new WizardSheet();
-					wizardSheet.Text = _GlobalData.MyManager.GetString("WizardHeading");
-					wizardSheet.Icon = (Icon)_GlobalData.MyManager.GetObject("ApplicationIcon");
-					
-                    //Move To Exchange Only, no IIS or SMTP Inbound
-                    if(MoveToExch && _GlobalData.ModExch == (int)Exchange.E2K10 && _GlobalData.IsMailboxServer) {
-                        wizardSheet.Pages.Add(new MoveToExchangePage(ref _GlobalData));
-						
-                    }else{
-                        // On a non-clean run the quarantine URL is needed by later pages. When
-                        // none is stored, it is worked out from IIS.
-                        if(_GlobalData.CleanInstall == false){
-                            string strQuarantineURL = ExchangeSetupHelper.GetQuarantineURL();
-                            if(strQuarantineURL == null || 
-                                strQuarantineURL.Length == 0){
-                                check_iis();
-                            }else{
-                                System.Diagnostics.Trace.WriteLine("Quarantine URL: " + ExchangeSetupHelper.GetQuarantineURL(), CATEGORY);
-                            }
-                        }
-
-                        wizardSheet.Pages.Add(new WelcomePage(ref _GlobalData));
-						
-                        // Pages appear in the order they are added, so DNS and connectivity are
-                        // checked before domains and SMTP are collected.
-                        if(_GlobalData.CleanInstall){
-                            wizardSheet.Pages.Add(new DNSServerPage(_GlobalData));
-                            wizardSheet.Pages.Add(new InternetConnectivityPage(_GlobalData));
-                            wizardSheet.Pages.Add(new CollectinfoPage(ref _GlobalData));
-                            wizardSheet.Pages.Add(new AcceptedDomainPage(ref _GlobalData));
-                            wizardSheet.Pages.Add(new SMTPServerPage(_GlobalData));
-                        }
-
-						if(_GlobalData.CleanInstall)
-							wizardSheet.Pages.Add(new DefaultASActionPage(_GlobalData));
-					
-                        // The mailbox-move page is placed before installation, and only for a
-                        // clean install on an Exchange 2010 mailbox server.
-                        if( _GlobalData.CleanInstall &&
-                            _GlobalData.ModExch == (int)Exchange.E2K10 && 
-                            _GlobalData.IsMailboxServer)
-                        {
-                            wizardSheet.Pages.Add(new MoveToExchangePage(ref _GlobalData));
-                        }
-						
-                        wizardSheet.Pages.Add(new E2k7InstallationPage(ref _GlobalData));
-                        wizardSheet.Pages.Add(new CompletePage(ref _GlobalData, CleanArg));
-                    }
-
-
-					wizardSheet.BackButton.Text		= _GlobalData.MyManager.GetString("BackButton");
-					wizardSheet.NextButton.Text		= _GlobalData.MyManager.GetString("NextButton");
-					wizardSheet.FinishButton.Text	= _GlobalData.MyManager.GetString("FinishButton");
-					wizardSheet.CancelButton.Text	= _GlobalData.MyManager.GetString("CancelButton");
-
-					System.Windows.Forms.Application.Run(wizardSheet);
-
-				}
+            _GlobalData.ModExch = GetModexch();
+            if (_GlobalData.ModExch == -1)
+            {
+                System.Diagnostics.Trace.WriteLine("error: failed to detect Exchange", CATEGORY);
+                return;
             }
+
+
+                
+    
+            if(_GlobalData.ModExch == (int)Exchange.E2K7 ||
+                _GlobalData.ModExch == (int)Exchange.E2K10) 
+            {
+                _GlobalData.IsMailboxServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_mailboxserver();
+                System.Diagnostics.Trace.WriteLine("IsMailboxServer: " + _GlobalData.IsMailboxServer, CATEGORY);
+                _GlobalData.IsEdgeServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_edgeserver();
+                System.Diagnostics.Trace.WriteLine("IsEdgeServer: " + _GlobalData.IsEdgeServer, CATEGORY);
+                _GlobalData.IsHubTransportServer = SetupFeatureDetector.xs2knfo_setuphlp_ise2k7_hubtransportserver();
+                System.Diagnostics.Trace.WriteLine("IsHubTransportServer: " + _GlobalData.IsHubTransportServer, CATEGORY);
+                _GlobalData.IsUnifiedMessagingServer = SetupFeatureDetector.xs2knfo_setuphlp_unifiedmessagingserver();
+                System.Diagnostics.Trace.WriteLine("IsUnifiedMessagingServer: " + _GlobalData.IsUnifiedMessagingServer, CATEGORY);
+                _GlobalData.IsClientAccessServer = SetupFeatureDetector.xs2knfo_setuphlp_clientaccessserver();
+                System.Diagnostics.Trace.WriteLine("IsClientAccessServer: " + _GlobalData.IsClientAccessServer, CATEGORY);
+
+                // Exchange 2007, and Exchange 2010 only on an Edge server, use the e2k7hlp
+                // helper with a PowerShell snap-in chosen by version. Every other 2010
+                // role uses e2k10hlp, and no snap-in is set for it here.
+                if (_GlobalData.ModExch == (int)Exchange.E2K7 || 
+                    (_GlobalData.ModExch == (int)Exchange.E2K10 && _GlobalData.IsEdgeServer) )
+                {
+                    Assembly e2k7HlpAssembly = Assembly.Load("e2k7hlp");
+                    _GlobalData.pIE2kxBase = (e2k7.IE2kxBase)e2k7HlpAssembly.CreateInstance("e2k7.e2k7hlp");
+                    if (_GlobalData.ModExch == (int)Exchange.E2K7)
+                    {
+                        _GlobalData.pIE2kxBase.SetExchangePSSnapin("Microsoft.Exchange.Management.PowerShell.Admin");
+                    }
+                    else
+                    {
+                        _GlobalData.pIE2kxBase.SetExchangePSSnapin("Microsoft.Exchange.Management.PowerShell.E2010");
+                    }
+                }
+                else
+                {
+                    Assembly e2k10HlpAssembly = Assembly.Load("e2k10hlp");
+                    _GlobalData.pIE2kxBase = (e2k7.IE2kxBase)e2k10HlpAssembly.CreateInstance("e2k7.e2k10hlp");
+                }
+            }
+
+
+			// Arguments are read in order and "uninstall" returns at once. Any "clean" or
+			// "movetoexch" after it is never seen, and no wizard is shown.
+			foreach (string strArg in args)
+            {
+				if (strArg == "uninstall")
+                {
+                    // The role flags and pIE2kxBase are set only for Exchange 2007 and
+                    // 2010. For any other ModExch value, uninstall does nothing and just
+                    // returns.
+                    if (_GlobalData.ModExch == (int)Exchange.E2K7 ||
+                        _GlobalData.ModExch == (int)Exchange.E2K10)
+                    {
+                        _GlobalData.HostDNSName = ExchangeSetupHelper.GetHostDNSName();
+
+                        // The four transport agents exist only on Edge or Hub Transport
+                        // roles. The transport service is restarted once, after all of
+                        // them are removed.
+                        if (_GlobalData.IsEdgeServer || _GlobalData.IsHubTransportServer) {
+                            System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsRtSubmittedAgentIdentity", CATEGORY);
+                            _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsRtSubmittedAgent");
+                            System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsRtRoutedAgentIdentity", CATEGORY);
+                            _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsRtRoutedAgent");
+                            System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsSmtpAgentIdentity", CATEGORY);
+                            _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsSmtpAgent");
+                            System.Diagnostics.Trace.WriteLine("Uninstalling LandetroAsSmtp2AgentIdentity", CATEGORY);
+                            _GlobalData.pIE2kxBase.UninstallAgent("LandetroAsSmtp2Agent");
+                            _GlobalData.pIE2kxBase.RestartTransportService();
+                        }
+                    }
+
+                    return;
+                }
+				if (strArg == "clean")
+				{
+					CleanArg = true;
+					_GlobalData.CleanInstall = true;
+				}
+				if (strArg == "movetoexch")
+					MoveToExch = true;
+			}
+
+
+			// Configure and start the wizard
+			WizardSheet wizardSheet = new WizardSheet();
+			wizardSheet.Text = _GlobalData.MyManager.GetString("WizardHeading");
+			wizardSheet.Icon = (Icon)_GlobalData.MyManager.GetObject("ApplicationIcon");
+			
+            //Move To Exchange Only, no IIS or SMTP Inbound
+            if(MoveToExch && _GlobalData.ModExch == (int)Exchange.E2K10 && _GlobalData.IsMailboxServer) {
+                wizardSheet.Pages.Add(new MoveToExchangePage(ref _GlobalData));
+				
+            }else{
+                // On a non-clean run the quarantine URL is needed by later pages. When
+                // none is stored, it is worked out from IIS.
+                if(_GlobalData.CleanInstall == false){
+                    string strQuarantineURL = ExchangeSetupHelper.GetQuarantineURL();
+                    if(strQuarantineURL == null || 
+                        strQuarantineURL.Length == 0){
+                        check_iis();
+                    }else{
+                        System.Diagnostics.Trace.WriteLine("Quarantine URL: " + ExchangeSetupHelper.GetQuarantineURL(), CATEGORY);
+                    }
+                }
+
+                wizardSheet.Pages.Add(new WelcomePage(ref _GlobalData));
+				
+                // Pages appear in the order they are added, so DNS and connectivity are
+                // checked before domains and SMTP are collected.
+                if(_GlobalData.CleanInstall){
+                    wizardSheet.Pages.Add(new DNSServerPage(_GlobalData));
+                    wizardSheet.Pages.Add(new InternetConnectivityPage(_GlobalData));
+                    wizardSheet.Pages.Add(new CollectinfoPage(ref _GlobalData));
+                    wizardSheet.Pages.Add(new AcceptedDomainPage(ref _GlobalData));
+                    wizardSheet.Pages.Add(new SMTPServerPage(_GlobalData));
+                }
+
+				if(_GlobalData.CleanInstall)
+					wizardSheet.Pages.Add(new DefaultASActionPage(_GlobalData));
+			
+                // The mailbox-move page is placed before installation, and only for a
+                // clean install on an Exchange 2010 mailbox server.
+                if( _GlobalData.CleanInstall &&
+                    _GlobalData.ModExch == (int)Exchange.E2K10 && 
+                    _GlobalData.IsMailboxServer)
+                {
+                    wizardSheet.Pages.Add(new MoveToExchangePage(ref _GlobalData));
+                }
+				
+                wizardSheet.Pages.Add(new E2k7InstallationPage(ref _GlobalData));
+                wizardSheet.Pages.Add(new CompletePage(ref _GlobalData, CleanArg));
+            }
+
+
+			wizardSheet.BackButton.Text		= _GlobalData.MyManager.GetString("BackButton");
+			wizardSheet.NextButton.Text		= _GlobalData.MyManager.GetString("NextButton");
+			wizardSheet.FinishButton.Text	= _GlobalData.MyManager.GetString("FinishButton");
+			wizardSheet.CancelButton.Text	= _GlobalData.MyManager.GetString("CancelButton");
+
+			System.Windows.Forms.Application.Run(wizardSheet);
+
         }
         #endregion
 
