@@ -17,7 +17,7 @@ namespace LibSpamNET
 
         private void FinalizeNative()
         {
-            ((IDisposable)this).Dispose();
+            Dispose();
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
