@@ -61,6 +61,7 @@ namespace Dashboard
 
 		private bool connected;
 		private static object mtaLogLock = new object();
+		private static object mtaLogReloadLock = new object();
 		private static object graphsLock = new object();
 
 		private string registryroot = string.Empty;
@@ -674,13 +675,19 @@ namespace Dashboard
 
 			if (m_PluginConnection != null)
 			{
+				// The menus' full reloads run one at a time. Polls never take this lock, so a
+				// reload that hangs while the host stops holds up no poll, and only pool threads
+				// take it, so the UI thread they invoke is never waiting for it.
+				if (_checkall) Monitor.Enter(mtaLogReloadLock);
 				try
 				{
 					mtaTempLogEntries = new ArrayList();
 
-					// A full fetch replaces the entry list, so the view is rebuilt from row 0.
+					// A full fetch replaces the entry list, so the view is rebuilt from row 0, and
+					// emptied of the rows an earlier reload may have added since a menu cleared it.
 					if ((_checkall) || (firstMTAPoll))
 					{
+						InvokeForUI(new GenericUIDelegate(UpdateMTALogClearUI));
 						mtaLogEntries = new List<MTALogEntry>();
 						//get all items for MTA log
 						mtaTempLogEntries = m_PluginConnection.UpdateMTAAllItems();
@@ -782,6 +789,10 @@ namespace Dashboard
 				catch (Exception ex)
 				{
 					Trace.WriteLine("error: UpdateMTALog: " + ex.ToString(), CATEGORY);
+				}
+				finally
+				{
+					if (_checkall) Monitor.Exit(mtaLogReloadLock);
 				}
 
 			}
@@ -1762,8 +1773,8 @@ namespace Dashboard
 		{
 			// The order matters: rows are cleared, the flags are read from the menu, the headers
 			// are rebuilt, the default sort is set, and then the log is reloaded in full on a pool
-			// thread, which invokes the UI as the polls do: the UI thread never waits on
-			// mtaLogLock, which a poll holds while it invokes the UI.
+			// thread, which waits for an earlier reload and invokes the UI as the polls do: the UI
+			// thread never waits on mtaLogLock, which a poll holds while it invokes the UI.
 			lstMTA.Items.Clear();
 			Update_mtaselectedcoloumns_setting_from_ui();
 			Update_mta_column_headers_from_setting();

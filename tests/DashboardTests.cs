@@ -219,6 +219,16 @@ namespace BackEnd.Tests
 			string[] ascending = m_dashboard.MTARows();
 			m_dashboard.SortBy( 0 );
 			Assert.Equal( Enumerable.Reverse( ascending ), m_dashboard.MTARows() );
+
+			// Two menu changes one right after the other, the second queued on the UI thread while
+			// the first runs: after the last, each entry shows once.
+			Thread first = new Thread( () => m_dashboard.Click( "MenuItemBlockedEmail" ) );
+			first.Start();
+			m_dashboard.Click( "MenuItemBlockedEmail" );
+			first.Join();
+			Until( m_dashboard.MTARows, r => r.Length == 3 );
+			Thread.Sleep( 2000 );
+			Assert.Equal( 3, m_dashboard.MTARows().Length );
 		}
 
 		[Fact]
